@@ -7,11 +7,11 @@ using System.Text;
 using System.Threading; 
 using System.Data;
 using System.Collections.Generic;
-using Instruction;
+using static IxviLio.Instruction;
 using System.Timers;
 using System.ComponentModel;
 using static IxviLio.CardDetails;
-using static Instruction.Helpers;
+using static IxviLio.Instruction.Helpers;
 using System.Diagnostics;
 using System.Threading.Tasks;
 
@@ -1450,7 +1450,7 @@ namespace IxviLio
                             for (int i = 0; i < doorCount; i++)
                             {
                                 sb.AppendLine(String.Format("\tDoor Relay {0}: {1}", (i + 1), ((doorRelaysArray[i] == true) ? "Active" : "Off")));
-                                functions.DoorRelayState.Add((doorRelaysArray[i] == true ? RelayEnum.On : RelayEnum.Off));
+                                functions.DoorRelayState.Add((doorRelaysArray[i] == true ? RelayEnum.RelayActivated : RelayEnum.RelayDeactivated));
                             }
 
                             sb.AppendLine("    -----------------------");
@@ -1597,7 +1597,7 @@ namespace IxviLio
 
                             for (int i = 0; i < floorsAvailable.Count; i++)
                             {
-                                outputRelays.Add((floorsAvailable[i] == true ? RelayEnum.On : RelayEnum.Off));
+                                outputRelays.Add((floorsAvailable[i] == true ? RelayEnum.RelayActivated : RelayEnum.RelayDeactivated));
 
                                 if ((floorsAvailable[i] == true))
                                 {
@@ -1782,7 +1782,7 @@ namespace IxviLio
 
             ControllerFunctions controllerFuctions = this.Tag as ControllerFunctions;
 
-            List<CardDetails> tempCards = new List<Instruction.CardDetails>();
+            List<CardDetails> tempCards = new List<CardDetails>();
             tempCards.AddRange(cards);
 
             int instructionCount = 1;
@@ -1910,7 +1910,7 @@ namespace IxviLio
             if (!(this.Tag is int))
                 return false;
 
-            List<CardDetails> tempCards = new List<Instruction.CardDetails>();
+            List<CardDetails> tempCards = new List<CardDetails>();
             tempCards.AddRange(cards);
 
             int instructionCount = 1;

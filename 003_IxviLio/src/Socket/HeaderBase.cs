@@ -1,4 +1,4 @@
-namespace IxviLio.Socket
+namespace IxviLio.SocketFrames
 {
 	/// <summary>
 	/// Header fields in the order they are declared; Length is a ushort, so it holds values 0 to

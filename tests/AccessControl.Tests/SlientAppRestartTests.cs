@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace AccessControl.Tests
+{
+    public class SlientAppRestartTests
+    {
+        // Runs SlientAppRestart.exe under mono as a user runs it, in the folder of the program it restarts.
+        private static string Run(string folder, string arguments)
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SlientAppRestart.exe");
+            File.Copy(exe, Path.Combine(folder, "SlientAppRestart.exe"), true);
+            var start = new ProcessStartInfo("mono", "SlientAppRestart.exe " + arguments)
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(30000));
+                return output;
+            }
+        }
+
+        private static string NewFolderWithMarkerScript()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "restart" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "marker.sh"), "#!/bin/sh\necho started > trace.txt\n");
+            Process.Start("chmod", "+x " + Path.Combine(folder, "marker.sh")).WaitForExit();
+            return folder;
+        }
+
+        [Fact]
+        public void StartsTheProgramOnceNoProcessHasTheName()
+        {
+            string folder = NewFolderWithMarkerScript();
+
+            string output = Run(folder, "-n NoProcessHasThisName -e marker.sh");
+
+            Assert.Contains("Waiting for NoProcessHasThisName to close...", output);
+            string trace = Path.Combine(folder, "trace.txt");
+            for (int i = 0; i < 50 && !File.Exists(trace); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(trace));
+        }
+
+        [Fact]
+        public void WithoutArgumentsPrintsTheMessageAndStartsNothing()
+        {
+            string folder = NewFolderWithMarkerScript();
+
+            string output = Run(folder, "");
+
+            Assert.Equal("No Application Name and/or Executable argument found.", output.Trim());
+            Thread.Sleep(300);
+            Assert.False(File.Exists(Path.Combine(folder, "trace.txt")));
+        }
+    }
+}
