@@ -357,9 +357,9 @@ namespace IxviLio
                         return;
                     }
 
-                    // There is no pending data and the link is not up, so the socket is torn down
-                    // and reconnected after a 5 s pause.
-                    if (this.Socket?.Available == 0 && !this.IsConnected)
+                    // There is no pending data (or no socket yet, after a failed first connect) and
+                    // the link is not up, so the socket is torn down and reconnected after a 5 s pause.
+                    if ((this.Socket?.Available ?? 0) == 0 && !this.IsConnected)
                     {
                         this.ConnectionStatus = ConnectionStateEnum.Disconnected;
                         this.OnControllerTimedOut(new TimeOutResponse(this.ControllerID, this.ConnectionStatus));
@@ -423,10 +423,11 @@ namespace IxviLio
                 if (s == null)
                     return false;
 
-                // Poll(SelectRead) also returns true when the peer has closed the link. A true
-                // result therefore counts as dropped, even though it can also mean data is
-                // waiting.
-                return !(s?.Poll(1000, SelectMode.SelectRead) ?? false) && !(s?.Connected == false);
+                // Poll(SelectRead) is true both when data is waiting and when the peer has closed
+                // the link; only the second leaves nothing to read, so only that counts as dropped.
+                // The pending receive can take waiting data between Poll and Available, so a closed
+                // link is one that reads so twice.
+                return !((s?.Poll(1000, SelectMode.SelectRead) ?? false) && s.Available == 0 && s.Poll(0, SelectMode.SelectRead) && s.Available == 0) && !(s?.Connected == false);
             }
             catch(ObjectDisposedException ex)
             {
