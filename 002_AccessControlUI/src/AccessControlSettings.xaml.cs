@@ -21,7 +21,6 @@ namespace AccessControlUI
     using VelraVia;
     using VelraVia.MessageBox;
     using AccessControlUI.Settings;
-    using VelraVia.Validators;
 
     /// <summary>
     /// Interaction logic for AccessControlSettings.xaml

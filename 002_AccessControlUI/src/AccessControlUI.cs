@@ -18,7 +18,6 @@ using WebEye.Controls.Wpf;
 using System.ComponentModel;
 using Xceed.Wpf.Toolkit;
 using System.Windows.Threading;
-using VelraVia.Windows;
 using Newtonsoft.Json.Linq;
 using System.Net.NetworkInformation;
 using Timer = System.Timers.Timer;

@@ -1,7 +1,6 @@
 using AccessControlLibrary;
 using AccessControlLibrary.AccessController;
 using VelraVia;
-using VelraVia.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using AccessControlLibrary.AccessController;
 using VelraVia;
-using VelraVia.ListView;
 using VelraVia.MessageBox;
 using System.Collections.Generic;
 using System.Linq;

@@ -141,7 +141,7 @@ namespace AccessControlUI
 
             // The stored direction bytes use the same LSB-first order that the constructor reads
             // back.
-            controller.Direction = VelraVia.Helpers.PackBoolsInByteArray(_elevatorDirection);
+            controller.Direction = IxviLio.Instruction.Helpers.PackBoolsInByteArray(_elevatorDirection);
 
             // Numeric values are narrowed with (byte) before being sent. A time or group above 255
             // wraps, for example 300 becomes 44, while the database keeps the full value.

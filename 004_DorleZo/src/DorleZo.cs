@@ -219,7 +219,7 @@ namespace DorleZo
                             if (sender is Window)
                             {
                                 new VelraVia.MessageBox.SoltedexMessageBoxV2(ApplicationVersion + " - License", "Activation Successful", string.Join(" ", softwareDetails) + "\r\nhas been successfully licensed to " + LicenseInfo.Company + ", as a " + LicenseInfo.LicenseType +
-                                                                                                                 " license.\r\nLicense expiry " + LicenseInfo.ExpirationDate.ToShortDateString(), VelraVia.MessageBox.SoltedexMessageBoxV2.MessageBoxOption.Close, 0.8).ShowDialog();
+                                                                                                                 " license.\r\nLicense expiry " + LicenseInfo.ExpirationDate.ToShortDateString(), VelraVia.MessageBox.MessageBoxOption.Close, 0.8).ShowDialog();
                             }
                     }
 
@@ -308,7 +308,7 @@ namespace DorleZo
                             }
                             catch (Exception)
                             {
-                                new VelraVia.MessageBox.SoltedexMessageBoxV2(ApplicationVersion + " - License", "Licensing Activation Error", "There was an error creating the license files required for the application to proceed.", VelraVia.MessageBox.SoltedexMessageBoxV2.MessageBoxOption.Close, 0.8).ShowDialog();
+                                new VelraVia.MessageBox.SoltedexMessageBoxV2(ApplicationVersion + " - License", "Licensing Activation Error", "There was an error creating the license files required for the application to proceed.", VelraVia.MessageBox.MessageBoxOption.Close, 0.8).ShowDialog();
                             }
 
                             CheckLicense(licensingMsgBox);
@@ -316,7 +316,7 @@ namespace DorleZo
                         else
                         {
 
-                            new VelraVia.MessageBox.SoltedexMessageBoxV2(ApplicationVersion + " - License", "Cannot Find Licenses", "The archive file does not contain the required license files! \r\nPlease try check and try again.", VelraVia.MessageBox.SoltedexMessageBoxV2.MessageBoxOption.Close, 0.8).ShowDialog();
+                            new VelraVia.MessageBox.SoltedexMessageBoxV2(ApplicationVersion + " - License", "Cannot Find Licenses", "The archive file does not contain the required license files! \r\nPlease try check and try again.", VelraVia.MessageBox.MessageBoxOption.Close, 0.8).ShowDialog();
                         }
                     }
                 }
