@@ -16,8 +16,6 @@ namespace AccessControlUI
     using System.Windows.Threading;
     using AccessControlLibrary;
     using AccessControlLibrary.AccessController;
-    using AccessControlLibrary.AccessController.CardAccess;
-    using AccessControlLibrary.AccessController.Device;
     using VelraVia;
     using VelraVia.MessageBox;
     using AccessControlUI.Settings;

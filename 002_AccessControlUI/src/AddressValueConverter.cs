@@ -1,5 +1,4 @@
 using AccessControlLibrary.AccessController;
-using AccessControlLibrary.Common.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

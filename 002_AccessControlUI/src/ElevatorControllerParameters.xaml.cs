@@ -1,4 +1,3 @@
-using AccessControlLibrary.ControllerNetwork;
 using AccessControlLibrary.LiftController;
 using IxviLio;
 using IxviLio.Instruction;

@@ -44,6 +44,7 @@ namespace SqlServerStandIn
                     if (message == null)
                         break;
                     var output = new TokenWriter();
+                    if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null) Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {GetHashCode()} message {type:X2} {message.Length}");
                     if ((status & 0x18) != 0)
                         ResetSession(output, (status & 0x08) != 0);
                     switch (type)
@@ -61,6 +62,10 @@ namespace SqlServerStandIn
             }
             catch (IOException) { }
             catch (SocketException) { }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("Session ended: " + ex);
+            }
             finally
             {
                 foreach (SqliteConnection connection in connections.Values)
@@ -204,7 +209,7 @@ namespace SqlServerStandIn
                 connection.Open();
                 using (var pragma = connection.CreateCommand())
                 {
-                    pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA busy_timeout=10000;";
+                    pragma.CommandText = "PRAGMA busy_timeout=10000;";
                     pragma.ExecuteNonQuery();
                 }
                 connections[name] = connection;
@@ -343,6 +348,8 @@ namespace SqlServerStandIn
                 }
                 catch (Exception ex)
                 {
+                    if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null)
+                        Console.Error.WriteLine("FAILED: " + (statement.Text ?? statement.Kind.ToString()) + "\n  " + ex.Message);
                     output.Error(ex.Message);
                     output.Done(doneToken, 0x02, 0, 0);
                     return;

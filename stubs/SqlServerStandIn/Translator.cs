@@ -150,6 +150,7 @@ namespace SqlServerStandIn
             code = Regex.Replace(code, @"\bSCOPE_IDENTITY\s*\(\s*\)|@@IDENTITY\b", "last_insert_rowid()", RegexOptions.IgnoreCase);
             code = Regex.Replace(code, @"@@ROWCOUNT\b", "changes()", RegexOptions.IgnoreCase);
             code = Regex.Replace(code, @"\(\s*MAX\s*\)", "", RegexOptions.IgnoreCase);
+            code = Regex.Replace(code, @"\b0x([0-9A-Fa-f]*)\b", match => "X'" + (match.Groups[1].Length % 2 == 1 ? "0" : "") + match.Groups[1].Value + "'");
             code = Regex.Replace(code, @"\bINT\s+IDENTITY\s*\(\s*1\s*,\s*1\s*\)(\s+NOT\s+NULL)?\s+PRIMARY\s+KEY\b", "INTEGER PRIMARY KEY AUTOINCREMENT", RegexOptions.IgnoreCase);
             return code;
         }
@@ -171,7 +172,10 @@ namespace SqlServerStandIn
                     if (exprEnd < 0 && (depth == 0 || (depth == 1 && sql[i] == ',')))
                         exprEnd = i;
                 }
-                sql = sql.Substring(0, convert.Index) + "CAST(" + sql.Substring(exprStart, exprEnd - exprStart) + " AS " + convert.Groups[1].Value + ")" + sql.Substring(i);
+                string type = convert.Groups[1].Value, expr = sql.Substring(exprStart, exprEnd - exprStart);
+                // SQLite keeps dates and times as text, which a CAST would turn into a number.
+                string replacement = Regex.IsMatch(type, @"^(datetime2?|smalldatetime|date|time)\b", RegexOptions.IgnoreCase) ? expr : "CAST(" + expr + " AS " + type + ")";
+                sql = sql.Substring(0, convert.Index) + replacement + sql.Substring(i);
             }
         }
     }

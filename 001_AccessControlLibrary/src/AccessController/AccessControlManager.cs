@@ -532,7 +532,7 @@ namespace AccessControlLibrary.AccessController
                         DeleteDoor(doors[i].DoorID);
                     }
 
-                    var accesses = ListDoorAccessByController(controllerId);
+                    var accesses = db.DoorAccesses.Where(x => x.ControllerID == controllerId).ToList();
                     db.DoorAccesses.DeleteAllOnSubmit(accesses);
                     db.SubmitChanges();
 
