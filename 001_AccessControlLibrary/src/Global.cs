@@ -38,7 +38,8 @@ namespace AccessControlLibrary
         /// <summary>The schema script of each database, embedded in this assembly.</summary>
         private static readonly Dictionary<string, string> Schemas = new Dictionary<string, string>
         {
-            { "AccessController", "AccessControlLibrary.Scripts.AccessController.sql" }
+            { "AccessController", "AccessControlLibrary.Scripts.AccessController.sql" },
+            { "LiftController", "AccessControlLibrary.Scripts.LiftController.sql" }
         };
 
         /// <summary>Tables whose rows are events, left out of a backup unless asked for.</summary>

@@ -20,7 +20,7 @@ namespace SqlServerStandIn
     /// knows only the forms they use: bracketed names and [dbo]., N'' literals, TOP (n),
     /// SCOPE_IDENTITY() and @@IDENTITY, @@ROWCOUNT, CONVERT(type, x), IDENTITY(1,1) keys, SET
     /// IDENTITY_INSERT and other SET options, USE, CREATE DATABASE, IF DB_ID/OBJECT_ID ... IS NULL,
-    /// DELETE without FROM, and SERVERPROPERTY('EngineEdition').
+    /// DELETE and INSERT without FROM and INTO, and SERVERPROPERTY('EngineEdition').
     /// </summary>
     public static class Translator
     {
@@ -134,6 +134,7 @@ namespace SqlServerStandIn
 
             rewritten = Regex.Replace(rewritten, @"^IF\s+OBJECT_ID\s*\(\s*'[^']*'(\s*,\s*'U')?\s*\)\s+IS\s+NULL\s+CREATE\s+TABLE\b", "CREATE TABLE IF NOT EXISTS", RegexOptions.IgnoreCase);
             rewritten = Regex.Replace(rewritten, @"^DELETE\s+(?!FROM\b)", "DELETE FROM ", RegexOptions.IgnoreCase);
+            rewritten = Regex.Replace(rewritten, @"^INSERT\s+(?!INTO\b)", "INSERT INTO ", RegexOptions.IgnoreCase);
             rewritten = RewriteConvert(rewritten);
 
             rewritten = Regex.Replace(rewritten, @"\bSERVERPROPERTY\s*\(\s*'EngineEdition'\s*\)", "3", RegexOptions.IgnoreCase);
