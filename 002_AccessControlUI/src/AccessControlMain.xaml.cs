@@ -36,7 +36,7 @@ namespace AccessControlUI
 
         public AccessControlMain()
         {
-            licensing = new DorleZoClass(System.Reflection.Assembly.GetExecutingAssembly(), Properties.Settings.Default.AppID, "ORC-AC-S1");
+            licensing = new DorleZoClass(System.Reflection.Assembly.GetExecutingAssembly(), Properties.Settings.Default.AppID);
             Current = this;
             licensing.LicenseStatusChanged += Licensing_LicenseStatusChanged;
             licensing.CheckLicense(null);
@@ -70,7 +70,7 @@ namespace AccessControlUI
                 await Task.Delay(500);
             }
 
-            if(licensing.LicenseStatus != LicenseStatus.Success)
+            if(licensing.LicenseStatus != LicenseStatus.VALID)
             {
                 activationGrid.Visibility = Visibility.Visible;
                 txtActivationContent.Text = licensing.LicenseStatus.ToString();

@@ -290,7 +290,7 @@ namespace DorleZo
 
                         if (hasfiles[0] && hasfiles[1])
                         {
-                            licensingMsgBox.Close();
+                            licensingMsgBox.DialogResult = true;
 
                             if (File.Exists(orcDocs + "\\publicKey.xml"))
                             {

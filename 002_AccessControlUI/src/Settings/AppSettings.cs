@@ -110,6 +110,10 @@ namespace AccessControlUI.Settings
                     return;
                 }
             }
+            catch (CryptographicException)
+            {
+                ThrowInvalidSettings();
+            }
             catch (Exception ex)
             {
                 SoltedexMessageBoxV2 soltedexMessageBoxV2 = new SoltedexMessageBoxV2("Load Settings - Error", string.Format("{0}\r\n{1}", ex.Message, ex.InnerException?.ToString()), MessageBoxOption.Ok, 0.8);
