@@ -20,7 +20,6 @@ using MessageBox = System.Windows.MessageBox;
 using System.Threading.Tasks;
 using System.Windows.Media.Effects;
 using AccessControlUI.Settings;
-using AccessControlUI.UserControls.ControllerPage;
 
 namespace AccessControlUI
 {

@@ -694,7 +694,7 @@ namespace AccessControlUI
 
         private void menuAddGroup_Click(object sender, RoutedEventArgs e)
         {
-            bool? isClosed = new GroupAccessWindow(WindowTypeEnum.Add).ShowDialog();
+            bool? isClosed = new GroupAccessWindow(WindowTypeEnum.Add, false).ShowDialog();
             // The group list is reloaded only when the dialog returns true, and the reload also
             // clears the door tree and the selection label.
             if (isClosed == true)

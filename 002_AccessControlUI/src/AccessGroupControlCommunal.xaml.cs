@@ -610,7 +610,7 @@ namespace AccessControlUI
 
         private void menuAddGroup_Click(object sender, RoutedEventArgs e)
         {
-            bool? result = new GroupAccessWindow(WindowTypeEnum.Add).ShowDialog();
+            bool? result = new GroupAccessWindow(WindowTypeEnum.Add, true).ShowDialog();
 
             if (result == true)
             {

@@ -1,5 +1,5 @@
 using AccessControlLibrary.AccessController;
-using AccessControlLibrary.LiftController.LiftControlDatabaseManager;
+using static AccessControlLibrary.LiftController.LiftControlDatabaseManager;
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -661,7 +661,7 @@ namespace AccessControlUI
                         }
                         catch { }
                         
-                        CardEventResponse cardResponse = await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(
+                        Payload cardResponse = await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(
                             Instruction.Card.AddElevatorCard(j + 1, cards[j].CardNumber, AuthDoors, cards[j].Pin)
                             );
 
@@ -1015,7 +1015,7 @@ namespace AccessControlUI
             bool doorNotIntialised = false, elevatorNotInitialised = false;
 
             //Check if your trying to sync all controllers (and there are elevators) then check if they're initialised
-            if (AccessControlUI.Settings.AppSettings.Config.Controllers.SyncToWhichController == Settings.Controllers.WhichDevice.Both)
+            if (AccessControlUI.Settings.AppSettings.Config.Controllers.SyncToWhichController == Settings.Controllers.WhichDevice.DoorAndElevatorControllers)
             {
                 // A controller counts as not initialised when its stored connection flag is null
                 // or false. Only controllers in the requested list are counted.

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using AccessControlLibrary;
 using AccessControlLibrary.AccessController;
 
-using Soltedex_Technologies.CardReader;
 using VelraVia.MessageBox;
 
 namespace AccessControlUI

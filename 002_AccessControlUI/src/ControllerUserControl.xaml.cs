@@ -1,7 +1,7 @@
 using AccessControlLibrary.AccessController;
 using AccessControlLibrary.LiftController;
 using IxviLio;
-using IxviLio.Instruction;
+using static IxviLio.Instruction;
 using VelraVia;
 using System;
 using System.Collections;
@@ -210,7 +210,7 @@ namespace AccessControlUI
                         var x = AccessControlStoredVariables.DoorControllers[i].IpAddress.Split(new char[] { '.' }, System.StringSplitOptions.RemoveEmptyEntries);
                         IPEndPoint ep = new IPEndPoint(new IPAddress(new byte[4] { Convert.ToByte(x[0]), Convert.ToByte(x[1]), Convert.ToByte(x[2]), Convert.ToByte(x[3]) }), AccessControlStoredVariables.DoorControllers[i].Port);
 
-                        AccessControlStoredVariables.IDoorControllers.Add(new AccessControlSocket(ep.Address.ToString(), ep.Port, ControllerTypeEnum.None, debug: false, AccessControlStoredVariables.DoorControllers[i].ControllerID, 0));
+                        AccessControlStoredVariables.IDoorControllers.Add(new AccessControlSocket(ep.Address.ToString(), ep.Port, ControllerTypeEnum.Door, enabled: false, AccessControlStoredVariables.DoorControllers[i].ControllerID, 0));
                         AccessControlStoredVariables.IDoorControllers.Last().Heartbeat += OnHeartbeat;
                         AccessControlStoredVariables.IDoorControllers.Last().CardSwipeEvent += OnCardSwipeEvent;
                         AccessControlStoredVariables.IDoorControllers.Last().AlarmEvent += OnAlarmEvent;
@@ -361,7 +361,7 @@ namespace AccessControlUI
         }
 
         /// <summary>
-        /// Debug status resets the flag to unknown (null). Any other status copies the socket's own
+        /// Connecting resets the flag to unknown (null). Any other status copies the socket's own
         /// IsConnected.
         /// </summary>
         private void OnConnectionStatusChanged(object sender, ConnectionStateEnum e)
@@ -369,7 +369,7 @@ namespace AccessControlUI
             int conId = (sender as AccessControlSocket).ControllerID;
             int conIndex = AccessControlStoredVariables.DoorControllers.FindIndex(x => x.ControllerID == conId);
 
-            if (e == ConnectionStateEnum.Debug)
+            if (e == ConnectionStateEnum.Connecting)
             {
                 AccessControlStoredVariables.DoorControllers[conIndex].isConnected = null;
                 return;
@@ -449,7 +449,7 @@ namespace AccessControlUI
                                         }
                                         else if (heartbeat.ControllerFunctions.DoorLockState[i] == DoorLockEnum.Locked)
                                             sortedDoors[i].SetDoorStatus(DoorUserControl.DoorState.Locked);
-                                        else if (heartbeat.ControllerFunctions.DoorRelayState[i] == RelayEnum.On && heartbeat.ControllerFunctions.DoorContactState[i] == DoorContactEnum.Open)
+                                        else if (heartbeat.ControllerFunctions.DoorRelayState[i] == RelayEnum.RelayActivated && heartbeat.ControllerFunctions.DoorContactState[i] == DoorContactEnum.Open)
                                         {
                                             // Operator left door open
                                             if (sortedDoors[i].Door.DoorMonitoring != null && sortedDoors[i].Door.DoorMonitoring == true)
@@ -457,7 +457,7 @@ namespace AccessControlUI
                                             else
                                                 sortedDoors[i].SetDoorStatus(DoorUserControl.DoorState.Unlocked);
                                         }
-                                        else if (heartbeat.ControllerFunctions.DoorRelayState[i] == RelayEnum.On)
+                                        else if (heartbeat.ControllerFunctions.DoorRelayState[i] == RelayEnum.RelayActivated)
                                         {
                                             // Unlocking clears an Alert alarm, but leaves other
                                             // alarms in place.
@@ -1244,7 +1244,7 @@ namespace AccessControlUI
 
         /// <summary>
         /// Opens every visible, active tile in turn on a worker thread. Each command waits 100 ms
-        /// first for OrB2004 controllers and 50 ms for others, so commands are spaced out per
+        /// first for OrB2004 controllers (type byte 0x02) and 50 ms for others, so commands are spaced out per
         /// controller type. The same pattern is used by the close, keep-open, lock and unlock
         /// handlers below.
         /// </summary>
@@ -1258,7 +1258,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
-                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == ControllerTypeEnum.OrB2004)
+                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
                             else
                                 await Task.Delay(50);
@@ -1280,7 +1280,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
-                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == ControllerTypeEnum.OrB2004)
+                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
                             else
                                 await Task.Delay(50);
@@ -1302,7 +1302,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
-                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == ControllerTypeEnum.OrB2004)
+                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
                             else
                                 await Task.Delay(50);
@@ -1324,7 +1324,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
-                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == ControllerTypeEnum.OrB2004)
+                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
                             else
                                 await Task.Delay(50);
@@ -1346,7 +1346,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
-                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == ControllerTypeEnum.OrB2004)
+                            if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
                             else
                                 await Task.Delay(50);
@@ -1453,7 +1453,7 @@ namespace AccessControlUI
                             // The .Value reads need these nullable settings filled in; a null
                             // throws and stops the upload for all remaining controllers.
                             await AccessControlStoredVariables.IDoorControllers[c].SendInstructionWithResponse
-                            (Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[c].FireTime.Value,
+                            (Instruction.Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[c].FireTime.Value,
                                                              (short)AccessControlStoredVariables.DoorControllers[c].AlarmTime.Value,
                                                              (byte)AccessControlStoredVariables.DoorControllers[c].InterlockingDoors.Value,
                                                              AccessControlStoredVariables.DoorControllers[c].Duress.Value));
@@ -1468,7 +1468,7 @@ namespace AccessControlUI
                                 if (doors[d].DoorNumber == d + 1)
                                 {
                                     await AccessControlStoredVariables.IDoorControllers[c].SendInstructionWithResponse
-                                    (Settings.SetDoorParameter((byte)doors[d].DoorNumber,
+                                    (Instruction.Settings.SetDoorParameter((byte)doors[d].DoorNumber,
                                                            (short)doors[d].OpenTime.Value,
                                                            (byte)doors[d].OutTime.Value,
                                                            doors[d].AlarmIfOpen.Value,
@@ -1518,7 +1518,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.DoorControllers[i].isConnected == true && AccessControlStoredVariables.DoorControllers[i].Enabled)
                         {
-                            await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(Settings.SyncTime());
+                            await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(Instruction.Settings.SyncTime());
                         }
                     }
                 }
@@ -1553,7 +1553,7 @@ namespace AccessControlUI
 
                     AccessControlMain.Current.ShowLoading("Uploading parameters to controller, writing parameters");
                     await AccessControlStoredVariables.IDoorControllers[sortControllerIndex].SendInstructionWithResponse
-                    (Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[sortControllerIndex].FireTime.Value,
+                    (Instruction.Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[sortControllerIndex].FireTime.Value,
                                                      (short)AccessControlStoredVariables.DoorControllers[sortControllerIndex].AlarmTime.Value,
                                                      (byte)AccessControlStoredVariables.DoorControllers[sortControllerIndex].InterlockingDoors.Value,
                                                      AccessControlStoredVariables.DoorControllers[sortControllerIndex].Duress.Value));
@@ -1564,7 +1564,7 @@ namespace AccessControlUI
                         if (doors[i].DoorNumber == i + 1)
                         {
                             await AccessControlStoredVariables.IDoorControllers[sortControllerIndex].SendInstructionWithResponse
-                            (Settings.SetDoorParameter((byte)doors[i].DoorNumber,
+                            (Instruction.Settings.SetDoorParameter((byte)doors[i].DoorNumber,
                                                    (short)doors[i].OpenTime.Value,
                                                    (byte)doors[i].OutTime.Value,
                                                    doors[i].AlarmIfOpen.Value,

@@ -1,8 +1,7 @@
 using AccessControlLibrary;
 using AccessControlLibrary.AccessController;
 using AccessControlLibrary.LiftController;
-using AccessControlUI.Cards;
-using IxviLio.Instruction;
+using static IxviLio.Instruction;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using AccessControlLibrary.LiftController;
 using IxviLio;
-using IxviLio.Instruction;
+using static IxviLio.Instruction;
 using VelraVia;
 using VelraVia.MessageBox;
 using System;
@@ -144,7 +144,7 @@ namespace AccessControlUI
 
             // Numeric values are narrowed with (byte) before being sent. A time or group above 255
             // wraps, for example 300 becomes 44, while the database keeps the full value.
-            Payload response = await networkController.SendInstructionWithResponse(Settings.SetElevatorControllerParameter(controller.AlarmOut_InvalidCard, controller.AlarmOut_InvalidTime, (short)(byte)controller.FirstFloorDelay, (short)(byte)controller.OpenTime, controller.Duress, (byte)controller.Group, controller.Direct, _elevatorDirection));
+            Payload response = await networkController.SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(controller.AlarmOut_InvalidCard, controller.AlarmOut_InvalidTime, (short)(byte)controller.FirstFloorDelay, (short)(byte)controller.OpenTime, controller.Duress, (byte)controller.Group, controller.Direct, _elevatorDirection));
 
             // The database is updated before the device response is checked, so a failed upload
             // still leaves the new settings stored.

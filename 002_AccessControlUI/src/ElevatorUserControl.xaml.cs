@@ -2,7 +2,7 @@ using AccessControlLibrary.LiftController;
 using log4net;
 using Newtonsoft.Json;
 using IxviLio;
-using IxviLio.Instruction;
+using static IxviLio.Instruction;
 using VelraVia;
 using System;
 using System.Collections;
@@ -192,7 +192,7 @@ namespace AccessControlUI
                     // parse ip address
                     var ipe = new IPEndPoint(new IPAddress(new byte[] { Convert.ToByte(ipaddresParts[0]), Convert.ToByte(ipaddresParts[1]), Convert.ToByte(ipaddresParts[2]), Convert.ToByte(ipaddresParts[3]) }), AccessControlStoredVariables.ElevatorControllers[i].Port);
                     // store controller to access controllers list
-                    AccessControlStoredVariables.IElevatorControllers.Add(new IxviLio.AccessControlSocket(ipe.Address.ToString(), ipe.Port, ControllerTypeEnum.ElevatorController, false, AccessControlStoredVariables.ElevatorControllers[i].LiftControllerID));
+                    AccessControlStoredVariables.IElevatorControllers.Add(new IxviLio.AccessControlSocket(ipe.Address.ToString(), ipe.Port, ControllerTypeEnum.Elevator, false, AccessControlStoredVariables.ElevatorControllers[i].LiftControllerID));
                     // The socket was just appended, so Last() is the socket for controller i.
                     AccessControlStoredVariables.IElevatorControllers.Last().Heartbeat += OnHeartbeat;
                     AccessControlStoredVariables.IElevatorControllers.Last().CardSwipeEvent += OnRecordEvent;
@@ -341,12 +341,12 @@ namespace AccessControlUI
                                         {
                                             // Floor numbers are 1-based and relay indexes are
                                             // 0-based, so floor 1 reads relay 0 and floor 8 reads
-                                            // relay 7. A closed relay shows the floor as Allowed,
-                                            // and an open one shows it as Denied.
+                                            // relay 7. An activated relay shows the floor as Active,
+                                            // and a deactivated one shows it as Inactive.
                                             int relayNumber = ctrlrFloors[i].FloorNumber - 1;
                                             ctrlrFloors[i].IsEnabled = true;
                                             ctrlrFloors[i].Opacity = 1.0;
-                                            ctrlrFloors[i].State = (heartbeat.ElevatorRelayState[relayNumber] == RelayEnum.Closed) ? FloorUserControl.ElevatorState.Allowed : FloorUserControl.ElevatorState.Denied;
+                                            ctrlrFloors[i].State = (heartbeat.ElevatorRelayState[relayNumber] == RelayEnum.RelayActivated) ? FloorUserControl.ElevatorState.Active : FloorUserControl.ElevatorState.Inactive;
                                         }
                                     }
                                 }
@@ -357,7 +357,7 @@ namespace AccessControlUI
                 }
                 catch (Exception ex)
                 {
-                    Helpers.DebugErrorsToLogFile(Assembly.GetExecutingAssembly(), ex);
+                    VelraVia.Helpers.DebugErrorsToLogFile(Assembly.GetExecutingAssembly(), ex);
                 }
             });
         }
@@ -954,7 +954,7 @@ namespace AccessControlUI
                             }
 
                             // parameters
-                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[i].AlarmOut_InvalidCard,
+                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[i].AlarmOut_InvalidCard,
                                 AccessControlStoredVariables.ElevatorControllers[i].AlarmOut_InvalidTime,
                                 (short)((byte)AccessControlStoredVariables.ElevatorControllers[i].FirstFloorDelay),
                                 (short)((byte)AccessControlStoredVariables.ElevatorControllers[i].OpenTime),
@@ -1004,7 +1004,7 @@ namespace AccessControlUI
                         boolElements.AddRange(boolArray);
                     }
                     // send parameters; add all parameter into the method call with respect for all declared parameters
-                    await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[index].AlarmOut_InvalidCard,
+                    await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[index].AlarmOut_InvalidCard,
                         AccessControlStoredVariables.ElevatorControllers[index].AlarmOut_InvalidTime,
                         (short)((byte)AccessControlStoredVariables.ElevatorControllers[index].FirstFloorDelay),
                         (short)((byte)AccessControlStoredVariables.ElevatorControllers[index].OpenTime),
@@ -1142,7 +1142,7 @@ namespace AccessControlUI
                     {
                         if (AccessControlStoredVariables.ElevatorControllers[i].isConnected == true && AccessControlStoredVariables.ElevatorControllers[i].Enabled)
                         {
-                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Settings.SyncTime());
+                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Instruction.Settings.SyncTime());
                         }
                     }
                 }

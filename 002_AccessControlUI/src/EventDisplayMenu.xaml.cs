@@ -1,4 +1,5 @@
 using AccessControlLibrary.AccessController;
+using AccessController = AccessControlLibrary.AccessController;
 using AccessControlUI.Settings;
 using System;
 using System.Collections.Generic;

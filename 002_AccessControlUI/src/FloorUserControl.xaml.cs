@@ -105,11 +105,11 @@ namespace AccessControlUI
         }
 
         /// <summary>
-        /// Opening parameters by double-click needs a login of Supervisor or above.
+        /// Opening parameters by double-click needs a login of Installer or above.
         /// </summary>
         private void UserControl_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (AccessControlStoredVariables.UserLogin >= UserLogin.Supervisor)
+            if (AccessControlStoredVariables.UserLogin >= AuthUser.Installer)
             {
                 var parameters = new FloorParameters(Floor);
                 bool? result = parameters.ShowDialog();

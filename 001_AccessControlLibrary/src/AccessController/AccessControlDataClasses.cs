@@ -97,26 +97,26 @@ namespace AccessControlLibrary.AccessController
         [Column] public int DoorNumber { get; set; }
         [Column] public string Description { get; set; }
         [Column] public int? AreaID { get; set; }
-        [Column] public int OpenTime { get; set; }
-        [Column] public int OutTime { get; set; }
+        [Column] public int? OpenTime { get; set; }
+        [Column] public int? OutTime { get; set; }
         [Column] public bool? AlarmIfOpen { get; set; }
         [Column] public bool? DoubleDirection { get; set; }
         [Column] public bool? AlarmOutputDoor { get; set; }
         [Column] public bool? AlarmOutputIfDoorOpenTooLong { get; set; }
         [Column] public bool? AlarmOutputInvalidCard { get; set; }
         [Column] public bool? AlarmOutputInvalidTime { get; set; }
-        [Column] public int AlarmTime { get; set; }
+        [Column] public int? AlarmTime { get; set; }
         [Column] public int Persons { get; set; }
         [Column] public int DIR { get; set; }
         [Column] public bool LockState { get; set; }
         [Column] public int OpenState { get; set; }
         [Column] public bool Active { get; set; }
-        [Column] public bool EnableHttpTrigger { get; set; }
+        [Column] public bool? EnableHttpTrigger { get; set; }
         [Column] public string HttpTrigger { get; set; }
-        [Column] public bool EnableRtspTrigger { get; set; }
+        [Column] public bool? EnableRtspTrigger { get; set; }
         [Column] public string RtspTrigger { get; set; }
-        [Column] public bool SuppressTimezone { get; set; }
-        [Column] public bool DoorMonitoring { get; set; }
+        [Column] public bool? SuppressTimezone { get; set; }
+        [Column] public bool? DoorMonitoring { get; set; }
     }
 
     [Table(Name = "dbo.TimeZone")]
@@ -223,6 +223,7 @@ namespace AccessControlLibrary.AccessController
         [Column] public int AccessGroupID { get; set; }
         [Column] public int ControllerID { get; set; }
         [Column(DbType = "VarBinary(MAX)", UpdateCheck = UpdateCheck.Never)] public Binary AccessLevel { get; set; }
+        [Column] public string Description { get; set; }
     }
 
     [Table(Name = "dbo.CardSwipeEvent")]

@@ -31,26 +31,26 @@ IF OBJECT_ID(N'[dbo].[Door]', N'U') IS NULL CREATE TABLE [dbo].[Door] (
     [DoorNumber] INT NOT NULL,
     [Description] NVARCHAR(100) NULL,
     [AreaID] INT NULL,
-    [OpenTime] INT NOT NULL,
-    [OutTime] INT NOT NULL,
+    [OpenTime] INT NULL,
+    [OutTime] INT NULL,
     [AlarmIfOpen] BIT NULL,
     [DoubleDirection] BIT NULL,
     [AlarmOutputDoor] BIT NULL,
     [AlarmOutputIfDoorOpenTooLong] BIT NULL,
     [AlarmOutputInvalidCard] BIT NULL,
     [AlarmOutputInvalidTime] BIT NULL,
-    [AlarmTime] INT NOT NULL,
+    [AlarmTime] INT NULL,
     [Persons] INT NOT NULL,
     [DIR] INT NOT NULL,
     [LockState] BIT NOT NULL,
     [OpenState] INT NOT NULL,
     [Active] BIT NOT NULL,
-    [EnableHttpTrigger] BIT NOT NULL,
+    [EnableHttpTrigger] BIT NULL,
     [HttpTrigger] NVARCHAR(500) NULL,
-    [EnableRtspTrigger] BIT NOT NULL,
+    [EnableRtspTrigger] BIT NULL,
     [RtspTrigger] NVARCHAR(500) NULL,
     [SuppressTimezone] BIT NULL,
-    [DoorMonitoring] BIT NOT NULL
+    [DoorMonitoring] BIT NULL
 )
 GO
 IF OBJECT_ID(N'[dbo].[TimeZone]', N'U') IS NULL CREATE TABLE [dbo].[TimeZone] (
@@ -120,7 +120,8 @@ IF OBJECT_ID(N'[dbo].[DoorAccess]', N'U') IS NULL CREATE TABLE [dbo].[DoorAccess
     [DoorAccessID] INT IDENTITY(1,1) PRIMARY KEY,
     [AccessGroupID] INT NOT NULL,
     [ControllerID] INT NOT NULL,
-    [AccessLevel] VARBINARY(MAX) NULL
+    [AccessLevel] VARBINARY(MAX) NULL,
+    [Description] NVARCHAR(100) NULL
 )
 GO
 IF OBJECT_ID(N'[dbo].[CardSwipeEvent]', N'U') IS NULL CREATE TABLE [dbo].[CardSwipeEvent] (
