@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using log4net;
-using log4net.Config;
 using VelraVia;
 using VelraVia.MessageBox;
 using System.Threading.Tasks;
@@ -69,6 +67,7 @@ namespace AccessControlUI
             {
                 new SoltedexMessageBoxV2("Soltedex Access Control", "Access Control Startup", "There is already an instance of this application running...", MessageBoxOption.Ok, 0.8).ShowDialog();
                 Current.Shutdown();
+                return;
             }
             this.splash.SetProgressBar(5, "Loading Settings");
             // Settings must be loaded before the database check, because the check reads the

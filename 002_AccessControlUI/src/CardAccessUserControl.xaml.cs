@@ -611,10 +611,11 @@ namespace AccessControlUI
         {
             int totalLeft = cards.Count;
             List<string> FailedUploads = new List<string>();
-            // Controllers whose Tag is greater than 1 take a batch upload and report back through
-            // events. All others are sent one card per instruction in the loop below, with
-            // progress counted here.
-            if ((int)elevatorController.Tag > 1)
+            // Controllers whose Tag (the batch size of their last heartbeat) is greater than 1 take
+            // a batch upload and report back through events. All others, and a controller with no
+            // heartbeat yet, are sent one card per instruction in the loop below, with progress
+            // counted here.
+            if (elevatorController.Tag is int batchSize && batchSize > 1)
             {
                 elevatorController.BatchCardUploadComplete += Elevator_BatchCardUploadComplete;
                 elevatorController.BatchCardUploadStatus += Elevator_BatchCardUploadStatus;

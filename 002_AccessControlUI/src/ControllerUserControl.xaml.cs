@@ -1243,9 +1243,9 @@ namespace AccessControlUI
         }
 
         /// <summary>
-        /// Opens every visible, active tile in turn on a worker thread. Each command waits 100 ms
-        /// first for OrB2004 controllers (type byte 0x02) and 50 ms for others, so commands are spaced out per
-        /// controller type. The same pattern is used by the close, keep-open, lock and unlock
+        /// Opens every visible, active tile in turn on a worker thread, reading each tile's
+        /// visibility on its dispatcher. Each command waits 100 ms first for OrB2004 controllers
+        /// (type byte 0x02) and 50 ms for others, so commands are spaced out per controller type. The same pattern is used by the close, keep-open, lock and unlock
         /// handlers below.
         /// </summary>
         private async void menuOpenDoorsForArea_Click(object sender, RoutedEventArgs e)
@@ -1256,7 +1256,7 @@ namespace AccessControlUI
                 {
                     for (int i = 0; i < AccessControlStoredVariables.DoorsControl.Count; i++)
                     {
-                        if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
+                        if (AccessControlStoredVariables.DoorsControl[i].Dispatcher.Invoke(() => AccessControlStoredVariables.DoorsControl[i].Visibility) == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
                             if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
@@ -1278,7 +1278,7 @@ namespace AccessControlUI
                 {
                     for (int i = 0; i < AccessControlStoredVariables.DoorsControl.Count; i++)
                     {
-                        if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
+                        if (AccessControlStoredVariables.DoorsControl[i].Dispatcher.Invoke(() => AccessControlStoredVariables.DoorsControl[i].Visibility) == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
                             if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
@@ -1300,7 +1300,7 @@ namespace AccessControlUI
                 {
                     for (int i = 0; i < AccessControlStoredVariables.DoorsControl.Count; i++)
                     {
-                        if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
+                        if (AccessControlStoredVariables.DoorsControl[i].Dispatcher.Invoke(() => AccessControlStoredVariables.DoorsControl[i].Visibility) == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
                             if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
@@ -1322,7 +1322,7 @@ namespace AccessControlUI
                 {
                     for (int i = 0; i < AccessControlStoredVariables.DoorsControl.Count; i++)
                     {
-                        if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
+                        if (AccessControlStoredVariables.DoorsControl[i].Dispatcher.Invoke(() => AccessControlStoredVariables.DoorsControl[i].Visibility) == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
                             if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);
@@ -1344,7 +1344,7 @@ namespace AccessControlUI
                 {
                     for (int i = 0; i < AccessControlStoredVariables.DoorsControl.Count; i++)
                     {
-                        if (AccessControlStoredVariables.DoorsControl[i].Visibility == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
+                        if (AccessControlStoredVariables.DoorsControl[i].Dispatcher.Invoke(() => AccessControlStoredVariables.DoorsControl[i].Visibility) == Visibility.Visible && AccessControlStoredVariables.DoorsControl[i].Door.Active)
                         {
                             if (AccessControlStoredVariables.DoorsControl[i].Controller.ControllerType == 0x02)
                                 await Task.Delay(100);

@@ -161,7 +161,7 @@ namespace AccessControlUI
                 // Missing lookups do not drop the row. A missing floor shows blank, a missing
                 // controller shows its raw ID, and an unknown event type shows "event N" with four
                 // zero colour bytes.
-                var floor = AccessControlStoredVariables.Floors.Find(x => x.FloorID == ElevatorEvents[i].FloorID);
+                var floor = AccessControlStoredVariables.Floors.Find(x => x.LiftControllerID == ElevatorEvents[i].LiftControllerID && x.FloorNumber == ElevatorEvents[i].FloorID);
                 var lifterController = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == ElevatorEvents[i].LiftControllerID);
 
                 // grab the current event stipulated in the event entry

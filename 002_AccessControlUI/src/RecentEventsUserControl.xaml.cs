@@ -358,7 +358,7 @@ namespace AccessControlUI
                 {
                     try
                     {
-                        var _floor = AccessControlStoredVariables.Floors.FirstOrDefault(x => x.FloorID == _recentLiftEvents[i].FloorID);
+                        var _floor = AccessControlStoredVariables.Floors.FirstOrDefault(x => x.LiftControllerID == _recentLiftEvents[i].LiftControllerID && x.FloorNumber == _recentLiftEvents[i].FloorID);
                         LiftController _controller = AccessControlStoredVariables.ElevatorControllers.FirstOrDefault(x => x.LiftControllerID == _recentLiftEvents[i].LiftControllerID);
                         EventType _eventType = AccessControlStoredVariables.EventsLookup.FirstOrDefault(x => x.EventID == _recentLiftEvents[i].EventID);
 
@@ -540,7 +540,7 @@ namespace AccessControlUI
 
                         if (_event != null)
                         {
-                            var _floor = AccessControlStoredVariables.Floors.Find(x => x.FloorID == _event.FloorID);
+                            var _floor = AccessControlStoredVariables.Floors.Find(x => x.LiftControllerID == _event.LiftControllerID && x.FloorNumber == _event.FloorID);
                             var _controller = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == _event.LiftControllerID);
                             EventType _eventType = AccessControlStoredVariables.EventsLookup.Find(x => x.EventID == _event.EventID);
                             UserAccess user = AccessControlManager.UserAccessByCard(_event.CardNumber);
