@@ -44,7 +44,6 @@ namespace SqlServerStandIn
                     if (message == null)
                         break;
                     var output = new TokenWriter();
-                    if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null) Console.Error.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {GetHashCode()} message {type:X2} {message.Length}");
                     if ((status & 0x18) != 0)
                         ResetSession(output, (status & 0x08) != 0);
                     switch (type)
@@ -348,8 +347,6 @@ namespace SqlServerStandIn
                 }
                 catch (Exception ex)
                 {
-                    if (Environment.GetEnvironmentVariable("STANDIN_TRACE") != null)
-                        Console.Error.WriteLine("FAILED: " + (statement.Text ?? statement.Kind.ToString()) + "\n  " + ex.Message);
                     output.Error(ex.Message);
                     output.Done(doneToken, 0x02, 0, 0);
                     return;
