@@ -1245,8 +1245,8 @@ namespace AccessControlUI
         /// <summary>
         /// Opens every visible, active tile in turn on a worker thread, reading each tile's
         /// visibility on its dispatcher. Each command waits 100 ms first for OrB2004 controllers
-        /// (type byte 0x02) and 50 ms for others, so commands are spaced out per controller type. The same pattern is used by the close, keep-open, lock and unlock
-        /// handlers below.
+        /// (type byte 0x02) and 50 ms for others, so commands are spaced out per controller type.
+        /// The same pattern is used by the close, keep-open, lock and unlock handlers below.
         /// </summary>
         private async void menuOpenDoorsForArea_Click(object sender, RoutedEventArgs e)
         {
