@@ -76,7 +76,7 @@ namespace AccessControlUI
                     DateTime refreshtime = new DateTime(dt.Year, dt.Month, dt.Day, AppSettings.Config.Controllers.WhenToReconnect_Time.Hour, AppSettings.Config.Controllers.WhenToReconnect_Time.Minute, 0);
                     if (refreshtime.Ticks < dt.Ticks)
                     {
-                        refreshtime = AppSettings.Config.Controllers.WhenToReconnect_Time.AddDays(1);
+                        refreshtime = refreshtime.AddDays(1);
                     }
 
                     TimeSpan nextRefresh = TimeSpan.FromTicks(refreshtime.Ticks - dt.Ticks);

@@ -99,7 +99,7 @@ namespace AccessControlUI
             {
                 Helpers.ValidateText("Controller Description", txtDescription.Text),
                 Helpers.ValidateText("Serial Number", txtSerial.Text),
-                Helpers.ValidateComboBox("Controller Type", cbType.SelectedIndex, 0),
+                Helpers.ValidateComboBox("Controller Type", cbType.SelectedIndex, 1),
                 Helpers.ValidateIPv4("IP Address", txtIp.Text),
                 Helpers.IsNumber("Port", txtPort.Text)
             }.All(x => x) == false)

@@ -89,7 +89,8 @@ namespace AccessControlUI
             }
 
 
-            lblVersion.Content = $"v{network.Version.ToString()}";
+            if (network.Version != null)
+                lblVersion.Content = $"v{network.Version.ToString()}";
 
             // The max-upload figure is shown only when the socket's Tag holds an int.
             if (network.Tag != null && network.Tag is int)

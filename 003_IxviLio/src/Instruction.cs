@@ -202,14 +202,13 @@ namespace IxviLio
                 bytes.AddRange(SplitByteLowHigh(fireTime));
                 bytes.AddRange(SplitByteLowHigh(alarmTime));
 
-                // A non-negative password is sent as its first four decimal digits read as hex
-                // pairs. Example: 1234 gives 0x12, 0x34. Values with fewer than four digits make
-                // Substring throw, and digits past the fourth are dropped. A negative value sends
-                // 0xFF 0xFF.
+                // A non-negative password is sent as its first four decimal digits (zero-padded)
+                // read as hex pairs. Example: 1234 gives 0x12, 0x34 and 0123 gives 0x01, 0x23.
+                // Digits past the fourth are dropped. A negative value sends 0xFF 0xFF.
                 if (password >= 0)
                 {
-                    bytes.Add(Convert.ToByte(int.Parse(password.ToString().Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
-                    bytes.Add(Convert.ToByte(int.Parse(password.ToString().Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
+                    bytes.Add(Convert.ToByte(int.Parse(password.ToString("D4").Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
+                    bytes.Add(Convert.ToByte(int.Parse(password.ToString("D4").Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
                 }
                 else { bytes.Add(0xFF); bytes.Add(0xFF); }
 
@@ -238,12 +237,12 @@ namespace IxviLio
                 bytes.AddRange(new byte[] { (byte)firstFloorDelay, (byte)(firstFloorDelay >> 8) });
                 bytes.AddRange(new byte[] { (byte)openTime, (byte)(openTime >> 8) });
 
-                // Same encoding as the door password: 5678 gives 0x56, 0x78. It needs at least
-                // four digits, and a negative value sends 0xFF 0xFF.
+                // Same encoding as the door password: 5678 gives 0x56, 0x78, 0123 gives 0x01,
+                // 0x23, and a negative value sends 0xFF 0xFF.
                 if (duressPassword >= 0) 
                 {
-                    bytes.Add(Convert.ToByte(int.Parse(duressPassword.ToString().Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
-                    bytes.Add(Convert.ToByte(int.Parse(duressPassword.ToString().Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
+                    bytes.Add(Convert.ToByte(int.Parse(duressPassword.ToString("D4").Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
+                    bytes.Add(Convert.ToByte(int.Parse(duressPassword.ToString("D4").Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
                 }
                 else { bytes.Add(0xFF); bytes.Add(0xFF); }
 

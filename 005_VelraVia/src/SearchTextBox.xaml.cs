@@ -4,13 +4,11 @@ using System.Windows.Controls;
 namespace VelraVia
 {
     /// <summary>
-    /// A search field. SearchTextChanged carries the text (never null) whenever the user types and
-    /// whenever SearchText is set, even to the text it already holds.
+    /// A search field. SearchTextChanged carries the text (never null) whenever it changes, by
+    /// typing or by setting SearchText.
     /// </summary>
     public partial class SearchTextBox : UserControl
     {
-        private bool isSetting;
-
         public event EventHandler<string> SearchTextChanged;
 
         public SearchTextBox()
@@ -26,17 +24,13 @@ namespace VelraVia
             }
             set
             {
-                isSetting = true;
                 txtSearch.Text = value ?? string.Empty;
-                isSetting = false;
-                SearchTextChanged?.Invoke(this, txtSearch.Text);
             }
         }
 
         private void TxtSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (!isSetting)
-                SearchTextChanged?.Invoke(this, txtSearch.Text ?? string.Empty);
+            SearchTextChanged?.Invoke(this, txtSearch.Text ?? string.Empty);
         }
     }
 }

@@ -32,7 +32,7 @@ namespace AccessControl.Tests
             Assert.True(condition());
         }
 
-        private static Controller StartController(bool isElevator, Action<Controller> setUp = null)
+        internal static Controller StartController(bool isElevator, Action<Controller> setUp = null)
         {
             var controller = new Controller(isElevator, FreePort());
             setUp?.Invoke(controller);
@@ -41,7 +41,7 @@ namespace AccessControl.Tests
         }
 
         // Connects as ControllerUserControl and ElevatorUserControl do, and waits for the first heartbeat.
-        private static async Task<AccessControlSocket> Connect(Controller controller, List<HeartbeatResponse> heartbeats = null)
+        internal static async Task<AccessControlSocket> Connect(Controller controller, List<HeartbeatResponse> heartbeats = null)
         {
             var socket = new AccessControlSocket("127.0.0.1", controller.Port, controller.IsElevator ? ControllerTypeEnum.Elevator : ControllerTypeEnum.Door, true, 7);
             var received = heartbeats ?? new List<HeartbeatResponse>();

@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using AccessControlLibrary.LiftController;
+using ControllerStandIn;
+using IxviLio;
 using Xunit;
 using LiftTimeZone = AccessControlLibrary.LiftController.TimeZone;
 
@@ -16,7 +19,7 @@ namespace AccessControl.Tests
         {
         }
 
-        private static Task<LiftController> NewLift(string ip, int floors)
+        private static Task<LiftController> NewLift(string ip, int floors, int duress = 1234)
         {
             return LiftControlDatabaseManager.AddLiftControllerAsync(new LiftController
             {
@@ -26,7 +29,7 @@ namespace AccessControl.Tests
                 SerialNumber = "L-" + ip,
                 Enabled = true,
                 AlarmTime = 5,
-                Duress = 1234,
+                Duress = duress,
                 FirstFloorDelay = 10,
                 OpenTime = 2,
                 Group = 1
@@ -61,6 +64,27 @@ namespace AccessControl.Tests
             Assert.Empty(await LiftControlDatabaseManager.GetFloorsByLiftController(lift.LiftControllerID));
             Assert.Empty(await LiftControlDatabaseManager.GetTimezonesAsync(lift.LiftControllerID));
             Assert.DoesNotContain(await LiftControlDatabaseManager.GetLiftAccess(), a => a.LiftControllerID == lift.LiftControllerID);
+        }
+
+        [Fact]
+        public async Task ANewLiftControllerTakesItsParametersWithAShortDuressPassword()
+        {
+            LiftController added = await NewLift("10.1.4.1", 32, duress: 123);
+            LiftController lift = (await LiftControlDatabaseManager.GetLiftControllersAsync()).Single(l => l.LiftControllerID == added.LiftControllerID);
+
+            // As ElevatorUserControl's Upload Parameters: the stored direction bytes become 64 flags.
+            bool[] direction = new BitArray(lift.Direction).Cast<bool>().ToArray();
+            using (Controller controller = AccessControlSocketTests.StartController(true))
+            using (AccessControlSocket socket = await AccessControlSocketTests.Connect(controller))
+            {
+                Payload reply = await socket.SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(lift.AlarmOut_InvalidCard,
+                    lift.AlarmOut_InvalidTime, (short)(byte)lift.FirstFloorDelay, (short)(byte)lift.OpenTime, lift.Duress, (byte)lift.Group, lift.Direct, direction));
+
+                Assert.Equal(0x06, reply.Response.Data[0]);
+                byte[] received = controller.ReceivedCommands.Single();
+                Assert.Equal(new byte[] { 0x01, 0x23 }, received.Skip(12).Take(2));
+                Assert.Equal(new byte[8], received.Skip(16).Take(8));
+            }
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace AccessControlLibrary.LiftController
                     if (await db.LiftControllers.FirstOrDefaultAsync(x => x.IpAddress == controller.IpAddress) != null)
                         return null;
 
+                    controller.Direction = controller.Direction ?? new byte[8];
                     db.LiftControllers.Add(controller);
                     await db.SaveChangesAsync();
 
