@@ -386,13 +386,9 @@ namespace AccessControlUI
         {
             AccessControlStoredVariables.UserCategories = AccessControlManager.ListUserCategory();
             lbUserCategory.Items.Clear();
-            // With no categories, not even the "All" entry is added.
-            if (AccessControlStoredVariables.UserCategories.Count > 0)
-            {
-                lbUserCategory.Items.Add(new ListBoxItem() { Content = "All", Foreground = (SolidColorBrush)TryFindResource("Soltedex White"), Style = TryFindResource("SoltedexListBoxItemStyleDefault") as Style, HorizontalContentAlignment = HorizontalAlignment.Center, Height = 40 });
-                for (int i = 0; i < AccessControlStoredVariables.UserCategories.Count; i++)
-                    lbUserCategory.Items.Add(new ListBoxItem() { Tag = AccessControlStoredVariables.UserCategories[i], Content = new TextBlock() { Text = AccessControlStoredVariables.UserCategories[i].Category, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(5), TextAlignment = TextAlignment.Center, IsHitTestVisible = false }, Foreground = (SolidColorBrush)TryFindResource("Soltedex White"), Style = TryFindResource("SoltedexListBoxItemStyleDefault") as Style, HorizontalContentAlignment = HorizontalAlignment.Center, Height = 40 });
-            }
+            lbUserCategory.Items.Add(new ListBoxItem() { Content = "All", Foreground = (SolidColorBrush)TryFindResource("Soltedex White"), Style = TryFindResource("SoltedexListBoxItemStyleDefault") as Style, HorizontalContentAlignment = HorizontalAlignment.Center, Height = 40 });
+            for (int i = 0; i < AccessControlStoredVariables.UserCategories.Count; i++)
+                lbUserCategory.Items.Add(new ListBoxItem() { Tag = AccessControlStoredVariables.UserCategories[i], Content = new TextBlock() { Text = AccessControlStoredVariables.UserCategories[i].Category, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(5), TextAlignment = TextAlignment.Center, IsHitTestVisible = false }, Foreground = (SolidColorBrush)TryFindResource("Soltedex White"), Style = TryFindResource("SoltedexListBoxItemStyleDefault") as Style, HorizontalContentAlignment = HorizontalAlignment.Center, Height = 40 });
         }
 
         private void menuEditCategory_Click(object sender, RoutedEventArgs e)
@@ -1204,10 +1200,10 @@ namespace AccessControlUI
                                 a.card.ExpiryDate
                             }).ToList();
 
-                                    // Drops elevator entries whose first four access bytes read as
+                                    // Drops elevator entries whose eight access bytes are all
                                     // zero. This filter is applied whatever the sync-all setting
                                     // is.
-                                    data.RemoveAll(r => BitConverter.ToInt32(r.AccessLevel, 0) == 0);
+                                    data.RemoveAll(r => r.AccessLevel.All(b => b == 0));
 
                                     for (int j = 0; j < data.Count(); j++)
                                         ListElevatorCards.Add(new CardDetails()

@@ -15,7 +15,7 @@ namespace AccessControlUI
     /// <summary>
     /// Interaction logic for UserAccessWindow.xaml: the card holder editor. It edits the holder's
     /// details, category, access groups and photo, and, for a stored holder, the holder's cards.
-    /// ShowDialog returns true once the holder is saved.
+    /// ShowDialog returns true once the holder is saved or one of the holder's cards was changed.
     /// </summary>
     public partial class UserAccessWindow : Window
     {
@@ -26,6 +26,7 @@ namespace AccessControlUI
         private readonly UserAccess user;
         private byte[] picture;
         private List<Card> cards = new List<Card>();
+        private bool cardsChanged;
 
         public UserAccessWindow(WindowTypeEnum type) : this(type, new UserAccess { Enabled = true })
         {
@@ -77,6 +78,9 @@ namespace AccessControlUI
             }
 
             topBar.AttachWindow(this);
+            // The page shows its loading overlay until this window is open.
+            Loaded += (sender, e) => AccessControlMain.Current.HideLoading();
+            Closing += (sender, e) => { if (cardsChanged) DialogResult = true; };
         }
 
         private void ShowPicture(byte[] image)
@@ -151,18 +155,6 @@ namespace AccessControlUI
             return groups?.Count > 0 ? groups : null;
         }
 
-        private void BtnAddCard_Click(object sender, RoutedEventArgs e)
-        {
-            var window = new AddCardWindow(WindowTypeEnum.Add, user, CardGroups());
-            if (window.ShowDialog() != true)
-                return;
-
-            int? groupId = CardGroups() != null ? window.CardAccessGroupID : user.AccessGroupID;
-            if (AccessControlManager.AddCard(window.CardNumber, window.CardExpiry, user.UserID, 1, groupId) == null)
-                new SoltedexMessageBoxV2("Soltedex Access Control - Add Card/Fob", "Duplicate Card", "This card entered is associated with another card holder.", MessageBoxOption.OK, 0.8).ShowDialog();
-            LoadCards();
-        }
-
         private void BtnEditCard_Click(object sender, RoutedEventArgs e)
         {
             Card card = SelectedCard;
@@ -173,6 +165,7 @@ namespace AccessControlUI
             AccessControlManager.UpdateCard(card.CardID, window.CardEnabled, window.CardExpiry);
             if (CardGroups() != null)
                 AccessControlManager.UpdateCardAccess(card.CardID, window.CardAccessGroupID);
+            cardsChanged = true;
             LoadCards();
         }
 
@@ -182,6 +175,7 @@ namespace AccessControlUI
             if (new SoltedexMessageBoxV2("Soltedex Access Control - Cards/Fobs", "Delete Card", $"Delete card {card.CardNumber:0000000000}?", MessageBoxOption.YesNo, 0.8).ShowDialog() == true)
             {
                 AccessControlManager.DeleteCard(card.CardID);
+                cardsChanged = true;
                 LoadCards();
             }
         }

@@ -69,7 +69,7 @@ namespace VelraVia
 
         public static bool IsNumber(string fieldName, string text)
         {
-            if (long.TryParse(text?.Trim(), out _))
+            if (int.TryParse(text?.Trim(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _))
                 return true;
 
             ShowError(fieldName, fieldName + " must be a whole number.");

@@ -1,6 +1,7 @@
 // STAND-IN for the WebEye.Controls.Wpf.WebCameraControl package: a plain stand-in for a camera
-// device. It finds no cameras, so the application's photo window offers none; capturing without
-// a camera fails as it would with the camera unplugged.
+// device. It lists one camera and, once capture has started, gives a plain grey frame as the
+// current image, so the application's photo window can take and save a photo; capturing before
+// the camera has started fails as it would on the device.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -21,23 +22,33 @@ namespace WebEye.Controls.Wpf
 
     public class WebCameraControl : UserControl
     {
+        private WebCameraId capturing;
+
         public IEnumerable<WebCameraId> GetVideoCaptureDevices()
         {
-            return new List<WebCameraId>();
+            return new List<WebCameraId> { new WebCameraId("Stand-in Camera") };
         }
 
         public void StartCapture(WebCameraId camera)
         {
-            throw new InvalidOperationException("No camera is attached: " + camera?.Name);
+            capturing = camera ?? throw new ArgumentNullException(nameof(camera));
         }
 
         public void StopCapture()
         {
+            capturing = null;
         }
 
         public Bitmap GetCurrentImage()
         {
-            throw new InvalidOperationException("No camera is capturing.");
+            if (capturing == null)
+                throw new InvalidOperationException("No camera is capturing.");
+            var frame = new Bitmap(320, 240);
+            using (Graphics graphics = Graphics.FromImage(frame))
+            {
+                graphics.Clear(Color.Gray);
+            }
+            return frame;
         }
     }
 }

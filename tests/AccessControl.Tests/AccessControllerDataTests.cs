@@ -216,6 +216,26 @@ namespace AccessControl.Tests
         }
 
         [Fact]
+        public async Task CardProgramJoinsTheCommunalGroupsAccess()
+        {
+            Controller controller = NewController("10.0.5.2", 4);
+            AccessGroup flat = AccessControlManager.AddAccessGroup(new AccessGroup { Group = "Flat 1", UserCategoryID = 1 });
+            AccessGroup gym = AccessControlManager.AddAccessGroup(new AccessGroup { Group = "Gym", UserCategoryID = -99 });
+            AccessControlManager.UpdateDoorAccess(flat.AccessGroupID, controller.ControllerID, new Binary(new byte[] { 1, 0, 0, 0 }));
+            AccessControlManager.UpdateDoorAccess(gym.AccessGroupID, controller.ControllerID, new Binary(new byte[] { 6, 0, 0, 0 }));
+            UserAccess resident = AccessControlManager.AddUserAccess(new UserAccess { Firstname = "Flat", Surname = "Gym", Enabled = true, AccessGroupID = flat.AccessGroupID, CommunalAccessGroupID = gym.AccessGroupID });
+            AccessControlManager.AddCard(810001, new DateTime(2032, 2, 3), resident.UserID, 1);
+            UserAccess member = AccessControlManager.AddUserAccess(new UserAccess { Firstname = "Only", Surname = "Gym", Enabled = true, CommunalAccessGroupID = gym.AccessGroupID });
+            AccessControlManager.AddCard(810002, new DateTime(2032, 2, 3), member.UserID, 1);
+
+            List<AccessControlManager.CardsToProgram> cards = (await AccessControlManager.CardProgramAsync()).Where(c => c.ControllerID == controller.ControllerID).OrderBy(c => c.CardNumber).ToList();
+
+            Assert.Equal(new[] { 810001, 810002 }, cards.Select(c => c.CardNumber));
+            Assert.Equal(new byte[] { 7, 0, 0, 0 }, cards[0].AccessLevel);
+            Assert.Equal(new byte[] { 6, 0, 0, 0 }, cards[1].AccessLevel);
+        }
+
+        [Fact]
         public async Task ScriptsRunAndABackupRestoresTheSameRows()
         {
             string connection = Global.ConnectionString.ConnectionString;

@@ -10,8 +10,8 @@ namespace AccessControlLibrary.AccessController
     {
         /// <summary>
         /// Every enabled card of an enabled holder, once for each door controller that the
-        /// holder's access group has door access on, with that controller's access level. Never
-        /// null: a failure gives an empty list.
+        /// holder's access group or communal access group has door access on, with the OR of
+        /// those groups' access levels there. Never null: a failure gives an empty list.
         /// </summary>
         public static List<CardsToProgram> CardProgram()
         {
@@ -21,19 +21,20 @@ namespace AccessControlLibrary.AccessController
                 {
                     return (from user in db.UserAccesses
                             join card in db.Cards on user.UserID equals card.UserID
-                            join access in db.DoorAccesses on user.AccessGroupID equals (int?)access.AccessGroupID
-                            where user.Enabled && card.Enabled
-                            select new { user.Firstname, user.Surname, user.PIN, card.CardNumber, card.ExpiryDate, access.AccessGroupID, access.ControllerID, access.AccessLevel })
+                            from access in db.DoorAccesses
+                            where user.Enabled && card.Enabled && (user.AccessGroupID == access.AccessGroupID || user.CommunalAccessGroupID == access.AccessGroupID)
+                            select new { user.Firstname, user.Surname, user.PIN, card.CardID, card.CardNumber, card.ExpiryDate, access.AccessGroupID, access.ControllerID, access.AccessLevel })
                         .ToList()
-                        .Select(row => new CardsToProgram
+                        .GroupBy(row => new { row.CardID, row.ControllerID })
+                        .Select(rows => new CardsToProgram
                         {
-                            Name = $"{row.Firstname} {row.Surname}",
-                            PIN = row.PIN,
-                            CardNumber = row.CardNumber,
-                            ExpiryDate = row.ExpiryDate,
-                            AccessGroupID = row.AccessGroupID,
-                            ControllerID = row.ControllerID,
-                            AccessLevel = row.AccessLevel?.ToArray() ?? new byte[4]
+                            Name = $"{rows.First().Firstname} {rows.First().Surname}",
+                            PIN = rows.First().PIN,
+                            CardNumber = rows.First().CardNumber,
+                            ExpiryDate = rows.First().ExpiryDate,
+                            AccessGroupID = rows.First().AccessGroupID,
+                            ControllerID = rows.Key.ControllerID,
+                            AccessLevel = rows.Select(row => row.AccessLevel?.ToArray() ?? new byte[4]).Aggregate((a, b) => a.Zip(b, (x, y) => (byte)(x | y)).ToArray())
                         })
                         .ToList();
                 }
