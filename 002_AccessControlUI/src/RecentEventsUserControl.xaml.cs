@@ -138,6 +138,7 @@ namespace AccessControlUI
                     await Task.Delay(500);
                 }
 
+                AccessControlMain.Current.EventPicker.LayoutChanged -= EventPicker_LayoutChanged;
                 AccessControlMain.Current.EventPicker.LayoutChanged += EventPicker_LayoutChanged;
 
                 var todelete = AccessControlMain.Current.EventPicker.GetEventsToHide();
@@ -230,6 +231,8 @@ namespace AccessControlUI
             BeginOnEventHidden();
             
 
+            // Loaded runs on every visit: the stored events, live ones included, replace the list.
+            RecentEventsDesc.Clear();
             OrganiseStoredEvents(RecentDoorEvents, RecentElevatorEvents);
             DisplayEvents();
 
@@ -402,20 +405,24 @@ namespace AccessControlUI
             if (events == null) return;
 
             // Each list is saved on a background task and shown at once, so it appears on screen
-            // before the insert completes, and it still appears if the insert fails.
+            // before the insert completes, and it still appears if the insert fails. The insert
+            // takes its own copy: callers clear their list as soon as this returns.
             if (events is List<AlarmEvent>)
             {
-                Task.Run(() => AccessControlLibrary.AccessController.AccessControlManager.InsertAlarmEvent(events as List<AlarmEvent>));
+                var alarms = new List<AlarmEvent>(events as List<AlarmEvent>);
+                Task.Run(() => AccessControlLibrary.AccessController.AccessControlManager.InsertAlarmEvent(alarms));
                 OnAlarmEvent(events, null);
             }
             else if (events is List<CardSwipeEvent>)
             {
-                Task.Run(() => AccessControlLibrary.AccessController.AccessControlManager.InsertCardSwipeEvent(events as List<CardSwipeEvent>));
+                var swipes = new List<CardSwipeEvent>(events as List<CardSwipeEvent>);
+                Task.Run(() => AccessControlLibrary.AccessController.AccessControlManager.InsertCardSwipeEvent(swipes));
                 OnCardSwipeEvent(events, null);
             }
             else if (events is List<EventRecord>)
             {
-                Task.Run(() => AccessControlLibrary.LiftController.LiftControlDatabaseManager.InsertRecordEvent(events as List<EventRecord>));
+                var records = new List<EventRecord>(events as List<EventRecord>);
+                Task.Run(() => AccessControlLibrary.LiftController.LiftControlDatabaseManager.InsertRecordEvent(records));
                 OnRecordEvent(events, null);
             }
             HideColumns();

@@ -58,11 +58,10 @@ namespace SlientAppRestart
                     Console.WriteLine("Waiting for " + appName + " to close...");
                     while (stillOpen)
                     {
-                        // ProcessName has no ".exe" extension, and this comparison is
-                        // case-sensitive, so appName must match exactly.
+                        // Process names have no ".exe" extension, so appName must not have
+                        // one either.
                         int runningApp =
-                            Process.GetProcesses()
-                                .Where(p => p.ProcessName == appName)
+                            Process.GetProcessesByName(appName)
                                 .Count();
 
                         if (runningApp == 0)

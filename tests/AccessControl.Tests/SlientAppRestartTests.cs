@@ -31,7 +31,7 @@ namespace AccessControl.Tests
         {
             string folder = Path.Combine(Path.GetTempPath(), "restart" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "marker.sh"), "#!/bin/sh\necho started > trace.txt\n");
+            File.WriteAllText(Path.Combine(folder, "marker.sh"), "#!/bin/sh\necho started >> trace.txt\n");
             Process.Start("chmod", "+x " + Path.Combine(folder, "marker.sh")).WaitForExit();
             return folder;
         }
@@ -50,6 +50,29 @@ namespace AccessControl.Tests
                 Thread.Sleep(100);
             }
             Assert.True(File.Exists(trace));
+        }
+
+        [Fact]
+        public void WaitsWhileAProcessHasTheNameThenStartsTheProgramOnce()
+        {
+            string folder = NewFolderWithMarkerScript();
+            string name = "hold" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            File.Copy("/bin/sleep", Path.Combine(folder, name));
+            Process.Start("chmod", "+x " + Path.Combine(folder, name)).WaitForExit();
+
+            using (Process running = Process.Start(Path.Combine(folder, name), "3"))
+            {
+                Run(folder, $"-n {name} -e marker.sh");
+
+                Assert.True(running.HasExited);
+            }
+            string trace = Path.Combine(folder, "trace.txt");
+            for (int i = 0; i < 50 && !File.Exists(trace); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Thread.Sleep(300);
+            Assert.Equal(new[] { "started" }, File.ReadAllLines(trace));
         }
 
         [Fact]
