@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
+using log4net;
+using log4net.Config;
 using VelraVia;
 using VelraVia.MessageBox;
 using System.Threading.Tasks;

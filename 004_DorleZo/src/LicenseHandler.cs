@@ -64,10 +64,6 @@ namespace DorleZo
 
                 return LicenseStatus.VALID;
             }
-            catch (LicenseFileNotFoundException)
-            {
-                return LicenseStatus.NOT_ACTIVATED;
-            }
             catch (LicenseNotFoundException)
             {
                 return LicenseStatus.INVALID;

@@ -7,11 +7,5 @@ namespace VelraVia
     /// </summary>
     public class SoltedexLoadingMessageBox : Window
     {
-        public SoltedexLoadingMessageBox()
-        {
-            SizeToContent = SizeToContent.WidthAndHeight;
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            Content = new SoltedexLoadingControl { Width = 40, Height = 40, Margin = new Thickness(20) };
-        }
     }
 }

@@ -3,7 +3,10 @@
 // and is no model of real firmware. It listens on 127.0.0.1, sends the 0x56 status frame on accept and
 // every few seconds, answers each command frame with one ACK (0x06) frame, answers batch card uploads
 // (0x88, 0x89) as the socket waits for them and keeps the cards received, and sends card swipe (0x53)
-// and alarm (0x54) records on request.
+// and alarm (0x54) records on request. It acts on the commands the pages send in the plainest way, with
+// no firmware timing: Open, HoldOpen and Close set and clear a door's relay bit (Open on an elevator a
+// floor's), Lock and Unlock its lock bit, in the status frames it then sends; DeleteAllCards empties
+// its card list and AddElevatorCard adds to it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,7 +55,6 @@ namespace ControllerStandIn
         public List<byte[]> ReceivedCommands { get; } = new List<byte[]>();
         public List<ReceivedCard> Cards { get; } = new List<ReceivedCard>();
         public List<byte> AcknowledgedSerials { get; } = new List<byte>();
-        public int Connections { get; private set; }
 
         public Controller(bool isElevator, int port)
         {
@@ -86,7 +88,6 @@ namespace ControllerStandIn
                     {
                         client?.Close();
                         client = accepted;
-                        Connections++;
                     }
                     new Thread(() => ReadLoop(accepted)) { IsBackground = true }.Start();
                     SendStatus();
@@ -149,6 +150,7 @@ namespace ControllerStandIn
             }
             lock (ReceivedCommands) ReceivedCommands.Add(frame);
             if (!AnswersCommands) return;
+            Act(command, frame[4], data);
             if (command == 0x88 || command == 0x89)
             {
                 int count = data[2];
@@ -158,6 +160,36 @@ namespace ControllerStandIn
                 return;
             }
             Send(command, frame[3], frame[4], new byte[] { 0x06 });
+        }
+
+        // The door (or floor) byte addresses bit door - 1: a door's relay in DoorRelays and its lock in the
+        // high nibble of LockAndContactBits, a floor's relay in FloorRelays.
+        private void Act(byte command, byte door, byte[] data)
+        {
+            int bit = door == 0 ? 0 : 1 << ((door - 1) % 8);
+            switch (command)
+            {
+                case 0x2C when IsElevator:
+                    FloorRelays[(door - 1) / 8] |= (byte)bit;
+                    break;
+                case 0x2C:
+                case 0x2D:
+                    DoorRelays |= (byte)bit;
+                    break;
+                case 0x2E:
+                    DoorRelays &= (byte)~bit;
+                    break;
+                case 0x2F:
+                    LockAndContactBits = data[0] == 0x01 ? (byte)(LockAndContactBits | bit << 4) : (byte)(LockAndContactBits & ~(bit << 4));
+                    break;
+                case 0x17:
+                    lock (Cards) Cards.Clear();
+                    break;
+                case 0x62:
+                    // Card id (3), number (4), PIN (4), authority, eight zero bytes, enabled, time zones (2), validity (5).
+                    lock (Cards) Cards.Add(new ReceivedCard { CardNumber = BitConverter.ToInt32(data, 3), Authority = data.Skip(11).Take(data.Length - 27).ToArray() });
+                    break;
+            }
         }
 
         // Door batch: instruction number (2), count, first card id (2), then per card: number (4),

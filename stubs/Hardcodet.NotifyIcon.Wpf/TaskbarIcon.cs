@@ -1,7 +1,6 @@
 // STAND-IN for the Hardcodet.NotifyIcon.Wpf package (TaskbarIcon), which NuGet doesn't serve here.
 // Only the members the application calls, handed on to Windows Forms' NotifyIcon, which shows the
 // tray icon, its balloon tip and, on a right click, the WPF context menu.
-using System;
 using System.Drawing;
 using System.Windows;
 using Forms = System.Windows.Forms;
@@ -10,14 +9,11 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
     public enum BalloonIcon
     {
-        None,
-        Info,
-        Warning,
-        Error
+        Info
     }
 
     /// <summary>An icon in the notification area.</summary>
-    public class TaskbarIcon : FrameworkElement, IDisposable
+    public class TaskbarIcon : FrameworkElement
     {
         private readonly Forms.NotifyIcon notifyIcon = new Forms.NotifyIcon();
 
@@ -51,8 +47,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
-            var icon = symbol == BalloonIcon.Info ? Forms.ToolTipIcon.Info : symbol == BalloonIcon.Warning ? Forms.ToolTipIcon.Warning : symbol == BalloonIcon.Error ? Forms.ToolTipIcon.Error : Forms.ToolTipIcon.None;
-            notifyIcon.ShowBalloonTip(5000, title, message, icon);
+            notifyIcon.ShowBalloonTip(5000, title, message, Forms.ToolTipIcon.Info);
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
@@ -60,11 +55,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
             base.OnPropertyChanged(e);
             if (e.Property == VisibilityProperty)
                 notifyIcon.Visible = Visibility == Visibility.Visible;
-        }
-
-        public void Dispose()
-        {
-            notifyIcon.Dispose();
         }
     }
 }

@@ -81,7 +81,8 @@ namespace Rhino.Licensing
             LicenseType = license.GetAttribute("type");
             Company = license.GetAttribute("company");
             LicenseAttributes.Clear();
-            foreach (XmlElement attribute in license.GetElementsByTagName("attribute"))
+            // Only the licence's own attribute children: what lies inside <Signature> isn't signed.
+            foreach (XmlElement attribute in license.SelectNodes("attribute"))
                 LicenseAttributes[attribute.GetAttribute("name")] = attribute.InnerText;
 
             if (ExpirationDate < DateTime.Now)

@@ -20,11 +20,9 @@ namespace SqlServerStandIn
         private readonly TcpListener listener;
 
         public string DataFolder { get; }
-        public int Port { get; }
 
         public Server(int port, string dataFolder)
         {
-            Port = port;
             DataFolder = dataFolder;
             Directory.CreateDirectory(dataFolder);
             listener = new TcpListener(IPAddress.Loopback, port);

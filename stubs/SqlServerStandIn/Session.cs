@@ -1,3 +1,4 @@
+// Part of the SQL Server stand-in (see Program.cs): a small working replacement for SQL Server.
 using System;
 using System.Collections.Generic;
 using System.Data;

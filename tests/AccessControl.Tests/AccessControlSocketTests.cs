@@ -105,6 +105,55 @@ namespace AccessControl.Tests
         }
 
         [Fact]
+        public async Task UploadParametersReachTheDoorControllerAsSent()
+        {
+            using (Controller controller = StartController(false, c => c.ControllerType = 0x02))
+            using (AccessControlSocket socket = await Connect(controller))
+            {
+                // As ControllerUserControl's Upload Parameters: the controller, then each door with its time zones.
+                var payloads = new List<Payload> { Instruction.Settings.SetDoorControllerParameter(10, 5, 1, 1234) };
+                for (byte door = 1; door <= 2; door++)
+                {
+                    payloads.Add(Instruction.Settings.SetDoorParameter(door, 5, 10, true, true, false, true, false, true, 30));
+                    payloads.Add(Instruction.ScheduleControl.DeleteAccessScheduleByDoor(door));
+                    payloads.Add(Instruction.ScheduleControl.AddAccessScheduleByDoor(door, 1, TimeSpan.Zero, new TimeSpan(23, 59, 0), true, true, true, true, true, false, false, false, VerificationMode.SingleCard, false, new DateTime(2099, 1, 1)));
+                }
+
+                foreach (Payload payload in payloads)
+                {
+                    Assert.Equal(0x06, (await socket.SendInstructionWithResponse(payload)).Response.Data[0]);
+                }
+                Assert.Equal(payloads.Select(p => p.Request), controller.ReceivedCommands);
+            }
+        }
+
+        [Fact]
+        public async Task DoorCommandsFromATileShowInTheNextStatus()
+        {
+            using (Controller controller = StartController(false, c => c.HeartbeatInterval = TimeSpan.FromSeconds(1)))
+            {
+                var heartbeats = new List<HeartbeatResponse>();
+                using (AccessControlSocket socket = await Connect(controller, heartbeats))
+                {
+                    await socket.SendInstructionWithResponse(Instruction.Control.Open(2));
+                    await socket.SendInstructionWithResponse(Instruction.Control.Lock(3));
+                    int seen = heartbeats.Count;
+                    WaitFor(() => heartbeats.Count > seen);
+                    ControllerFunctions opened = ((DoorControllerHeartbeat)heartbeats.Last()).ControllerFunctions;
+
+                    await socket.SendInstructionWithResponse(Instruction.Control.Close(2));
+                    seen = heartbeats.Count;
+                    WaitFor(() => heartbeats.Count > seen);
+                    ControllerFunctions closed = ((DoorControllerHeartbeat)heartbeats.Last()).ControllerFunctions;
+
+                    Assert.Equal(new[] { RelayEnum.RelayDeactivated, RelayEnum.RelayActivated, RelayEnum.RelayDeactivated, RelayEnum.RelayDeactivated }, opened.DoorRelayState.ToArray());
+                    Assert.Equal(new[] { DoorLockEnum.Unlocked, DoorLockEnum.Unlocked, DoorLockEnum.Locked, DoorLockEnum.Unlocked }, opened.DoorLockState.ToArray());
+                    Assert.Equal(RelayEnum.RelayDeactivated, closed.DoorRelayState[1]);
+                }
+            }
+        }
+
+        [Fact]
         public async Task CommandWithoutReplyIsRetriedThenReturnedWithoutResponse()
         {
             using (Controller controller = StartController(false, c => c.HeartbeatInterval = TimeSpan.FromSeconds(2)))

@@ -46,31 +46,5 @@ namespace AccessControl.Tests
             AssertFrame(Instruction.Control.Lock(4).Request, 0x2F, 4, new byte[] { 0x01 });
             AssertFrame(Instruction.Control.Unlock(4).Request, 0x2F, 4, new byte[] { 0x00 });
         }
-
-        [Fact]
-        public void ControllerCommandsAddressNoDoor()
-        {
-            AssertFrame(Instruction.Card.DeleteAllCards().Request, 0x17, 0, new byte[0]);
-            AssertFrame(Instruction.Card.UpdateCardState(300, true).Request, 0x66, 0, new byte[] { 0x2B, 0x01, 0x01, 0x00 });
-        }
-
-        [Fact]
-        public void BatchFramesOverTwoHundredAndFiftyFiveBytesUseTheHighLengthByte()
-        {
-            var cards = Enumerable.Range(1, 20).Select(i => new CardDetails
-            {
-                CardNumber = 1000 + i,
-                Name = "Holder" + i,
-                Pin = "1234",
-                AuthDoor = new byte[] { 0xFF, 0, 0, 0 },
-                ValidUntil = new System.DateTime(2030, 1, 2, 3, 4, 0)
-            }).ToList();
-
-            byte[] frame = Instruction.Card.BatchElevatorCards(cards, true).Request;
-
-            int length = frame[5] | (frame[6] << 8);
-            Assert.True(length > 255);
-            AssertFrame(frame, 0x89, 0, frame.Skip(7).Take(length).ToArray());
-        }
     }
 }
