@@ -135,16 +135,19 @@ namespace AccessControl.Tests
                 var heartbeats = new List<HeartbeatResponse>();
                 using (AccessControlSocket socket = await Connect(controller, heartbeats))
                 {
+                    ControllerFunctions NextStatus()
+                    {
+                        int seen = heartbeats.Count;
+                        WaitFor(() => heartbeats.Count > seen);
+                        return ((DoorControllerHeartbeat)heartbeats.Last()).ControllerFunctions;
+                    }
+
                     await socket.SendInstructionWithResponse(Instruction.Control.Open(2));
                     await socket.SendInstructionWithResponse(Instruction.Control.Lock(3));
-                    int seen = heartbeats.Count;
-                    WaitFor(() => heartbeats.Count > seen);
-                    ControllerFunctions opened = ((DoorControllerHeartbeat)heartbeats.Last()).ControllerFunctions;
+                    ControllerFunctions opened = NextStatus();
 
                     await socket.SendInstructionWithResponse(Instruction.Control.Close(2));
-                    seen = heartbeats.Count;
-                    WaitFor(() => heartbeats.Count > seen);
-                    ControllerFunctions closed = ((DoorControllerHeartbeat)heartbeats.Last()).ControllerFunctions;
+                    ControllerFunctions closed = NextStatus();
 
                     Assert.Equal(new[] { RelayEnum.RelayDeactivated, RelayEnum.RelayActivated, RelayEnum.RelayDeactivated, RelayEnum.RelayDeactivated }, opened.DoorRelayState.ToArray());
                     Assert.Equal(new[] { DoorLockEnum.Unlocked, DoorLockEnum.Unlocked, DoorLockEnum.Locked, DoorLockEnum.Unlocked }, opened.DoorLockState.ToArray());

@@ -36,6 +36,17 @@ namespace AccessControl.Tests
             return folder;
         }
 
+        // The marker script writes trace.txt once started; waits up to 5 s for it.
+        private static string WaitForTrace(string folder)
+        {
+            string trace = Path.Combine(folder, "trace.txt");
+            for (int i = 0; i < 50 && !File.Exists(trace); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return trace;
+        }
+
         [Fact]
         public void StartsTheProgramOnceNoProcessHasTheName()
         {
@@ -44,11 +55,7 @@ namespace AccessControl.Tests
             string output = Run(folder, "-n NoProcessHasThisName -e marker.sh");
 
             Assert.Contains("Waiting for NoProcessHasThisName to close...", output);
-            string trace = Path.Combine(folder, "trace.txt");
-            for (int i = 0; i < 50 && !File.Exists(trace); i++)
-            {
-                Thread.Sleep(100);
-            }
+            string trace = WaitForTrace(folder);
             Assert.True(File.Exists(trace));
         }
 
@@ -66,11 +73,7 @@ namespace AccessControl.Tests
 
                 Assert.True(running.HasExited);
             }
-            string trace = Path.Combine(folder, "trace.txt");
-            for (int i = 0; i < 50 && !File.Exists(trace); i++)
-            {
-                Thread.Sleep(100);
-            }
+            string trace = WaitForTrace(folder);
             Thread.Sleep(300);
             Assert.Equal(new[] { "started" }, File.ReadAllLines(trace));
         }
