@@ -175,9 +175,9 @@ namespace AccessControl.Tests
             try
             {
                 DateTime now = DateTime.Now.Date.AddHours(DateTime.Now.Hour);
-                AccessControlManager.InsertAlarmEvent(1, null, 72, now.AddMinutes(1));
-                AccessControlManager.InsertCardSwipeEvent(1, 1, 555, 1, now.AddMinutes(2));
                 AccessControlManager.InsertAlarmEvent(1, 2, 56, now.AddMinutes(3));
+                AccessControlManager.InsertCardSwipeEvent(1, 1, 555, 1, now.AddMinutes(2));
+                AccessControlManager.InsertAlarmEvent(1, null, 72, now.AddMinutes(1));
 
                 Assert.IsType<CardSwipeEvent>(swipes.Single());
                 Assert.Equal(2, alarms.Count);

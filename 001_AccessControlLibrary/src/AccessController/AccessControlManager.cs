@@ -122,16 +122,14 @@ namespace AccessControlLibrary.AccessController
                 // moves the cutoff into the future.
                 var _day = (DateTime.Now).Date.AddDays(days);
 
-                var alarms = db.AlarmEvents.Where(r => r.Time >= _day).ToList();
-                var cards = db.CardSwipeEvents.Where(r => r.Time >= _day).ToList();
+                var alarms = db.AlarmEvents.Where(r => r.Time >= _day).OrderBy(r => r.Time).ToList();
+                var cards = db.CardSwipeEvents.Where(r => r.Time >= _day).OrderBy(r => r.Time).ToList();
 
                 var amount = alarms.Count + cards.Count;
                 int alarmsCount = 0;
                 int cardsCount = 0;
                 // Two-way merge of the alarm and swipe lists into one list ordered by Time, each
-                // entry holding exactly one of the two events; the merge only yields time order if
-                // each source list comes back sorted by Time, and no ORDER BY is applied to either
-                // query.
+                // entry holding exactly one of the two events; both queries are ordered by Time.
                 for (int i = 0; i < amount; i++)
                 {
                     RecentEvents removed = new RecentEvents();
