@@ -81,9 +81,14 @@ namespace AccessControlUI
 
                     TimeSpan nextRefresh = TimeSpan.FromTicks(refreshtime.Ticks - dt.Ticks);
                     this.lblNextRefresh.Content = $"Next Refresh in {(nextRefresh.Hours > 0 ? nextRefresh.Hours.ToString("00") + " Hours " : "")}{nextRefresh.Minutes.ToString("00")} Minutes {nextRefresh.Seconds.ToString("00")} Seconds";
-                    if (nextRefresh.Ticks <= 50000000)
+                    // Armed while more than five seconds remain, so the refresh runs once in the
+                    // last two seconds.
+                    if (nextRefresh.Ticks > 50000000)
                     {
                         canRefresh = true;
+                    }
+                    else
+                    {
                         if (nextRefresh.Ticks <= 20000000 && canRefresh)
                         {
                             canRefresh = false;
@@ -667,7 +672,10 @@ namespace AccessControlUI
                         }
                         catch (Exception)
                         {
+                            // A file that can't be read is no restore: nothing is restarted.
+                            AccessControlMain.Current.HideLoading();
                             AccessControlMain.Current.ShowMessageBox("Database Restore Error", "An error occurred with restoring the current database from the selected file.");
+                            return;
                         }
 
                         AccessControlMain.Current.HideLoading();

@@ -503,9 +503,10 @@ namespace AccessControlUI
                 recheckIfAllParentsChildrenAreTrue = new List<bool>();
                 foreach (TreeViewItem item in ((parentDoorTree.Parent as TreeViewItem).Items))
                 {
+                    // A partly ticked door is not fully ticked.
                     if ((item.Header as CheckBox).IsChecked == null)
                     {
-                        recheckIfAllParentsChildrenAreTrue.Add(true);
+                        recheckIfAllParentsChildrenAreTrue.Add(false);
                     }
                     else
                     {
@@ -683,7 +684,9 @@ namespace AccessControlUI
             if (recheckIfAllParentsChildrenAreTrue.All(x => x == true))
             {
                 (sender as CheckBox).IsChecked = true;
-                ((((sender as CheckBox).Parent as TreeViewItem).Parent as TreeViewItem).Header as CheckBox).IsChecked = true;
+                // The area box is ticked only when every door in the area is fully ticked.
+                TreeViewItem areaTree = ((sender as CheckBox).Parent as TreeViewItem).Parent as TreeViewItem;
+                (areaTree.Header as CheckBox).IsChecked = areaTree.Items.Cast<TreeViewItem>().All(x => (x.Header as CheckBox).IsChecked == true) ? true : (bool?)null;
             }
             else
             {
@@ -726,13 +729,13 @@ namespace AccessControlUI
                     if (AccessControlManager.DeleteAccessGroup(tempSelectedAccessGroup.AccessGroupID))
                     {
                         LoadGroups();
-                    }
-                    // After the group is deleted, any lift access groups linked to it are removed
-                    // one by one.
-                    var liftAccessGroupList = await AccessControlLibrary.LiftController.LiftControlDatabaseManager.GetLiftAccessGroupsByAccessGroup(tempSelectedAccessGroup.AccessGroupID);
-                    foreach(var item in liftAccessGroupList)
-                    {
-                        await AccessControlLibrary.LiftController.LiftControlDatabaseManager.DeleteLiftAccessGroup(item.LiftAccessGroupID);
+                        // After the group is deleted, any lift access groups linked to it are removed
+                        // one by one.
+                        var liftAccessGroupList = await AccessControlLibrary.LiftController.LiftControlDatabaseManager.GetLiftAccessGroupsByAccessGroup(tempSelectedAccessGroup.AccessGroupID);
+                        foreach(var item in liftAccessGroupList)
+                        {
+                            await AccessControlLibrary.LiftController.LiftControlDatabaseManager.DeleteLiftAccessGroup(item.LiftAccessGroupID);
+                        }
                     }
                 }
             }

@@ -67,8 +67,8 @@ namespace AccessControlUI
         private void AssociatedObject_Collapsed(object sender, RoutedEventArgs e)
         {
             // While an animation runs, a new toggle still changes IsExpanded, but its animation is
-            // skipped.
-            if (isAnimating) { return; }
+            // skipped. Before Loaded there is no expand site to animate yet.
+            if (isAnimating || _expandSite == null) { return; }
             Expander sndr = sender as Expander;
 
             if (sndr == null)
@@ -95,7 +95,8 @@ namespace AccessControlUI
             _heightAnimation.Completed += (o, args) =>
             {
                 isAnimating = false;
-                _expandSite.Visibility = Visibility.Hidden;
+                // A toggle made during the animation decides what is left shown.
+                _expandSite.Visibility = sndr.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
             // Removing the animation returns Height to its own value, so the content sizes
             // normally next time.
             _content.BeginAnimation(FrameworkElement.HeightProperty, null);
@@ -111,7 +112,7 @@ namespace AccessControlUI
         /// </summary>
         private void AssociatedObject_Expanded(object sender, RoutedEventArgs e)
         {
-            if (isAnimating) { return; }
+            if (isAnimating || _expandSite == null) { return; }
             Expander sndr = sender as Expander;
             if (sndr == null)
             {
@@ -141,6 +142,7 @@ namespace AccessControlUI
                 _heightAnimation.Completed += (o, args) =>
                 {
                     isAnimating = false;
+                    _expandSite.Visibility = sndr.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
                 // Removing the animation returns Height to its own value, so it can follow later
                 // content changes.
                 _content.BeginAnimation(FrameworkElement.HeightProperty, null);

@@ -77,7 +77,10 @@ namespace AccessControlUI
             await AppSettings.Load();
             this.splash.SetProgressBar(10, "Checking Database");
             this.LoadStartupArgs();
-            await this.CheckConnectionString();
+            if ((await this.CheckConnectionString()).AccessControlConnectionStatus != Global.Status.Success)
+            {
+                return;
+            }
             this.splash.SetProgressBar(20, "Database Success");
             this.splash.SetProgressBar(30, "Loading Card Holders");
             // Any failure while loading cards, doors or cardholders is treated as a database
@@ -174,11 +177,9 @@ namespace AccessControlUI
         /// </summary>
         public async Task<ConnectionStringState> CheckConnectionString()
         {
-            // SqlConnectionStringBuilder throws on malformed key/value syntax before Global
-            // receives the string.
-            SqlConnectionStringBuilder conStringObj = new SqlConnectionStringBuilder(AppSettings.Config.ConnectionStrings.GlobalConnectionString);
-
-            Global.Status connectStateAccess = await Global.SetConnectionString(conStringObj.ConnectionString);
+            // Global parses the string itself, so malformed key/value syntax comes back as a
+            // failed connection and the repair is offered.
+            Global.Status connectStateAccess = await Global.SetConnectionString(AppSettings.Config.ConnectionStrings.GlobalConnectionString);
             if (connectStateAccess != Global.Status.Success)
             {
                 new SoltedexMessageBoxV2("Access Control Database Error", string.Format("There was an error connecting the database, please ensure the SQL Connection String is correct and try again. If connecting to a remote database, please confirm that the instance of SQL Server is running and that firewall rules have been configured. Error Code: {0} - {1}", (int)connectStateAccess, Helpers.GetEnumDescription((Enum)connectStateAccess)), MessageBoxOption.Ok, 0.8).ShowDialog();
@@ -209,10 +210,12 @@ namespace AccessControlUI
                             if ((dialogResult.GetValueOrDefault() == flag) & dialogResult.HasValue)
                             {
                                 AppSettings.Config.ConnectionStrings.GlobalConnectionString = connectionStringWindow.ConnectionString.ToString();
-                                if ((await this.CheckConnectionString()).AccessControlConnectionStatus == Global.Status.Success)
+                                ConnectionStringState remoteState = await this.CheckConnectionString();
+                                if (remoteState.AccessControlConnectionStatus == Global.Status.Success)
                                 {
                                     await AppSettings.Save();
                                 }
+                                return remoteState;
                             }
                         }
                         else
@@ -224,10 +227,12 @@ namespace AccessControlUI
 
                     // This is the only check for the local choice. A cancelled remote dialog also
                     // reaches here and re-checks the unchanged string.
-                    if ((await this.CheckConnectionString()).AccessControlConnectionStatus == Global.Status.Success)
+                    ConnectionStringState recheckState = await this.CheckConnectionString();
+                    if (recheckState.AccessControlConnectionStatus == Global.Status.Success)
                     {
                         await AppSettings.Save();
                     }
+                    return recheckState;
 
                 }
                 else
@@ -237,8 +242,7 @@ namespace AccessControlUI
                 }
 
             }
-            // Returns the status of this call's first attempt, not the result of any re-check made
-            // after a repair.
+            // Reached only when the first attempt succeeded; a repair returns its re-check's status.
             return new ConnectionStringState { AccessControlConnectionStatus = connectStateAccess };
         }
     }

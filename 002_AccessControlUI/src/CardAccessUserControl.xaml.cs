@@ -280,6 +280,10 @@ namespace AccessControlUI
                     AccessControlMain.Current.HideLoading();
                     SyncReminder();
                 }
+                else
+                {
+                    AccessControlMain.Current.HideLoading();
+                }
             }
             catch (Exception ex)
             {
@@ -301,6 +305,10 @@ namespace AccessControlUI
                         LoadUsers(true);
                     AccessControlMain.Current.HideLoading();
                     SyncReminder();
+                }
+                else
+                {
+                    AccessControlMain.Current.HideLoading();
                 }
             }
             catch (Exception ex)
@@ -560,6 +568,8 @@ namespace AccessControlUI
                 }
                 catch (Exception)
                 {
+                    // A failed send ends this controller's upload as failed, so the sync can finish.
+                    Door_BatchCardUploadComplete(AccessControlStoredVariables.IDoorControllers.FirstOrDefault(x => x.ControllerID == upload.Key), false);
                 }
             }
         }
@@ -599,6 +609,7 @@ namespace AccessControlUI
                 }
                 catch (Exception)
                 {
+                    Elevator_BatchCardUploadComplete(AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == upload.Key), false);
                 }
             }
         }

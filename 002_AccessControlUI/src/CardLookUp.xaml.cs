@@ -120,10 +120,10 @@ namespace AccessControlUI
                         if (cardNumber.Length > 1)
                         {
                             UserAccess userAccess = null;
-                            // Convert.ToInt32 throws OverflowException once the buffer exceeds
-                            // Int32.MaxValue, e.g. eleven digits such as 99999999999, and the
-                            // lambda parses the buffer again for each card compared.
-                            Card card = AccessControlStoredVariables.Cards.FirstOrDefault(x => x.CardNumber == Convert.ToInt32(cardNumber.ToString()));
+                            // A buffer beyond Int32.MaxValue, e.g. eleven digits such as
+                            // 99999999999, matches no card.
+                            int number;
+                            Card card = int.TryParse(cardNumber.ToString(), out number) ? AccessControlStoredVariables.Cards.FirstOrDefault(x => x.CardNumber == number) : null;
                             
                             if (card != null)
                             {
@@ -134,7 +134,7 @@ namespace AccessControlUI
 
                             if (userAccess != null)
                             {
-                                cardAccess.EditRow(userAccess, Convert.ToInt32(cardNumber.ToString()));
+                                cardAccess.EditRow(userAccess, number);
                             }
                             else
                             {

@@ -99,9 +99,7 @@ namespace AccessControlUI
 
             if (Floors != null)
             {
-                // FloorAuthority is indexed by list position here but by FloorNumber - 1 in the
-                // handlers, so the two agree only when the floors come back in floor order
-                // starting at 1. More than 64 floors throws.
+                // FloorAuthority is indexed by FloorNumber - 1, here as in the handlers.
                 for (var i = 0; i < Floors.Count; ++i)
                 {
                     ListBoxItem li = new ListBoxItem()
@@ -111,10 +109,10 @@ namespace AccessControlUI
                         Foreground = new SolidColorBrush(Colors.White),
                         Background = (TryFindResource("Soltedex Red") as SolidColorBrush),
                         Height = 40d,
-                        Content = string.Format("{0} {1}",Floors[i].Description, FloorAuthority[i] ? "✓" : ""),
+                        Content = string.Format("{0} {1}",Floors[i].Description, FloorAuthority[Floors[i].FloorNumber - 1] ? "✓" : ""),
                         Tag = Floors[i],
                         IsEnabled = Floors[i].Active,
-                        IsSelected = FloorAuthority[i],
+                        IsSelected = FloorAuthority[Floors[i].FloorNumber - 1],
                         Style = TryFindResource("SoltedexListBoxItemStyleDefault") as Style
                     };
 

@@ -18,9 +18,10 @@ namespace AccessControlUI
         public ElevatorTimeZoneWindow.OrganisedTimeZones organisedTimeZone { get; set; }
         public TimeZone timeZone { get; set; }
         public AccessControlSocket Controller { get; set; }
+        private int verificationTypeRaw;
         /// <summary>
         /// timeZone is the stored record written on OK. organisedTimeZone is the grid row that
-        /// fills the controls and receives the chosen verification mode.
+        /// fills the controls; the chosen verification mode is kept until OK.
         /// </summary>
         public ElevatorTimeZoneEditWindow(AccessControlSocket controller, TimeZone timeZone, ElevatorTimeZoneWindow.OrganisedTimeZones organisedTimeZone)
         {
@@ -92,8 +93,8 @@ namespace AccessControlUI
                 j1++;
             }
 
-            // Setting SelectedIndex raises SelectionChanged, which writes the matching enum value
-            // back into organisedTimeZone.VerificationTypeRaw.
+            // Setting SelectedIndex raises SelectionChanged, which keeps the matching enum value
+            // for OK.
             cbVerification.SelectedIndex = index;
         }
 
@@ -112,15 +113,15 @@ namespace AccessControlUI
             selectedDays += cbHoliday.IsChecked.Value ? 128 : 0;
 
             timeZone.SelectedDays = selectedDays;
-            // The verification mode comes from the row, because the selection handler keeps the
-            // row's raw value current.
-            timeZone.VerificationMode = organisedTimeZone.VerificationTypeRaw;
+            // The verification mode is the one the selection handler kept.
+            timeZone.VerificationMode = verificationTypeRaw;
             timeZone.Description = txtDescription.Text;
             timeZone.Enabled = cbEnabled.IsChecked.Value;
             timeZone.StartTime = new TimeSpan(Convert.ToInt32(cbStartHour.Text), Convert.ToInt32(cbStartMin.Text), 0);
             timeZone.EndTime = new TimeSpan(Convert.ToInt32(cbEndHour.Text), Convert.ToInt32(cbEndMin.Text), 0);
             timeZone.Group = Convert.ToInt32(cbGroup.Text);
-            timeZone.ValidDate = dateValid.SelectedDate.Value;
+            // A cleared date keeps the stored expiry.
+            timeZone.ValidDate = dateValid.SelectedDate ?? timeZone.ValidDate;
 
             // Returning true makes the schedule window reload from the database and then resend
             // every schedule to the controller.
@@ -134,7 +135,7 @@ namespace AccessControlUI
             // Enum.GetNames and Enum.GetValues both list members in value order, so the combo
             // index maps to the same member used when filling.
             VerificationMode verificationMode = (VerificationMode)Enum.Parse(typeof(VerificationMode), Enum.GetNames(typeof(VerificationMode))[cbVerification.SelectedIndex]);
-            organisedTimeZone.VerificationTypeRaw = (int)verificationMode;
+            verificationTypeRaw = (int)verificationMode;
         }
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {

@@ -77,7 +77,7 @@ namespace AccessControlUI
             // These steps run in order. Controllers are reloaded from the database, the sockets
             // are rebuilt after a two second pause, and then they connect. The Loaded handler is
             // attached only after all three finish, so the role-based layout is applied after
-            // initial setup.
+            // initial setup; when the control was already loaded by then, it is applied at once.
             Dispatcher.Invoke(async () =>
             {
                 // load controller connectors
@@ -87,6 +87,10 @@ namespace AccessControlUI
                 await ConnectToControllers();
 
                 this.Loaded += ControllerUserControl_Loaded;
+                if (this.IsLoaded)
+                {
+                    ControllerUserControl_Loaded(this, new RoutedEventArgs());
+                }
             });
         }
 

@@ -113,6 +113,8 @@ namespace AccessControlUI
                     if (group != null)
                     {
                         //Assign Group to all Controllers with no Access Level
+                        try
+                        {
                         await Task.Run(() => {
 
                         using (AccessControlManager.DynamicAccessControlDataClassesDataContext db = new AccessControlManager.DynamicAccessControlDataClassesDataContext())
@@ -145,6 +147,15 @@ namespace AccessControlUI
                                 }
                             }
                         });
+                        }
+                        catch (Exception)
+                        {
+                            // The group is taken out again, so none is left without its access rows.
+                            AccessControlManager.DeleteAccessGroup(group.AccessGroupID);
+                            _ = new SoltedexMessageBoxV2("Groups", "Error Adding Access Group", "Could not add area.").ShowDialog();
+                            DialogResult = false;
+                            break;
+                        }
 
                         // Setting DialogResult closes the dialog, so no explicit Close is needed
                         // here.

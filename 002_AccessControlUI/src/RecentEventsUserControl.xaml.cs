@@ -478,6 +478,9 @@ namespace AccessControlUI
                     {
                         Area _area = null;
                         var _event = tempAlarmEvents[0];
+                        // The item is taken off the queue first, so a null entry or a record that
+                        // fails to build is dropped and the loop moves on.
+                        tempAlarmEvents.RemoveAt(0);
 
                         if (_event != null)
                         {
@@ -509,12 +512,6 @@ namespace AccessControlUI
 
                             record.Door = record.Door.Replace("\r", " ");
                             record.Door = record.Door.Replace("\n", " ");
-                            // The item is removed only after its record is built. If building
-                            // throws, the item stays at index 0, the loop tries it again and never
-                            // finishes.
-                            if (tempAlarmEvents.Count > 0)
-                                tempAlarmEvents.RemoveAt(0);
-
                             RecentEventsDesc.Add(record);
 
                             DoNotification(record.EventID);
@@ -544,6 +541,7 @@ namespace AccessControlUI
                     while (tempElevatorEvents.Count > 0)
                     {
                         var _event = tempElevatorEvents[0];
+                        tempElevatorEvents.RemoveAt(0);
 
                         if (_event != null)
                         {
@@ -577,10 +575,6 @@ namespace AccessControlUI
                             {
 
                             }
-                            // Removal happens only when the front item is not null. A null entry
-                            // is never removed, so the loop spins on it.
-                            if (tempElevatorEvents.Count > 0)
-                                tempElevatorEvents.RemoveAt(0);
                         }
                         await Task.Delay(1);
                     }
@@ -611,6 +605,7 @@ namespace AccessControlUI
                     try
                     {
                         var _event = tempSwipeEvents[0];
+                        tempSwipeEvents.RemoveAt(0);
                         Area _area = null;
 
                         if (_event != null)
@@ -659,9 +654,6 @@ namespace AccessControlUI
                             {
                                 Helpers.DebugErrorsToLogFile(Assembly.GetExecutingAssembly(), er);
                             }
-
-                            if (tempSwipeEvents.Count > 0)
-                                tempSwipeEvents.RemoveAt(0);
                         }
 
                     }

@@ -445,7 +445,7 @@ namespace AccessControlUI
             if (cbiCard != null)
             {
                 // An "All" card item has no Tag, so its Card is null and the list gets every card
-                // of the chosen person, or stays empty when the name is "All".
+                // of the chosen person, or is not used when the name is "All".
                 search.CardSearch = new List<Card>();               // initialise card searfch list
                 Card single = cbiCard.Tag as Card;  // get the combo box item
                 if (single != null)                                                     // cast check (guaranteed passed)
@@ -463,6 +463,10 @@ namespace AccessControlUI
                     }
                     catch (Exception) { }
                 }
+                else
+                {
+                    search.CardSearch = null;
+                }
             }
             else if (!string.IsNullOrEmpty(cbCard.Text) && !string.IsNullOrWhiteSpace(cbCard.Text))
             {
@@ -479,10 +483,16 @@ namespace AccessControlUI
                 }
                 else
                 {
-                    // On an invalid number CardSearch stays null and the search still runs.
+                    // On an invalid number no search is run.
                     AccessControlMain.Current.ShowMessageBox("Invalid Card Parameter",
                         "You have entered an invalid card number. Please ensure that the card is a number and does not contain any spaces, letters or other special characters.");
+                    return;
                 }
+            }
+            else if (cbiName?.Tag is UserAccess)
+            {
+                // A card holder with no cards: the empty list matches no card.
+                search.CardSearch = new List<Card>();
             }
             // Find the doors corresponding to the inputed area
             if (cbiDoor != null)

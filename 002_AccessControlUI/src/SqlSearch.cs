@@ -22,13 +22,13 @@ namespace AccessControlUI
         /// <summary>
         /// The events of the table that meet every criterion given (event type, doors, cards,
         /// start, end), oldest first: a List of AlarmEvent, CardSwipeEvent or EventRecord. An empty
-        /// door or card list filters nothing. Doors don't apply to lift events.
+        /// door list filters nothing; an empty card list matches no card. Doors don't apply to lift events.
         /// </summary>
         public static object BuildQuery(SearchTable table, SearchEvents.SearchCriteria criteria)
         {
             int? eventId = criteria?.EventSearch?.EventID;
             List<int> doorIds = criteria?.DoorSearch?.Count > 0 ? criteria.DoorSearch.Select(door => door.DoorID).ToList() : null;
-            List<int> cardNumbers = criteria?.CardSearch?.Count > 0 ? criteria.CardSearch.Select(card => card.CardNumber).ToList() : null;
+            List<int> cardNumbers = criteria?.CardSearch != null ? criteria.CardSearch.Select(card => card.CardNumber).ToList() : null;
             DateTime? start = criteria?.StartDateTimeSearch;
             DateTime? end = criteria?.EndDateTimeSearch;
 

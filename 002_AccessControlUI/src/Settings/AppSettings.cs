@@ -56,6 +56,8 @@ namespace AccessControlUI.Settings
 
             catch (Exception ex)
             {
+                // A failed write ends this save, so later saves don't wait on it.
+                IsSaving = false;
                 // Errors are shown but not rethrown, so callers carry on as if the save had
                 // succeeded.
                 SoltedexMessageBoxV2 soltedexMessageBoxV2 = new SoltedexMessageBoxV2("Save Settings - Error", string.Format("{0}\r\n{1}", ex.Message, ex.InnerException?.ToString()), MessageBoxOption.Ok, 0.8);
