@@ -247,11 +247,10 @@ namespace IxviLio
         }
 
         /// <summary>
-        /// This is async void, so exceptions thrown after the first await cannot be caught by the
-        /// caller. It reconnects only when the old socket was connected and the controller is
-        /// enabled.
+        /// The returned task carries any exception to the awaiting caller. It reconnects only when
+        /// the old socket was connected and the controller is enabled.
         /// </summary>
-        public async void UpdateControllerNetwork(string ipAddress, int port)
+        public async Task UpdateControllerNetwork(string ipAddress, int port)
         {
             IPAddress Addr;
             if (System.Net.IPAddress.TryParse(ipAddress, out Addr))
@@ -550,17 +549,24 @@ namespace IxviLio
                         else
                         {
                             // A socket that is not connected but has buffered data is still
-                            // adopted. Its receive loop is started so the data is read.
+                            // adopted. Its receive loop is started so the data is read; any other
+                            // is closed.
                             if (socket?.Available > 0)
                             {
                                 this._dataReceived = 0;
                                 this.Socket = socket;
                                 this.Receive();
                             }
+                            else
+                            {
+                                socket.Close();
+                            }
 
                             Logging.Log(string.Format("{0} - Could not connect to controller...", this.EndPoint), Logging.LoggingLevel.Warn);
                         }
                     }
+                    // The attempt failed, so a later Connect tries again.
+                    this.ConnectionStatus = ConnectionStateEnum.Disconnected;
                 }
                 catch (Exception ex)
                 {
@@ -666,15 +672,16 @@ namespace IxviLio
                     }
 
                     // A send on a stale link tries one reconnect first and waits 1 s for it. If
-                    // the link is still not Connected, the data is dropped with only a warning.
-                    if (!this.IsConnected || this.ConnectionStatus != ConnectionStateEnum.Connected)
+                    // the link is still down, the data is dropped with only a warning. A link that
+                    // is up sends even before the controller's first frame.
+                    if (!this.IsConnected)
                     {
                         this.Disconnect();
                         await Connect();
                         await Task.Delay(1000);
                     }
 
-                    if (!this.IsConnected || this.ConnectionStatus != ConnectionStateEnum.Connected)
+                    if (!this.IsConnected)
                     {
                         Logging.Log(string.Format("{0} - Not connected to socket: Cannot send data!", this.EndPoint), Logging.LoggingLevel.Warn);
                         return;
@@ -783,6 +790,9 @@ namespace IxviLio
                 {
                     Logging.Log(string.Format("{0} - Sending command: {1}", this.EndPoint, cmd.Description), Logging.LoggingLevel.Debug);
 
+                    // Replies to this command that no one claimed (late or unasked) are dropped,
+                    // so only a reply to this send can match.
+                    this._ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (Instruction.InstructionLookup)cmd.Request[2]));
                     this.Send(cmd.Request);
                     
                     if (timeout == null)
@@ -849,14 +859,12 @@ namespace IxviLio
 
                         if (index > -1)
                         {
-                            Logging.Log(string.Format("{0} - Response Retrieved: {1}", this.EndPoint, TimeSpan.FromTicks((Int64)timer.ElapsedTicks)), Logging.LoggingLevel.Debug);
+                            Logging.Log(string.Format("{0} - Response Retrieved: {1}", this.EndPoint, timer.Elapsed), Logging.LoggingLevel.Debug);
                             timer.Stop();
                             exit = true;
                         }
 
-                        // Stopwatch ticks are compared with TimeSpan ticks. The two units are the
-                        // same only when Stopwatch.Frequency is 10 MHz.
-                        if (timer.ElapsedTicks > timeout.Ticks)
+                        if (timer.Elapsed > timeout)
                         {
                             Logging.Log(string.Format("{0} - Response Timed Out", this.EndPoint), Logging.LoggingLevel.Warn);
                             timer.Stop();
@@ -931,6 +939,12 @@ namespace IxviLio
                     {
                         Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
                     }
+                }
+                else
+                {
+                    // A zero-byte read is the controller closing the link: no new read is
+                    // started, and the keep-alive timer reconnects.
+                    return;
                 }
 
                 if (this.Socket != null)
@@ -1169,9 +1183,9 @@ namespace IxviLio
                     }
                 }
 
-                // Frames are dispatched strictly in order, oldest first. A verified but already
-                // acknowledged frame at the head is neither removed nor skipped, so this loop only
-                // ends once the list is empty.
+                // Frames are dispatched strictly in order, oldest first; a verified frame is taken
+                // off the list before it is dispatched, so one whose handler throws is not met
+                // again.
                 while (response.Count > 0)
                 {
                     WorkingFrame FirstWorkingFrame = (response.Take(1).Count() > 0) ? response[0] : null;
@@ -1203,6 +1217,8 @@ namespace IxviLio
                         this._dataReceived = 0;
 
                         this.ConnectionStatus = ConnectionStateEnum.Connected;
+
+                        response.Remove(FirstWorkingFrame);
 
                         switch (FirstWorkingFrame.Frame.OrganisedData.Command)
                         {
@@ -1281,7 +1297,6 @@ namespace IxviLio
                                 break;
                         }
 
-                        response.Remove(FirstWorkingFrame);
                         continue;
                     }
 

@@ -171,18 +171,19 @@ namespace IxviLio
         {
             public static Payload SyncTime()
             {
-                // DateTime.Now is read separately for each field. The day of week is sent as 1 for
+                // DateTime.Now is read once for all fields. The day of week is sent as 1 for
                 // Sunday through 7 for Saturday, and the year as an offset from 2000, so 2025
                 // becomes 25.
+                DateTime now = DateTime.Now;
                 List<byte> bytes = new List<byte>
                 {
-                    (byte)DateTime.Now.Second,
-                    (byte)DateTime.Now.Minute,
-                    (byte)DateTime.Now.Hour,
-                    (byte)((int)DateTime.Now.DayOfWeek + 1),
-                    (byte)DateTime.Now.Day,
-                    (byte)DateTime.Now.Month,
-                    (byte)(DateTime.Now.Year - 2000)
+                    (byte)now.Second,
+                    (byte)now.Minute,
+                    (byte)now.Hour,
+                    (byte)((int)now.DayOfWeek + 1),
+                    (byte)now.Day,
+                    (byte)now.Month,
+                    (byte)(now.Year - 2000)
                 };
 
                 // Header
@@ -597,7 +598,7 @@ namespace IxviLio
                 List<byte> bytes = new List<byte>();
 
                 // Add the card id and number to the bytes array.
-                bytes.AddRange(new byte[] { (byte)(cardId >> 16), (byte)(cardId >> 8), (byte)(cardId) });
+                bytes.AddRange(new byte[] { (byte)(cardId), (byte)(cardId >> 8), (byte)(cardId >> 16) });
                 bytes.AddRange(new byte[] { (byte)(cardNum), (byte)(cardNum >> 8), (byte)(cardNum >> 16), (byte)(cardNum >> 24) });
 
                 // Convert the PIN Number to a 8 character pin and pass to the bytes array.

@@ -180,9 +180,15 @@ namespace AccessControl.Tests
             {
                 var swipes = new List<CardSwipeEventResponse>();
                 var alarms = new List<AlarmEventResponse>();
+                bool thrown = false;
+                socket.CardSwipeEvent += (sender, swipe) => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } };
                 socket.CardSwipeEvent += (sender, swipe) => swipes.Add(swipe);
                 socket.AlarmEvent += (sender, alarm) => alarms.Add(alarm);
                 var time = new DateTime(2026, 12, 14, 9, 30, 15);
+
+                // A subscriber that throws doesn't hold up the records after it.
+                byte thrownSerial = controller.SendCardSwipe(1, 1, 0x01, time);
+                WaitFor(() => thrown && controller.AcknowledgedSerials.Contains(thrownSerial));
 
                 byte swipeSerial = controller.SendCardSwipe(123456, 3, 0x01, time);
                 WaitFor(() => swipes.Count == 1 && controller.AcknowledgedSerials.Contains(swipeSerial));
@@ -273,7 +279,8 @@ namespace AccessControl.Tests
             using (var socket = new AccessControlSocket("127.0.0.1", controller.Port, ControllerTypeEnum.Door, true, 7))
             {
                 await socket.Connect();
-                Assert.NotEqual(ConnectionStateEnum.Connected, socket.ConnectionStatus);
+                // A failed attempt leaves the socket free to connect again.
+                Assert.Equal(ConnectionStateEnum.Disconnected, socket.ConnectionStatus);
 
                 using (controller)
                 {

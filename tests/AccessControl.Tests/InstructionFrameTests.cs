@@ -46,5 +46,14 @@ namespace AccessControl.Tests
             AssertFrame(Instruction.Control.Lock(4).Request, 0x2F, 4, new byte[] { 0x01 });
             AssertFrame(Instruction.Control.Unlock(4).Request, 0x2F, 4, new byte[] { 0x00 });
         }
+
+        [Fact]
+        public void ElevatorCardIdIsSentLowByteFirstAsInTheBatch()
+        {
+            // Card 301 is slot 300 = 0x00012C.
+            byte[] single = Instruction.Card.AddElevatorCard(301, 5001, new bool[64]).Request;
+
+            Assert.Equal(new byte[] { 0x2C, 0x01, 0x00 }, single.Skip(7).Take(3));
+        }
     }
 }

@@ -25,12 +25,14 @@ namespace IxviLio.Backup
         #region Const
 
         /// <summary>
-        /// These wait handles are static, so every instance in the process shares them. A connect,
-        /// disconnect or send on one controller can signal the wait of another.
+        /// Each instance has its own wait handles, so a connect, disconnect or send on one
+        /// controller signals only its own wait.
         /// </summary>
-        private static AutoResetEvent connectDone = new AutoResetEvent(false);
-        private static AutoResetEvent disconnectDone = new AutoResetEvent(false);
-        private static AutoResetEvent sendDone = new AutoResetEvent(false);
+        private AutoResetEvent connectDone = new AutoResetEvent(false);
+        private AutoResetEvent disconnectDone = new AutoResetEvent(false);
+        private AutoResetEvent sendDone = new AutoResetEvent(false);
+        // One ParseBytes call at a time works on the shared frame list.
+        private readonly SemaphoreSlim parseGate = new SemaphoreSlim(1, 1);
 
         #endregion
 
@@ -279,12 +281,11 @@ namespace IxviLio.Backup
         }
 
         /// <summary>
-        /// This is async void, so callers cannot await it, and exceptions thrown after the first
-        /// await are not returned to the caller. A reconnect happens only if the old socket was
-        /// connected and the controller is enabled. Otherwise the new endpoint is used on the next
-        /// Connect.
+        /// The returned task carries any exception to the awaiting caller. A reconnect happens
+        /// only if the old socket was connected and the controller is enabled. Otherwise the new
+        /// endpoint is used on the next Connect.
         /// </summary>
-        public async void UpdateControllerNetwork(string ipAddress, int port)
+        public async Task UpdateControllerNetwork(string ipAddress, int port)
         {
             //Validate the IP Address and then set the ip and port
             if (IPAddress.TryParse(ipAddress, out var address))
@@ -511,15 +512,16 @@ namespace IxviLio.Backup
                 var Available = false;
                 if (Socket?.Available is int)
                 {
-                    if (Socket?.Available >= 0)
+                    if (Socket?.Available > 0)
                     {
                         Available = true;
                     }
                 }
 
                 // Poll waits up to 1000 microseconds, so every IsConnected check can block for
-                // about 1 ms.
-                return !((Socket?.Poll(1000, SelectMode.SelectRead) ?? false) && Available) && (Socket?.Connected != false);
+                // about 1 ms. Readable with nothing to read is a closed link; readable with data
+                // waiting is not.
+                return !((Socket?.Poll(1000, SelectMode.SelectRead) ?? false) && !Available) && (Socket?.Connected != false);
             }
             catch (ObjectDisposedException ex)
             {
@@ -912,6 +914,9 @@ namespace IxviLio.Backup
             {
                 Logging.Log($"{EndPoint} - Sending command: {cmd.Description}", Logging.LoggingLevel.Debug);
 
+                // Replies to this command that no one claimed (late or unasked) are dropped, so
+                // only a reply to this send can match.
+                _ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (InstructionLookup)cmd.Data[2]));
                 Send(cmd.Data);
 
                 if (timeout == null)
@@ -971,12 +976,12 @@ namespace IxviLio.Backup
 
                         if (index > -1)
                         {
-                            Logging.Log($"{EndPoint} - Response Retrieved: {TimeSpan.FromTicks(sw.ElapsedTicks)}", Logging.LoggingLevel.Debug);
+                            Logging.Log($"{EndPoint} - Response Retrieved: {sw.Elapsed}", Logging.LoggingLevel.Debug);
                             sw.Stop();
                             exit = true;
                         }
 
-                        if (sw.ElapsedTicks > timeout.Ticks)
+                        if (sw.Elapsed > timeout)
                         {
                             Logging.Log($"{EndPoint} - Response Timed Out", Logging.LoggingLevel.Warn);
                             sw.Stop();
@@ -1073,7 +1078,8 @@ namespace IxviLio.Backup
                         Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
                     }
                 }
-                if (Socket != null && Socket.Connected && Socket.Available > 0)
+                // After any data the next read is posted, whether or not more bytes are waiting.
+                if (bytesRead > 0 && Socket != null && Socket.Connected)
                 {
                     Receive();
                 }
@@ -1268,6 +1274,7 @@ namespace IxviLio.Backup
         /// </summary>
         private async void ParseBytes(byte[] recvBytes)
         {
+            await parseGate.WaitAsync();
             #region Try/Catch
             try
             {
@@ -1276,9 +1283,8 @@ namespace IxviLio.Backup
 
                 while (listBuffer.Count > 0)
                 {
-                    // A byte that is not 0x02, or a remainder of 7 bytes or fewer, leads to a
-                    // delay of about 100 ms and no consumption. The loop then never ends for that
-                    // chunk. Later frames in the same chunk are not resynchronised.
+                    // A byte that is not 0x02, or a remainder of 7 bytes or fewer, is dropped one
+                    // byte at a time, so the next start marker is found.
                     if (listBuffer[0] == 0x02 && listBuffer.Count > 7)
                     {
                         List<byte> currentBuffer = new List<byte>();
@@ -1349,15 +1355,14 @@ namespace IxviLio.Backup
                     }
                     else
                     {
-                        await Task.Delay(99);
+                        listBuffer.RemoveAt(0);
                     }
                     await Task.Delay(1);
                 }
 
                 // This drains assembled frames oldest first. Unverified frames are discarded.
                 // Verified frames mark the link as live and Connected, then go to their handler.
-                // Instances are shared across overlapping ParseBytes calls, since each read starts
-                // its own call.
+                // Calls run one at a time, each read's after the one before.
                 while (response.Count > 0)
                 {
                     var item = response.Take(1).Count() > 0 ? response[0] : null;
@@ -1367,8 +1372,8 @@ namespace IxviLio.Backup
                         break;
                     }
 
-                    // An unverified frame that is still Locked is not removed. The loop then stays
-                    // on it, pausing 1 ms per pass, until another ParseBytes call unlocks it.
+                    // An unverified frame is removed once unlocked; each pass above unlocks the
+                    // frames it built before this loop runs.
                     if (!item.Frame.IsVerified && item.Frame.Instruction == null && item.Frame.RawFrame == null)
                     {
                         if (response.Count > 0 && !item.Locked)
@@ -1383,6 +1388,9 @@ namespace IxviLio.Backup
                         // after a connect.
                         timeSinceReceived.Restart();
                         ConnectionStatus = ConnectionState.Connected;
+                        // Taken off the list before dispatch, so a handler that throws doesn't
+                        // leave it at the head.
+                        response.Remove(item);
 
                         switch (item.Frame.OrganisedData.Command)
                         {
@@ -1442,7 +1450,6 @@ namespace IxviLio.Backup
                                 break;
                         }
 
-                        response.Remove(item);
                     }
                     await Task.Delay(1);
                 }
@@ -1450,6 +1457,10 @@ namespace IxviLio.Backup
             catch (Exception ex)
             {
                 Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
+            }
+            finally
+            {
+                parseGate.Release();
             }
             #endregion
         }

@@ -39,11 +39,14 @@ namespace IxviLio.Copied
         private bool _isParseLoopRunning;
 
         /// <summary>
-        /// These events are static, so every instance of this class shares them.
+        /// Each instance has its own wait handles, so one controller's callback releases only its
+        /// own wait.
         /// </summary>
-        private static AutoResetEvent connectDone = new AutoResetEvent(false);
-        private static AutoResetEvent disconnectDone = new AutoResetEvent(false);
-        private static AutoResetEvent sendDone = new AutoResetEvent(false);
+        private AutoResetEvent connectDone = new AutoResetEvent(false);
+        private AutoResetEvent disconnectDone = new AutoResetEvent(false);
+        private AutoResetEvent sendDone = new AutoResetEvent(false);
+        // The start of a frame that the last read cut off, joined to the next read.
+        private readonly List<byte> pendingBytes = new List<byte>();
 
         /// <summary>
         /// Passed to ControllerTimedOut whenever the polling loop or Disconnect reports a status
@@ -341,11 +344,10 @@ namespace IxviLio.Copied
         }
 
         /// <summary>
-        /// async void: exceptions thrown here go to the synchronization context, not to the caller.
-        /// The link is rebuilt only if it was connected; otherwise the new endpoint is used on the
-        /// next Connect.
+        /// The returned task carries any exception to the awaiting caller. The link is rebuilt
+        /// only if it was connected; otherwise the new endpoint is used on the next Connect.
         /// </summary>
-        public async void UpdateControllerNetwork(string ipAddress, int port)
+        public async Task UpdateControllerNetwork(string ipAddress, int port)
         {
             if (IPAddress.TryParse(ipAddress, out IPAddress i))
             {
@@ -404,9 +406,8 @@ namespace IxviLio.Copied
         /// </summary>
         private async void OnTimerEvent(int delay = 20000)
         {
-            // Both checks are needed: a loop that is still unwinding after StopTimer has cleared
-            // the enabled flag but not yet isTimerRunning.
-            if (isTimerRunning) { return; }
+            // A loop that is still running after StopTimer is kept going rather than started again.
+            if (isTimerRunning) { _statusTimerEnabled = true; return; }
             if (_statusTimerEnabled) { return; }
 
             _statusTimerEnabled = true;
@@ -437,11 +438,13 @@ namespace IxviLio.Copied
                         }
                         else if (_connected > 2 && _connected < 5 && Connected)
                         {
+                            // Each probe counts, so a controller that stays silent is rebuilt once
+                            // the counter passes 5.
+                            _connected++;
                             if (DeviceType == ControllerTypeEnum.Door)
                             {
-                                // Cleared so that the Receive below can start a new read even if
-                                // an earlier one is still recorded as pending.
-                                _isWaitingToRecieve = false;
+                                // A read still pending is left to finish; Receive below starts one
+                                // only when none is.
                                 try
                                 {
                                     // A fixed heartbeat frame of 11 bytes: start byte, four header
@@ -572,6 +575,11 @@ namespace IxviLio.Copied
                         Socket = client;
                         Receive();
                     }
+                    else
+                    {
+                        // The attempt failed, so a later Connect tries again.
+                        ConnectionStatus = ConnectionState.Disconnected;
+                    }
                 }
                 catch
                 {
@@ -621,6 +629,8 @@ namespace IxviLio.Copied
         {
             try
             {
+                // A read pending on this socket ends with it, so the next socket can start its own.
+                _isWaitingToRecieve = false;
                 if (Socket != null && Socket.Connected)
                 {
                     ConnectionStatus = ConnectionState.Disconnecting;
@@ -693,17 +703,15 @@ namespace IxviLio.Copied
                     }
                     // One reconnect attempt and a 1000 ms pause, then the state is checked again
                     // before giving up.
-                    if (!Connected || ConnectionStatus != ConnectionState.Connected)
+                    if (!Connected)
                     {
                         Disconnect();
                         await Connect();
                         await Task.Delay(1000);
                     }
 
-                    // Requires ConnectionStatus to be Connected, which is set only after a
-                    // verified frame. A link that has just reconnected cannot send until the
-                    // controller has spoken.
-                    if (!Connected || ConnectionStatus != ConnectionState.Connected)
+                    // A link that is up can send before the controller has spoken.
+                    if (!Connected)
                     {
                         Logging.Log($"{EndPoint} - Not connected to socket: Cannot sending data!", Logging.LoggingLevel.Warn);
                         return;
@@ -813,6 +821,9 @@ namespace IxviLio.Copied
             if (cmd != null)
             {
                 Logging.Log($"{EndPoint} - Sending command: {cmd.Description}", Logging.LoggingLevel.Debug);
+                // Replies to this command that no one claimed (late or unasked) are dropped, so
+                // only a reply to this send can match.
+                _ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (Instruction.InstructionLookup)cmd.Data[2]));
                 Send(cmd.Data);
                 if (timeout == null)
                 {
@@ -864,13 +875,11 @@ namespace IxviLio.Copied
                    }
                    if (index > -1)
                    {
-                       Logging.Log($"{EndPoint} - Response Retrieved: {TimeSpan.FromTicks(stopwatch.ElapsedTicks)}", Logging.LoggingLevel.Debug);
+                       Logging.Log($"{EndPoint} - Response Retrieved: {stopwatch.Elapsed}", Logging.LoggingLevel.Debug);
                        stopwatch.Stop();
                        exit = true;
                    }
-                   // Stopwatch ticks and TimeSpan ticks are compared directly. They have the same
-                   // unit only when Stopwatch.Frequency is 10,000,000.
-                   if (stopwatch.ElapsedTicks > timeout.Ticks)
+                   if (stopwatch.Elapsed > timeout)
                    {
                        Logging.Log($"{EndPoint} - Response Timed Out", Logging.LoggingLevel.Warn);
                        stopwatch.Stop();
@@ -1033,20 +1042,21 @@ namespace IxviLio.Copied
 
         /// <summary>
         /// Splits one received chunk into frames laid out as 0x02, random, command, address, door,
-        /// lengthL, lengthH, then lengthH data bytes, then a checksum byte and one more byte. Each
-        /// call starts with an empty local buffer, so a frame split across two reads is dropped.
+        /// lengthL, lengthH, then lengthH data bytes, then a checksum byte and one more byte. A
+        /// frame cut off at the end of a read is kept and completed by the next read.
         /// </summary>
         private async void ParseBytes(byte[] recvBytes)
         {
             try
             {
-                List<byte> listBuffer = new List<byte>();
+                List<byte> listBuffer = new List<byte>(pendingBytes);
+                pendingBytes.Clear();
                 listBuffer.AddRange(recvBytes);
 
                 while (listBuffer.Count > 0)
                 {
-                    // At least 8 bytes must be present: the 7-byte header plus one more.
-                    if (listBuffer[0] == 0x02 && listBuffer.Count > 7)
+                    // The whole frame must be present: the 7-byte header, its data and the trailer.
+                    if (listBuffer[0] == 0x02 && listBuffer.Count > 7 && listBuffer.Count >= 9 + listBuffer[6])
                     {
                         List<byte> raw = new List<byte>();
 
@@ -1116,12 +1126,13 @@ namespace IxviLio.Copied
                     }
                     else
                     {
+                        pendingBytes.AddRange(listBuffer);
                         break;
                     }
                 }
                 // Dispatch drains the list from the front. Unverified frames that have neither an
                 // Instruction nor a RawFrame are dropped once unlocked. Verified frames are
-                // handled once and then removed.
+                // removed and then handled once.
                 while (response.Count > 0)
                 {
                     var frame = response.Take(1).Count() > 0 ? response[0] : null;
@@ -1139,6 +1150,9 @@ namespace IxviLio.Copied
                         // counter and marks the link Connected, which Send requires.
                         _connected = 0;
                         ConnectionStatus = ConnectionState.Connected;
+                        // Taken off the list before dispatch, so a handler that throws doesn't
+                        // leave it at the head.
+                        response.Remove(frame);
 
                         switch (frame.Frame.OrganisedData.Command)
                         {
@@ -1195,7 +1209,6 @@ namespace IxviLio.Copied
                                 }
                                 break;
                         }
-                        response.Remove(frame);
                     }
                 }
             }
@@ -1741,6 +1754,7 @@ namespace IxviLio.Copied
                         if (retries > 3)
                         {
                             OnBatchCardUploadComplete(false);
+                            StartTimer();
                             return false;
                         }
 
