@@ -21,8 +21,9 @@ namespace SlientAppRestart
             {
                 // Put all arguments into single string
                 var arg = string.Join(" ", args);
-                // Split the string into argument constructs on '-' or '/'
-                string[] argArray = arg.Split(new[] { '-', '/' }, StringSplitOptions.RemoveEmptyEntries);
+                // Split the string into argument constructs on a '-' or '/' that follows a space
+                // and comes before a one-letter key, so names and paths may hold either
+                string[] argArray = System.Text.RegularExpressions.Regex.Split(arg, @"(?:^|\s)[-/](?=\S\s)");
 
                 foreach (string argument in argArray)
                 {

@@ -51,10 +51,12 @@ namespace AccessControl.Tests
         public void StartsTheProgramOnceNoProcessHasTheName()
         {
             string folder = NewFolderWithMarkerScript();
+            File.Copy(Path.Combine(folder, "marker.sh"), Path.Combine(folder, "re-start.sh"));
+            Process.Start("chmod", "+x " + Path.Combine(folder, "re-start.sh")).WaitForExit();
 
-            string output = Run(folder, "-n NoProcessHasThisName -e marker.sh");
+            string output = Run(folder, "-n No-Process/Has-This-Name -e re-start.sh");
 
-            Assert.Contains("Waiting for NoProcessHasThisName to close...", output);
+            Assert.Contains("Waiting for No-Process/Has-This-Name to close...", output);
             string trace = WaitForTrace(folder);
             Assert.True(File.Exists(trace));
         }
