@@ -144,6 +144,8 @@ namespace AccessControlUI
                 AccessControlStoredVariables.UserLogin = AuthUser.NoUser;
 
                 var iStream = System.Windows.Application.GetResourceStream(new Uri(@"/Images/soltedex_access_control_logo_flat.ico", UriKind.RelativeOrAbsolute));
+                // The icon of the last minimise is released before a new one is made.
+                taskBarIcon?.Dispose();
                 taskBarIcon = new TaskbarIcon
                 {
                     Visibility = Visibility.Visible,
@@ -321,6 +323,7 @@ namespace AccessControlUI
                 RecentEventsUserControl.Current.HideColumns();
             }
 
+            txtCurrentUser.Text = AccessControlStoredVariables.UserLogin.ToString();
             return true;
         }
         private void InvalidPassword()

@@ -103,8 +103,9 @@ namespace AccessControlUI
                     }
                 case WindowTypeEnum.Edit:
                     {
-                        // The shared Area object is changed before the update, so it keeps the new
-                        // text even when the update fails.
+                        // The shared Area object is changed before the update and given its old
+                        // text back when the update fails.
+                        string oldDescription = area.Description;
                         area.Description = txtDescription.Text;
 
                         var result2 = AccessControlManager.UpdateArea(area);
@@ -116,6 +117,7 @@ namespace AccessControlUI
                         }
                         else
                         {
+                            area.Description = oldDescription;
                             new SoltedexMessageBoxV2("Soltedex Access Control - Areas", "Error Updating Area", "Could not update area.").ShowDialog();
                             this.DialogResult = false;
                         }

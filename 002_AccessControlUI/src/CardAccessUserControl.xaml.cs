@@ -987,6 +987,9 @@ namespace AccessControlUI
         {
             if (AccessControlStoredVariables.IsSyncing)
                 return;
+            // Set at once, so a second sync started while this one reconnects or builds its list
+            // is turned away; each return before the upload clears it.
+            AccessControlStoredVariables.IsSyncing = true;
 
             AccessControlMain.Current.ShowLoading("Confirming Controllers are Online...");
             //Reconnect any enabled door controllers that are offline
@@ -1017,6 +1020,7 @@ namespace AccessControlUI
                 AccessControlMain.Current.ShowMessageBox("Could Not Sync", "No controllers have been found that are connected, please confirm there is an active connection and then try again.");
                 if (AccessControlMain.Current.cardStatus.Visible)
                     AccessControlMain.Current.cardStatus.ShowRetryButton();
+                AccessControlStoredVariables.IsSyncing = false;
                 return;
             }
 
@@ -1040,7 +1044,10 @@ namespace AccessControlUI
                 elevatorNotInitialised = AccessControlStoredVariables.ElevatorControllers.Any(c => (c.isConnected == null || c.isConnected == false) && c.Enabled && elevator_controllers.Exists(ci => ci.ControllerID == c.LiftControllerID));
             }
             else
+            {
+                AccessControlStoredVariables.IsSyncing = false;
                 return;
+            }
 
             if (doorNotIntialised || elevatorNotInitialised)
             {
@@ -1050,6 +1057,7 @@ namespace AccessControlUI
                 {
                     if (AccessControlMain.Current.cardStatus.Visible)
                         AccessControlMain.Current.cardStatus.ShowRetryButton();
+                    AccessControlStoredVariables.IsSyncing = false;
                     return;
                 }
                     

@@ -164,8 +164,7 @@ namespace AccessControlUI
             }
         }
         /// <summary>
-        /// Scrolls to bring the updated row into view, using a step of 26 units per Position. This
-        /// offset is independent of the 50-unit row height.
+        /// Scrolls to bring the updated row into view, one 50-unit row per Position.
         /// </summary>
         public void UpdateStatusIcon(int controllerId, IconStatus status, Controller type)
         {
@@ -176,7 +175,7 @@ namespace AccessControlUI
                 item.StatusIcon.Source = new BitmapImage(new Uri(GetImageString(status), UriKind.RelativeOrAbsolute));
 
                 if (viewer != null)
-                    viewer.ScrollToVerticalOffset(item.Position * 26);
+                    viewer.ScrollToVerticalOffset(item.Position * 50);
             }
 
             var inProgressItems = TheElements.Where(e => e.ObjectDetails.Icon == IconStatus.InProgress);

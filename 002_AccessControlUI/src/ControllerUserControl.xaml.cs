@@ -1429,10 +1429,11 @@ namespace AccessControlUI
         /// <summary>
         /// Writes controller parameters, then per-door parameters and time zones, for every
         /// enabled, connected controller. The window is disabled and IsSyncing is set for the whole
-        /// run. Any exception ends the run silently, but the UI is always re-enabled.
+        /// run. A controller that fails is skipped and named at the end; the UI is always re-enabled.
         /// </summary>
         private async void UploadAllParameters()
         {
+            List<string> failedControllers = new List<string>();
             AccessControlStoredVariables.IsSyncing = true;
             AccessControlMain.Current.ShowLoading("Uploading parameters to controllers, this may take a few minutes...");
             AccessControlMain.Current.IsEnabled = false;
@@ -1445,13 +1446,15 @@ namespace AccessControlUI
                 {
                     for (int c = 0; c < AccessControlStoredVariables.IDoorControllers.Count; c++)
                     {
+                        try
+                        {
                         if (AccessControlStoredVariables.DoorControllers[c].isConnected == true && AccessControlStoredVariables.DoorControllers[c].Enabled)
                         {
                             var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.IDoorControllers[c].ControllerID);
 
                             AccessControlMain.Current.ShowLoading("Uploading parameters to controller, writing parameters");
                             // The .Value reads need these nullable settings filled in; a null
-                            // throws and stops the upload for all remaining controllers.
+                            // throws, and that controller is skipped and named at the end.
                             await AccessControlStoredVariables.IDoorControllers[c].SendInstructionWithResponse
                             (Instruction.Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[c].FireTime.Value,
                                                              (short)AccessControlStoredVariables.DoorControllers[c].AlarmTime.Value,
@@ -1486,6 +1489,11 @@ namespace AccessControlUI
                             // A two second pause between controllers.
                             await Task.Delay(2000);
                         }
+                        }
+                        catch (Exception)
+                        {
+                            failedControllers.Add(AccessControlStoredVariables.DoorControllers[c].Description);
+                        }
                     }
                 }
             }
@@ -1494,6 +1502,8 @@ namespace AccessControlUI
             AccessControlMain.Current.IsEnabled = true;
             AccessControlMain.Current.HideLoading();
             AccessControlStoredVariables.IsSyncing = false;
+            if (failedControllers.Count > 0)
+                AccessControlMain.Current.ShowMessageBox("Upload Parameters", "The parameters could not be written to:\r\n" + string.Join("\r\n", failedControllers));
         }
 
         /// <summary>
@@ -1539,6 +1549,7 @@ namespace AccessControlUI
         /// </summary>
         private async void UploadParameters()
         {
+            bool failed = false;
             AccessControlStoredVariables.IsSyncing = true;
             AccessControlMain.Current.ShowLoading("Uploading parameters to controller, this may take a few minutes...");
             AccessControlMain.Current.IsEnabled = false;
@@ -1580,11 +1591,16 @@ namespace AccessControlUI
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                failed = true;
+            }
 
             AccessControlMain.Current.IsEnabled = true;
             AccessControlMain.Current.HideLoading();
             AccessControlStoredVariables.IsSyncing = false;
+            if (failed)
+                AccessControlMain.Current.ShowMessageBox("Upload Parameters", "The parameters could not be written to the controller.");
         }
 
         /// <summary>

@@ -18,6 +18,7 @@ namespace AccessControlUI
         public DoorTimeZoneWindow.OrganisedTimeZones organisedTimeZone { get; set; }
         public TimeZone timeZone { get; set; }
         public AccessControlSocket controller { get; set; }
+        private int verificationTypeRaw;
 
         /// <summary>
         /// timeZone and organisedTimeZone must describe the same schedule. The grid row supplies
@@ -91,8 +92,8 @@ namespace AccessControlUI
                 j++;
             }
 
-            // Setting SelectedIndex raises cbVerification_SelectionChanged, which writes the same
-            // mode back into VerificationTypeRaw.
+            // Setting SelectedIndex raises cbVerification_SelectionChanged, which keeps the same
+            // mode for OK.
             cbVerification.SelectedIndex = verificationTypePos;
 
             topBar.AttachWindow(this);
@@ -119,9 +120,9 @@ namespace AccessControlUI
             dayTotal += cbSaturday.IsChecked.Value == true ? 64 : 0;
             dayTotal += cbHoliday.IsChecked.Value == true ? 128 : 0;
             timeZone.SelectedDays = dayTotal;
-            // The verification mode is not read from the combo box here. It comes from
-            // organisedTimeZone, which the selection handler keeps up to date.
-            timeZone.VerificationMode = organisedTimeZone.VerificationTypeRaw;
+            // The verification mode is not read from the combo box here. It is the one the
+            // selection handler kept.
+            timeZone.VerificationMode = verificationTypeRaw;
             timeZone.Description = txtDescription.Text;
             timeZone.Enabled = cbEnabled.IsChecked.Value;
             timeZone.StartTime = new TimeSpan(Convert.ToInt32(cbStartHour.Text), Convert.ToInt32(cbStartMin.Text), 0);
@@ -141,8 +142,8 @@ namespace AccessControlUI
             //getting the selected verification mode and converting it to VerificationMode type.
             var verificationMode = (VerificationMode)Enum.Parse(typeof(VerificationMode), (Enum.GetNames(typeof(VerificationMode))[cbVerification.SelectedIndex]));
 
-            //getting the raw value and assigning it to organisedTimeZone.
-            organisedTimeZone.VerificationTypeRaw = (int)verificationMode;
+            //keeping the raw value until OK.
+            verificationTypeRaw = (int)verificationMode;
         }
     }
 }

@@ -46,8 +46,8 @@ namespace AccessControlUI
         }
 
         /// <summary>
-        /// Shows the loading overlay and hides it after the Task.Run completes. Dispatcher.Invoke
-        /// with an async lambda returns at the first await, so HideLoading can run before
+        /// Shows the loading overlay and hides it after the Task.Run completes. The task that
+        /// Dispatcher.Invoke returns for the async lambda is awaited, so HideLoading runs once
         /// LoadGroups has finished.
         /// </summary>
         private async void LoadOnPage()
@@ -58,7 +58,7 @@ namespace AccessControlUI
 
             await Task.Run(() =>
             {
-                Dispatcher.Invoke(async () =>
+                return Dispatcher.Invoke(async () =>
                 {
                     // Users with the plain User role can view floor assignments but cannot click
                     // them.

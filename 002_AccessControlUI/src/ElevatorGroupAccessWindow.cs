@@ -118,6 +118,7 @@ namespace AccessControlUI
                     break;
 
                 case WindowTypeEnum.Edit:
+                    string oldGroup = group.Group;
                     group.Group = txtGroup.Text;
 
                     LiftAccessGroup gr = await LiftControlDatabaseManager.UpdateLiftAccessGroup(group);
@@ -128,6 +129,7 @@ namespace AccessControlUI
                     }
                     else
                     {
+                        group.Group = oldGroup;
                         new SoltedexMessageBoxV2("Soltedex Access Control - Groups", "Error Updating Access Group", "Could not update Access Group.", MessageBoxOption.Ok, 0.8).ShowDialog();
                         this.DialogResult = false;
                     }

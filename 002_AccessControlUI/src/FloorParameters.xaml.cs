@@ -36,12 +36,12 @@ namespace AccessControlUI
             // Both buttons stay disabled during the async save so a second OK or a Cancel cannot
             // start alongside it. They are re-enabled on every path that leaves the window open.
             btnOk.IsEnabled = btnCancel.IsEnabled = false;
-            floor.Active = cbActiveDoor.IsChecked.Value;
+            bool active = cbActiveDoor.IsChecked.Value;
             // An inactive floor always gets the description "Inactive".
-            txtDesciption.Text = floor.Active ? txtDesciption.Text : "Inactive";
+            txtDesciption.Text = active ? txtDesciption.Text : "Inactive";
             // When a floor is reactivated and its text is still "Inactive", it gets the default
             // name instead. For example, floor 3 becomes "Floor 3".
-            txtDesciption.Text = floor.Active && txtDesciption.Text == "Inactive" ? "Floor " + floor.FloorNumber.ToString() : txtDesciption.Text;
+            txtDesciption.Text = active && txtDesciption.Text == "Inactive" ? "Floor " + floor.FloorNumber.ToString() : txtDesciption.Text;
 
             // Any false result keeps the window open and skips the database update.
             if (new System.Collections.Generic.List<bool>
@@ -53,6 +53,7 @@ namespace AccessControlUI
                 return;
             }
 
+            floor.Active = active;
             floor.Description = txtDesciption.Text;
 
             // A non-null result counts as a stored update.

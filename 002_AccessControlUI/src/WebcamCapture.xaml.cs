@@ -92,7 +92,8 @@ namespace AccessControlUI
             MemoryStream stream = new MemoryStream();
             // The image is saved as PNG into the stream; the stream is left positioned at its end,
             // so a reader must rewind it first.
-            webCameraControl.GetCurrentImage().Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+            using (System.Drawing.Bitmap frame = webCameraControl.GetCurrentImage())
+                frame.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
             ImageCapture = stream;
 
             // Setting DialogResult closes a window opened with ShowDialog and returns true, which

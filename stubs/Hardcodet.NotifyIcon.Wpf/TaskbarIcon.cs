@@ -13,7 +13,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
     }
 
     /// <summary>An icon in the notification area.</summary>
-    public class TaskbarIcon : FrameworkElement
+    public class TaskbarIcon : FrameworkElement, System.IDisposable
     {
         private readonly Forms.NotifyIcon notifyIcon = new Forms.NotifyIcon();
 
@@ -48,6 +48,11 @@ namespace Hardcodet.Wpf.TaskbarNotification
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
             notifyIcon.ShowBalloonTip(5000, title, message, Forms.ToolTipIcon.Info);
+        }
+
+        public void Dispose()
+        {
+            notifyIcon.Dispose();
         }
 
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
