@@ -129,6 +129,8 @@ namespace IxviLio
         public byte ControllerAddress { get; private set; }
 
         List<WorkingFrame> response = new List<WorkingFrame>();
+        // The start of a frame that the last read cut off, joined to the next read.
+        private readonly List<byte> pendingBytes = new List<byte>();
 
         private List<Frame> _ListResponseFrames = new List<Frame>();
 
@@ -931,8 +933,7 @@ namespace IxviLio
 
                     try
                     {
-                        // Each read is parsed alone. A frame split across two reads is not joined,
-                        // so its first part is left unverified and later dropped.
+                        // A frame split across two reads is joined by ParseBytes.
                         this.ParseBytes(state.buffer.Take(bytesRead).ToArray());
                     }
                     catch (Exception ex)
@@ -1088,16 +1089,18 @@ namespace IxviLio
         {
             try
             {
-                List<byte> listBuffer = new List<byte>();
+                List<byte> listBuffer = new List<byte>(pendingBytes);
+                pendingBytes.Clear();
 
                 listBuffer.AddRange(recvBytes);
 
                 while (listBuffer.Count > 0)
                 {
-                    // A frame starts with 0x02 and needs more than the 7 header bytes in the
-                    // buffer. Any byte before a start marker is dropped one at a time, so leading
-                    // noise is skipped.
-                    if (listBuffer[0] == 0x02 && listBuffer.Count > 7)
+                    // A frame starts with 0x02 and is taken once its 7 header bytes, data and
+                    // 2-byte trailer are all in the buffer; a frame cut off at the end of a read
+                    // waits for the next. Any byte before a start marker is dropped one at a time,
+                    // so leading noise is skipped.
+                    if (listBuffer[0] == 0x02 && listBuffer.Count > 7 && listBuffer.Count >= 9 + listBuffer[6])
                     {
                         List<byte> rawBytes = new List<byte>();
 
@@ -1176,6 +1179,11 @@ namespace IxviLio
                         }
 
                         response.Last().Locked = false;
+                    }
+                    else if (listBuffer[0] == 0x02)
+                    {
+                        pendingBytes.AddRange(listBuffer);
+                        break;
                     }
                     else
                     {
