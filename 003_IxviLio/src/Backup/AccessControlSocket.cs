@@ -33,6 +33,8 @@ namespace IxviLio.Backup
         private AutoResetEvent sendDone = new AutoResetEvent(false);
         // One ParseBytes call at a time works on the shared frame list.
         private readonly SemaphoreSlim parseGate = new SemaphoreSlim(1, 1);
+        // The start of a frame that the last read cut off, joined to the next read.
+        private readonly List<byte> pendingBytes = new List<byte>();
 
         #endregion
 
@@ -1067,8 +1069,7 @@ namespace IxviLio.Backup
 
                     try
                     {
-                        // Frames are parsed per read with no carry-over. A frame split across two
-                        // reads, or longer than the 256-byte buffer, is never completed.
+                        // A frame split across reads is joined by ParseBytes.
                         // ParseBytes is async void, so only errors thrown before its first await
                         // reach this catch.
                         ParseBytes(state.buffer.Take(bytesRead).ToArray());
@@ -1278,14 +1279,15 @@ namespace IxviLio.Backup
             #region Try/Catch
             try
             {
-                List<byte> listBuffer = new List<byte>();
+                List<byte> listBuffer = new List<byte>(pendingBytes);
+                pendingBytes.Clear();
                 listBuffer.AddRange(recvBytes);
 
                 while (listBuffer.Count > 0)
                 {
-                    // A byte that is not 0x02, or a remainder of 7 bytes or fewer, is dropped one
-                    // byte at a time, so the next start marker is found.
-                    if (listBuffer[0] == 0x02 && listBuffer.Count > 7)
+                    // A byte that is not 0x02 is dropped one byte at a time, so the next start
+                    // marker is found; a frame cut off at the end of a read waits for the next.
+                    if (listBuffer[0] == 0x02 && listBuffer.Count > 7 && listBuffer.Count >= 9 + listBuffer[6])
                     {
                         List<byte> currentBuffer = new List<byte>();
 
@@ -1352,6 +1354,11 @@ namespace IxviLio.Backup
                             }
                         }
                         response.Last().Locked = false;
+                    }
+                    else if (listBuffer[0] == 0x02)
+                    {
+                        pendingBytes.AddRange(listBuffer);
+                        break;
                     }
                     else
                     {
