@@ -323,7 +323,6 @@ namespace AccessControlUI
                 RecentEventsUserControl.Current.HideColumns();
             }
 
-            txtCurrentUser.Text = AccessControlStoredVariables.UserLogin.ToString();
             return true;
         }
         private void InvalidPassword()

@@ -1297,7 +1297,7 @@ namespace AccessControlUI
             // dictionaries has a value, or until the sync is cancelled.
             ThreadPool.QueueUserWorkItem(QueueSomeWork, ctsCardSync.Token);
 
-            bool waitingForCompletion = true;
+            bool waitingForCompletion = true, retryStarted = false;
             while (waitingForCompletion)
             {
                 await Task.Delay(1000);
@@ -1312,6 +1312,7 @@ namespace AccessControlUI
                     if (!await AccessControlMain.Current.ShowDialogMessageBox("Sync Cancelled", "The syncing of cards/fobs has been cancelled.\r\nWould you like to retry?", MessageBoxButton.YesNo))
                         break;
 
+                    retryStarted = true;
                     BuildRetryList();
                     break;                   
                 }
@@ -1339,15 +1340,16 @@ namespace AccessControlUI
                             if (!await AccessControlMain.Current.ShowDialogMessageBox("Sync Failed", "Failed to upload all cards/fobs, would you like to try again?", MessageBoxButton.YesNo))
                                 break;
 
+                            retryStarted = true;
                             BuildRetryList();                           
                             break;
                         }
                     }                   
                 }
             }
-            // Cleared again here because the retry path calls the sync method again before this
-            // point is reached.
-            AccessControlStoredVariables.IsSyncing = false;
+            // A retry has already set the flag for its own run, so it is left to that run to clear.
+            if (!retryStarted)
+                AccessControlStoredVariables.IsSyncing = false;
             ctsCardSync.Dispose();
         }
 
@@ -1381,7 +1383,7 @@ namespace AccessControlUI
                 _elevators.Add(AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == failedElevator.Key));
 
             // Starts a new sync limited to the failed controllers. By the time this runs,
-            // IsSyncing has already been cleared.
+            // IsSyncing has already been cleared, and the new sync sets it again at its start.
             SyncCardsToPickedControllers(_doors, _elevators);
         }
     }
