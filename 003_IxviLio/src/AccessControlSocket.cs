@@ -589,6 +589,8 @@ namespace IxviLio
             try
             {
                 this._isWaitingToRecieve = false;
+                // The start of a frame cut off on this link is not joined to the next link's data.
+                this.pendingBytes.Clear();
 
                 if (this.Socket != null)
                 {
@@ -793,8 +795,10 @@ namespace IxviLio
                     Logging.Log(string.Format("{0} - Sending command: {1}", this.EndPoint, cmd.Description), Logging.LoggingLevel.Debug);
 
                     // Replies to this command that no one claimed (late or unasked) are dropped,
-                    // so only a reply to this send can match.
-                    this._ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (Instruction.InstructionLookup)cmd.Request[2]));
+                    // so only a reply to this send can match. So is any reply that has waited
+                    // longer than this command's wait, as no one can still be waiting for it.
+                    lock (this._ListResponseFrames)
+                        this._ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (Instruction.InstructionLookup)cmd.Request[2]) || DateTime.Now - x.TimeStamp > (timeout ?? TimeSpan.FromMilliseconds(20000)));
                     this.Send(cmd.Request);
                     
                     if (timeout == null)
@@ -811,8 +815,11 @@ namespace IxviLio
                         {
                             // The matched frame is removed from the shared list, so each reply is
                             // handed to only one waiting command.
-                            cmd.Response = _ListResponseFrames[resFrmInd];
-                            _ListResponseFrames.RemoveAt(resFrmInd);
+                            lock (this._ListResponseFrames)
+                            {
+                                cmd.Response = _ListResponseFrames[resFrmInd];
+                                _ListResponseFrames.RemoveAt(resFrmInd);
+                            }
                         }
                     }
                 }
@@ -1277,7 +1284,9 @@ namespace IxviLio
                             // confirmation, where 0x06 means success and 0x15 means failure.
                             default:
 
-                                this._ListResponseFrames.Add(FirstWorkingFrame.Frame);
+                                FirstWorkingFrame.Frame.TimeStamp = DateTime.Now;
+                                lock (this._ListResponseFrames)
+                                    this._ListResponseFrames.Add(FirstWorkingFrame.Frame);
 
                                 // If this is a confirmation response
                                 if((int)FirstWorkingFrame.Frame.OrganisedData.LengthH == 0x01)

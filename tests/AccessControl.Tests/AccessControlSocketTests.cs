@@ -289,5 +289,34 @@ namespace AccessControl.Tests
                 }
             }
         }
+
+        [Fact]
+        public async Task LinkDroppedInsideAFrameGetsTheNextLinksFirstStatus()
+        {
+            int port = FreePort();
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            using (var socket = new AccessControlSocket("127.0.0.1", port, ControllerTypeEnum.Door, true, 7))
+            {
+                var heartbeats = new List<HeartbeatResponse>();
+                socket.Heartbeat += (sender, heartbeat) => heartbeats.Add(heartbeat);
+                Task connecting = socket.Connect();
+                using (TcpClient first = listener.AcceptTcpClient())
+                {
+                    await connecting;
+                    // The link drops after the first bytes of a status frame.
+                    first.GetStream().Write(new byte[] { 0x02, 0x11, 0x56, 0x00, 0x00 }, 0, 5);
+                    Thread.Sleep(500);
+                }
+                listener.Stop();
+
+                // Only the status sent on accept comes from the next link.
+                using (var controller = new Controller(false, port) { HeartbeatInterval = TimeSpan.FromMinutes(5) })
+                {
+                    controller.Start();
+                    WaitFor(() => heartbeats.Count > 0, 60);
+                }
+            }
+        }
     }
 }

@@ -498,9 +498,8 @@ namespace IxviLio.Backup
 
         /// <summary>
         /// This is the usual Poll idiom. Poll reports "readable" both when data is waiting and when
-        /// the peer has closed. Because Available is always 0 or more, any readable result counts
-        /// as disconnected, including plain pending data. A null socket or any exception also
-        /// counts as disconnected.
+        /// the peer has closed; only readable with nothing to read counts as disconnected. A null
+        /// socket or any exception also counts as disconnected.
         /// </summary>
         private bool IsSocketConnected()
         {
@@ -511,6 +510,10 @@ namespace IxviLio.Backup
                     return false;
                 }
 
+                // Poll runs first, so data that arrives during its wait is seen below. The pending
+                // read can take that data before Available is read, so a closed link must also
+                // poll readable a second time with nothing to read.
+                bool readable = Socket?.Poll(1000, SelectMode.SelectRead) ?? false;
                 var Available = false;
                 if (Socket?.Available is int)
                 {
@@ -523,7 +526,7 @@ namespace IxviLio.Backup
                 // Poll waits up to 1000 microseconds, so every IsConnected check can block for
                 // about 1 ms. Readable with nothing to read is a closed link; readable with data
                 // waiting is not.
-                return !((Socket?.Poll(1000, SelectMode.SelectRead) ?? false) && !Available) && (Socket?.Connected != false);
+                return !(readable && !Available && Socket.Poll(0, SelectMode.SelectRead) && Socket.Available == 0) && (Socket?.Connected != false);
             }
             catch (ObjectDisposedException ex)
             {
@@ -694,6 +697,8 @@ namespace IxviLio.Backup
             {
                 ConnectionStatus = ConnectionState.Disconnecting;
                 timeSinceReceived.Stop();
+                // The start of a frame cut off on this link is not joined to the next link's data.
+                pendingBytes.Clear();
 
                 if (IsConnected)
                 {
@@ -917,8 +922,10 @@ namespace IxviLio.Backup
                 Logging.Log($"{EndPoint} - Sending command: {cmd.Description}", Logging.LoggingLevel.Debug);
 
                 // Replies to this command that no one claimed (late or unasked) are dropped, so
-                // only a reply to this send can match.
-                _ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (InstructionLookup)cmd.Data[2]));
+                // only a reply to this send can match. So is any reply that has waited longer than
+                // this command's wait, as no one can still be waiting for it.
+                lock (_ListResponseFrames)
+                    _ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (InstructionLookup)cmd.Data[2]) || DateTime.Now - x.TimeStamp > (timeout ?? TimeSpan.FromMilliseconds(2000)));
                 Send(cmd.Data);
 
                 if (timeout == null)
@@ -932,8 +939,11 @@ namespace IxviLio.Backup
 
                     if (index > -1)
                     {
-                        cmd.Response = _ListResponseFrames[index];
-                        _ListResponseFrames.RemoveAt(index);
+                        lock (_ListResponseFrames)
+                        {
+                            cmd.Response = _ListResponseFrames[index];
+                            _ListResponseFrames.RemoveAt(index);
+                        }
                     }
                 }
             }
@@ -1438,7 +1448,9 @@ namespace IxviLio.Backup
                                 // Every other verified frame is kept as a possible command reply.
                                 // A one-byte payload (length high byte 0x01) of 0x06 or 0x15 is
                                 // reported as success or failure.
-                                _ListResponseFrames.Add(item.Frame);
+                                item.Frame.TimeStamp = DateTime.Now;
+                                lock (_ListResponseFrames)
+                                    _ListResponseFrames.Add(item.Frame);
                                 if (item.Frame.OrganisedData.LengthH == 0x01)
                                 {
                                     if (item.Frame.OrganisedData.Data[0] == 0x06) //CHR(6) ASCII.

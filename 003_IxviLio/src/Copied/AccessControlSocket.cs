@@ -631,6 +631,8 @@ namespace IxviLio.Copied
             {
                 // A read pending on this socket ends with it, so the next socket can start its own.
                 _isWaitingToRecieve = false;
+                // The start of a frame cut off on this link is not joined to the next link's data.
+                pendingBytes.Clear();
                 if (Socket != null && Socket.Connected)
                 {
                     ConnectionStatus = ConnectionState.Disconnecting;
@@ -822,8 +824,10 @@ namespace IxviLio.Copied
             {
                 Logging.Log($"{EndPoint} - Sending command: {cmd.Description}", Logging.LoggingLevel.Debug);
                 // Replies to this command that no one claimed (late or unasked) are dropped, so
-                // only a reply to this send can match.
-                _ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (Instruction.InstructionLookup)cmd.Data[2]));
+                // only a reply to this send can match. So is any reply that has waited longer than
+                // this command's wait, as no one can still be waiting for it.
+                lock (_ListResponseFrames)
+                    _ListResponseFrames.RemoveAll(x => x == null || Equals(x.Instruction, (Instruction.InstructionLookup)cmd.Data[2]) || DateTime.Now - x.TimeStamp > (timeout ?? TimeSpan.FromMilliseconds(2000)));
                 Send(cmd.Data);
                 if (timeout == null)
                 {
@@ -836,8 +840,11 @@ namespace IxviLio.Copied
                     var result = await ResponseFrame(timeout.Value, (Instruction.InstructionLookup)cmd.Data[2], cmd.Data[1], ControllerAddress, cmd.Data[4]);
                     if (result > -1)
                     {
-                        cmd.Response = _ListResponseFrames[result];
-                        _ListResponseFrames.RemoveAt(result);
+                        lock (_ListResponseFrames)
+                        {
+                            cmd.Response = _ListResponseFrames[result];
+                            _ListResponseFrames.RemoveAt(result);
+                        }
                     }
                 }
             }
@@ -1188,7 +1195,9 @@ namespace IxviLio.Copied
                             default:
                                 // Every other frame is treated as a command reply and buffered for
                                 // ResponseFrame, whether or not it is one byte long.
-                                _ListResponseFrames.Add(frame.Frame);
+                                frame.Frame.TimeStamp = DateTime.Now;
+                                lock (_ListResponseFrames)
+                                    _ListResponseFrames.Add(frame.Frame);
                                 // A reply of exactly one data byte carries the outcome: 0x06
                                 // raises SuccessfulResponse, 0x15 raises UnsuccessfulResponse.
                                 // Other values raise neither.
