@@ -75,7 +75,7 @@ namespace AccessControlLibrary
         /// Runs a script batch by batch (split on GO lines; USE lines switch the database).
         /// Returns false as soon as a batch fails.
         /// </summary>
-        public static async Task<bool> ExcuteSqlCommand(string connectionString, string sql)
+        public static async Task<bool> ExecuteSqlCommand(string connectionString, string sql)
         {
             try
             {

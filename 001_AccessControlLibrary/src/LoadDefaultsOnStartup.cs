@@ -22,11 +22,9 @@ namespace AccessControlLibrary
             {
                 try
                 {
-
                     string script;
 
                     var currentAssembly = Assembly.GetExecutingAssembly();
-                    string[] resourcenames = currentAssembly.GetManifestResourceNames();
                     // The resource name must match the embedded resource exactly, including its
                     // namespace prefix, or the stream is null and the reader throws.
                     using (Stream resourceStream = currentAssembly.GetManifestResourceStream(resource))
@@ -37,9 +35,7 @@ namespace AccessControlLibrary
                         }
                     }
 
-                    // Split script on GO command
-                    string str = connectionString;
-                    ExecuteBatchNonQuery(script, new SqlConnection(str));
+                    ExecuteBatchNonQuery(script, new SqlConnection(connectionString));
 
                     return true;
                 }
@@ -77,7 +73,7 @@ namespace AccessControlLibrary
                     try
                     {
                         cmd.CommandText = commandText;
-                        int retval = cmd.ExecuteNonQuery();
+                        cmd.ExecuteNonQuery();
                     }
                     catch (Exception e)
                     {

@@ -646,7 +646,7 @@ namespace AccessControlUI
                                         sb.AppendLine("GO");
                                         string analysis = sb.ToString();
 
-                                        bool isDeleted = await Global.ExcuteSqlCommand(Global.ConnectionString.ConnectionString, analysis);
+                                        bool isDeleted = await Global.ExecuteSqlCommand(Global.ConnectionString.ConnectionString, analysis);
                                         progress = (currentProgress++ / (archive.Entries.Count * 2d)) * 100;
                                         AccessControlMain.Current.UpdateLoading($"Removing Previous Data\r\n{Math.Round(progress)}%");
 
@@ -661,7 +661,7 @@ namespace AccessControlUI
                                                 command = await reader.ReadToEndAsync();
                                             }
 
-                                            errorLog[entry.FullName] = await Global.ExcuteSqlCommand(Global.ConnectionString.ConnectionString, command);
+                                            errorLog[entry.FullName] = await Global.ExecuteSqlCommand(Global.ConnectionString.ConnectionString, command);
                                             progress = (currentProgress++ / (archive.Entries.Count * 2d)) * 100;
                                             AccessControlMain.Current.UpdateLoading($"Restoring\r\n{Math.Round(progress)}%");
                                         }
@@ -736,7 +736,7 @@ namespace AccessControlUI
                             }
                             string analysis = sb.ToString();
                             AccessControlMain.Current.ShowLoading("DELETING DATABASE");
-                            if (await Global.ExcuteSqlCommand(Global.ConnectionString.ConnectionString, analysis))
+                            if (await Global.ExecuteSqlCommand(Global.ConnectionString.ConnectionString, analysis))
                             {
                                 await AccessControlMain.Current.ShowDialogMessageBox("Database Deleted", $"All databases have been removed.\n\rAn application restart is required to continue,  this will continue after this window has closed.", MessageBoxButton.OK);
                                 System.Diagnostics.Process.Start("SlientAppRestart.exe", "-n Soltedex Access Control -e Soltedex Access Control.exe");

@@ -239,8 +239,8 @@ namespace AccessControl.Tests
         public async Task ScriptsRunAndABackupRestoresTheSameRows()
         {
             string connection = Global.ConnectionString.ConnectionString;
-            Assert.True(await Global.ExcuteSqlCommand(connection, "USE [AccessController]\nGO\nSELECT COUNT(*) FROM [dbo].[Area]\nGO\n"));
-            Assert.False(await Global.ExcuteSqlCommand(connection, "USE [AccessController]\nGO\nSELECT * FROM [dbo].[NoSuchTable]\nGO\n"));
+            Assert.True(await Global.ExecuteSqlCommand(connection, "USE [AccessController]\nGO\nSELECT COUNT(*) FROM [dbo].[Area]\nGO\n"));
+            Assert.False(await Global.ExecuteSqlCommand(connection, "USE [AccessController]\nGO\nSELECT * FROM [dbo].[NoSuchTable]\nGO\n"));
 
             AccessControlManager.AddArea("Car Park");
             AccessControlManager.AddArea("Roof's Edge");
@@ -251,9 +251,9 @@ namespace AccessControl.Tests
             Assert.Contains("EventType", backup.Keys);
 
             // The Settings page's restore: delete the table, then replay its script.
-            Assert.True(await Global.ExcuteSqlCommand(connection, "USE [AccessController]\nGO\nDELETE FROM [dbo].[Area]\nGO\n"));
+            Assert.True(await Global.ExecuteSqlCommand(connection, "USE [AccessController]\nGO\nDELETE FROM [dbo].[Area]\nGO\n"));
             Assert.Empty(AccessControlManager.ListAreas());
-            Assert.True(await Global.ExcuteSqlCommand(connection, "USE [AccessController]\nGO\n" + string.Join("\n", backup["Area"]) + "\nGO\n"));
+            Assert.True(await Global.ExecuteSqlCommand(connection, "USE [AccessController]\nGO\n" + string.Join("\n", backup["Area"]) + "\nGO\n"));
 
             List<Area> after = AccessControlManager.ListAreas();
             Assert.Equal(before.Select(a => a.AreaID + a.Description), after.Select(a => a.AreaID + a.Description));

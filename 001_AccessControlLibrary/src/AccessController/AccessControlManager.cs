@@ -50,7 +50,7 @@ namespace AccessControlLibrary.AccessController
         /// </summary>
         internal static async Task<bool> SetConnectionString(string connectionString)
         {
-            if (string.IsNullOrEmpty(connectionString) || string.IsNullOrEmpty(connectionString))
+            if (string.IsNullOrEmpty(connectionString))
                 return false;
             try
             {
@@ -120,10 +120,10 @@ namespace AccessControlLibrary.AccessController
                 // days is added to today's midnight, so callers pass zero or a negative count to
                 // look back; -7 gives the start of the day seven days ago, and a positive value
                 // moves the cutoff into the future.
-                var _day = (DateTime.Now).Date.AddDays(days);
+                var since = DateTime.Now.Date.AddDays(days);
 
-                var alarms = db.AlarmEvents.Where(r => r.Time >= _day).OrderBy(r => r.Time).ToList();
-                var cards = db.CardSwipeEvents.Where(r => r.Time >= _day).OrderBy(r => r.Time).ToList();
+                var alarms = db.AlarmEvents.Where(r => r.Time >= since).OrderBy(r => r.Time).ToList();
+                var cards = db.CardSwipeEvents.Where(r => r.Time >= since).OrderBy(r => r.Time).ToList();
 
                 var amount = alarms.Count + cards.Count;
                 int alarmsCount = 0;
@@ -132,7 +132,7 @@ namespace AccessControlLibrary.AccessController
                 // entry holding exactly one of the two events; both queries are ordered by Time.
                 for (int i = 0; i < amount; i++)
                 {
-                    RecentEvents removed = new RecentEvents();
+                    RecentEvents entry = new RecentEvents();
 
                     // While both lists still have items, the earlier Time wins; on equal times the
                     // swipe event goes first because the comparison is strict.
@@ -140,12 +140,12 @@ namespace AccessControlLibrary.AccessController
                     {
                         if (alarms[alarmsCount].Time < cards[cardsCount].Time)
                         {
-                            removed._AlarmEvent = alarms[alarmsCount];
+                            entry._AlarmEvent = alarms[alarmsCount];
                             alarmsCount++;
                         }
                         else
                         {
-                            removed._CardSwipeEvent = cards[cardsCount];
+                            entry._CardSwipeEvent = cards[cardsCount];
                             cardsCount++;
                         }
                     }
@@ -153,17 +153,17 @@ namespace AccessControlLibrary.AccessController
                     {
                         if (alarmsCount != alarms.Count)
                         {
-                            removed._AlarmEvent = alarms[alarmsCount];
+                            entry._AlarmEvent = alarms[alarmsCount];
                             alarmsCount++;
                         }
                         else
                         {
-                            removed._CardSwipeEvent = cards[cardsCount];
+                            entry._CardSwipeEvent = cards[cardsCount];
                             cardsCount++;
                         }
                     }
 
-                    list.Add(removed);
+                    list.Add(entry);
                 }
 
                 db.Connection.Close();
@@ -244,9 +244,9 @@ namespace AccessControlLibrary.AccessController
         public static List<CardSwipeEvent> ListCardSwipeEventsByDays(int days)
         {
             var db = new DynamicAccessControlDataClassesDataContext();
-            var _day = (DateTime.Now).Date.AddDays(days);
+            var since = DateTime.Now.Date.AddDays(days);
 
-            var list = db.CardSwipeEvents.Where(r => r.Time >= _day).ToList();
+            var list = db.CardSwipeEvents.Where(r => r.Time >= since).ToList();
             db.Connection.Close();
             return list;
         }
@@ -316,9 +316,9 @@ namespace AccessControlLibrary.AccessController
         public static List<AlarmEvent> ListAlarmEventsByDays(int days)
         {
             var db = new DynamicAccessControlDataClassesDataContext();
-            var _day = (DateTime.Now).Date.AddDays(days);
+            var since = DateTime.Now.Date.AddDays(days);
 
-            var list = db.AlarmEvents.Where(r => r.Time >= _day).ToList();
+            var list = db.AlarmEvents.Where(r => r.Time >= since).ToList();
             db.Connection.Close();
             return list;
         }
@@ -754,7 +754,7 @@ namespace AccessControlLibrary.AccessController
                     AntiPassBack = false,
                     ControllerID = controllerId,
                     DoorID = doorId,
-                    Enabled = index == 0 ? true : false,
+                    Enabled = index == 0,
                     StartTime = index == 0 ? new TimeSpan(0, 0, 0) : new TimeSpan(12, 0, 0),
                     EndTime = new TimeSpan(23, 59, 0),
                     VerificationMode = 1,
@@ -964,7 +964,7 @@ namespace AccessControlLibrary.AccessController
             {
                 // A second context is used for the user lookup; null is returned when no card has
                 // this number.
-                return ((new DynamicAccessControlDataClassesDataContext()).UserAccesses.FirstOrDefault(x => x.UserID == card.UserID));
+                return (new DynamicAccessControlDataClassesDataContext()).UserAccesses.FirstOrDefault(x => x.UserID == card.UserID);
             }
 
             return null;
@@ -1341,14 +1341,14 @@ namespace AccessControlLibrary.AccessController
         /// </summary>
         public static async Task<List<CardsToProgram>> CardProgramAsync()
         {
-            List<CardsToProgram> ListCards = new List<CardsToProgram>();
+            List<CardsToProgram> cards = new List<CardsToProgram>();
 
             await Task.Run(() =>
             {
-                ListCards = CardProgram();
+                cards = CardProgram();
             });
 
-            return ListCards;
+            return cards;
         }
         #endregion Card Programming
     }
