@@ -427,11 +427,11 @@ namespace AccessControlUI
             loadingControl.Visibility = Visibility.Visible;
             lblImgDbCompression.Visibility = Visibility.Collapsed;
             loadingControl.Start();
-            string intSpaceSaved = await CardAccessUserControl.Current.CompressDbImages();
+            string spaceSaved = await CardAccessUserControl.Current.CompressDbImages();
             loadingControl.Stop();
             loadingControl.Visibility = Visibility.Hidden;
             lblImgDbCompression.Visibility = Visibility.Visible;
-            this.lblImgDbCompression.Content = intSpaceSaved;
+            this.lblImgDbCompression.Content = spaceSaved;
         }
 
         private async void chkSyncReminder_CheckState(object sender, RoutedEventArgs e)
@@ -579,11 +579,11 @@ namespace AccessControlUI
             if (await AccessControlMain.Current.ShowDialogMessageBox("Database RESTORE", "Would you like to restore the database?", MessageBoxButton.YesNo))
             {
                 var random = new Random();
-                var rngConfimationCode = $"Restore{random.Next(1000, 9999)}";
+                var confirmationCode = $"Restore{random.Next(1000, 9999)}";
 
-                SoltedexTextEntryBoxV2 entryBox = new SoltedexTextEntryBoxV2("WARNING - DATABASE DELETE", "Restoring the database will delete and replace all entries! Are you sure that you want to perform this action?\n\rConfirm by entering this code below\n\r" + rngConfimationCode, isOnTop: true, textEntryNames: new string[] { "Confirmation Code" });
+                SoltedexTextEntryBoxV2 entryBox = new SoltedexTextEntryBoxV2("WARNING - DATABASE DELETE", "Restoring the database will delete and replace all entries! Are you sure that you want to perform this action?\n\rConfirm by entering this code below\n\r" + confirmationCode, isOnTop: true, textEntryNames: new string[] { "Confirmation Code" });
                 entryBox.ShowDialog();
-                if (entryBox.DialogResult.HasValue && entryBox.DialogResult.Value && entryBox.ReturnedTextEntryValues["Confirmation Code"] == rngConfimationCode)
+                if (entryBox.DialogResult.HasValue && entryBox.DialogResult.Value && entryBox.ReturnedTextEntryValues["Confirmation Code"] == confirmationCode)
                 {
                     Dictionary<string, bool> errorLog = new Dictionary<string, bool>();
                     System.Windows.Forms.OpenFileDialog dlg = new System.Windows.Forms.OpenFileDialog
@@ -704,13 +704,13 @@ namespace AccessControlUI
             if (await AccessControlMain.Current.ShowDialogMessageBox("Database DELETE", "Would you like to delete the database?", MessageBoxButton.YesNo))
             {
                 var random = new Random();
-                var rngConfimationCode = $"Delete{random.Next(1000, 9999)}";
+                var confirmationCode = $"Delete{random.Next(1000, 9999)}";
 
-                SoltedexTextEntryBoxV2 entryBox = new SoltedexTextEntryBoxV2("WARNING - DATABASE DELETE", "THIS WILL DELETE ALL DATA! Are you sure that you want to perform this action?\n\rConfirm by entering this code below\n\r" + rngConfimationCode,isOnTop : true, textEntryNames: new string[] { "Confirmation Code" });
+                SoltedexTextEntryBoxV2 entryBox = new SoltedexTextEntryBoxV2("WARNING - DATABASE DELETE", "THIS WILL DELETE ALL DATA! Are you sure that you want to perform this action?\n\rConfirm by entering this code below\n\r" + confirmationCode,isOnTop : true, textEntryNames: new string[] { "Confirmation Code" });
                 entryBox.ShowDialog();
                 if (entryBox.DialogResult.HasValue)
                 {
-                    if (entryBox.DialogResult.Value && entryBox.ReturnedTextEntryValues["Confirmation Code"] == rngConfimationCode)
+                    if (entryBox.DialogResult.Value && entryBox.ReturnedTextEntryValues["Confirmation Code"] == confirmationCode)
                     {
                         try
                         {

@@ -64,7 +64,7 @@ namespace AccessControlUI
             toolTipGrid.Visibility = Visibility.Visible;
             AccessControlMain.Current.ShowLoading();
             // Logins of type User see the ticks but cannot change them.
-            tvDoorsZones.IsHitTestVisible = AccessControlStoredVariables.UserLogin == AuthUser.User ? false : true;
+            tvDoorsZones.IsHitTestVisible = AccessControlStoredVariables.UserLogin != AuthUser.User;
             LoadGroups();
             tvDoorsZones.Items.Clear();
             DoorAndZones = new List<AllDoorsAndTimeZones>();
@@ -616,7 +616,7 @@ namespace AccessControlUI
                 CheckBox cb = tr.Header as CheckBox;
                 // Ticking a door box cascades down to its zones. A disabled door is unticked
                 // instead.
-                cb.IsChecked = tr.IsEnabled ? true : false;
+                cb.IsChecked = tr.IsEnabled;
             }
         }
 
@@ -678,7 +678,7 @@ namespace AccessControlUI
                 }
                 // Disabled time zones are left unticked. Because of that, the mixed state is shown
                 // when some were unticked before.
-                item.IsChecked = item.IsEnabled ? true : false;
+                item.IsChecked = item.IsEnabled;
             }
 
             if (recheckIfAllParentsChildrenAreTrue.All(x => x == true))
@@ -752,7 +752,7 @@ namespace AccessControlUI
 
             // Edit and Delete are enabled only when the menu opens over a group toggle, not over a
             // category button or empty space.
-            bool _state = menuEditGroup.IsEnabled = menuDeleteGroup.IsEnabled = e.Source is ToggleButton ? true : false;
+            bool _state = menuEditGroup.IsEnabled = menuDeleteGroup.IsEnabled = e.Source is ToggleButton;
 
             if (e.Source is ToggleButton)
             {

@@ -476,7 +476,7 @@ namespace AccessControlUI
 
             // A new DoorAccess is created for a group that has no row for this controller yet.
             // UpdateDoorAccess receives it by group and controller id.
-            if ((_dA == null)) // Creates a new door access if none exists
+            if (_dA == null) // Creates a new door access if none exists
             {
                 _dA = new DoorAccess() { ControllerID = _controllerId, AccessGroupID = selectedAccessGroup.AccessGroupID };
             }
@@ -539,7 +539,7 @@ namespace AccessControlUI
         {
             foreach (TreeViewItem v in (((sender as CheckBox).Parent) as TreeViewItem).Items)
             {
-                (v.Header as CheckBox).IsChecked = v.IsEnabled == true ? true : false;
+                (v.Header as CheckBox).IsChecked = v.IsEnabled;
             }
         }
 
@@ -596,7 +596,7 @@ namespace AccessControlUI
                 {
                     boolList.Add(false);
                 }
-                _checkBoxItem.IsChecked = (_checkBoxItem.IsEnabled == true ? true : false);
+                _checkBoxItem.IsChecked = _checkBoxItem.IsEnabled;
             }
             if (boolList.All(x => x == true))
             {

@@ -93,7 +93,7 @@ namespace AccessControlUI
             }
             catch (Exception ex)
             {
-                new SoltedexMessageBoxV2("Soltedex Access Control", "Start-up Error", string.Format("There was an error loading variables from the database.\r\n {0}", (object)ex.Message), MessageBoxOption.Ok, 0.8).ShowDialog();
+                new SoltedexMessageBoxV2("Soltedex Access Control", "Start-up Error", string.Format("There was an error loading variables from the database.\r\n {0}", ex.Message), MessageBoxOption.Ok, 0.8).ShowDialog();
                 await this.ChangeConnectionString();
             }
             this.splash.SetProgressBar(40, "Loading UI");
@@ -103,7 +103,7 @@ namespace AccessControlUI
             }
             catch (Exception ex)
             {
-                new SoltedexMessageBoxV2("Soltedex Access Control", "Start-up Error", string.Format("There was an error loading the application.\r\n {0}", (object)ex.Message), MessageBoxOption.Ok, 0.8).ShowDialog();
+                new SoltedexMessageBoxV2("Soltedex Access Control", "Start-up Error", string.Format("There was an error loading the application.\r\n {0}", ex.Message), MessageBoxOption.Ok, 0.8).ShowDialog();
                 Current.Shutdown();
             }
             base.OnStartup(e);

@@ -112,7 +112,7 @@ namespace AccessControlUI
         public async Task ApplyFilter(string searchName)
         {
             //Check if the search parameter contains anything to search, if not then show all data
-            if (string.IsNullOrEmpty(searchName) || string.IsNullOrWhiteSpace(searchName))
+            if (string.IsNullOrWhiteSpace(searchName))
             {
                 this.Dispatcher.Invoke(() =>
                 {
@@ -1024,20 +1024,20 @@ namespace AccessControlUI
                 return;
             }
 
-            bool doorNotIntialised = false, elevatorNotInitialised = false;
+            bool doorNotInitialised = false, elevatorNotInitialised = false;
 
             //Check if your trying to sync all controllers (and there are elevators) then check if they're initialised
             if (AccessControlUI.Settings.AppSettings.Config.Controllers.SyncToWhichController == Settings.Controllers.WhichDevice.DoorAndElevatorControllers)
             {
                 // A controller counts as not initialised when its stored connection flag is null
                 // or false. Only controllers in the requested list are counted.
-                doorNotIntialised = AccessControlStoredVariables.DoorControllers.Any(c => (c.isConnected == null || c.isConnected == false) && c.Enabled && controllers.Exists(ci => ci.ControllerID == c.ControllerID));
+                doorNotInitialised = AccessControlStoredVariables.DoorControllers.Any(c => (c.isConnected == null || c.isConnected == false) && c.Enabled && controllers.Exists(ci => ci.ControllerID == c.ControllerID));
                 elevatorNotInitialised = AccessControlStoredVariables.ElevatorControllers.Any(c => (c.isConnected == null || c.isConnected == false) && c.Enabled && elevator_controllers.Exists(ci => ci.ControllerID == c.LiftControllerID));
             }
             //Check for all segregated controllers being initialised
             else if (AccessControlUI.Settings.AppSettings.Config.Controllers.SyncToWhichController == Settings.Controllers.WhichDevice.DoorControllers)
             {
-                doorNotIntialised = AccessControlStoredVariables.DoorControllers.Any(c => (c.isConnected == null || c.isConnected == false) && c.Enabled && controllers.Exists(ci => ci.ControllerID == c.ControllerID));
+                doorNotInitialised = AccessControlStoredVariables.DoorControllers.Any(c => (c.isConnected == null || c.isConnected == false) && c.Enabled && controllers.Exists(ci => ci.ControllerID == c.ControllerID));
             }
             else if (AccessControlUI.Settings.AppSettings.Config.Controllers.SyncToWhichController == Settings.Controllers.WhichDevice.ElevatorControllers)
             {
@@ -1049,7 +1049,7 @@ namespace AccessControlUI
                 return;
             }
 
-            if (doorNotIntialised || elevatorNotInitialised)
+            if (doorNotInitialised || elevatorNotInitialised)
             {
                 if (!await AccessControlMain.Current.ShowDialogMessageBox("Sync Not Ready", "Controllers are still initialising, please wait a few minutes before trying again.\r\n" +
                     "Would you like to continue syncing controllers that are online, click 'Yes' to proceed or 'No' to cancel."

@@ -1060,10 +1060,10 @@ namespace AccessControlUI
         {
             try
             {
-                var _ac = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
-                var _db = AccessControlStoredVariables.DoorControllers.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
+                var socket = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
+                var controller = AccessControlStoredVariables.DoorControllers.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
 
-                if (new ControllerWindow(WindowTypeEnum.Edit, _ac, _db).ShowDialog() == true)
+                if (new ControllerWindow(WindowTypeEnum.Edit, socket, controller).ShowDialog() == true)
                 {
                     LoadControllers(true);
                     await InitialiseControllers();
@@ -1165,7 +1165,7 @@ namespace AccessControlUI
             if (AccessControlStoredVariables.UserLogin == AuthUser.User)
                 e.Handled = true;
             else
-                menuEditArea.IsEnabled = menuDeleteArea.IsEnabled = lbArea.SelectedIndex <= 0 ? false : true;
+                menuEditArea.IsEnabled = menuDeleteArea.IsEnabled = lbArea.SelectedIndex > 0;
         }
 
         /// <summary>
@@ -1625,14 +1625,14 @@ namespace AccessControlUI
                                                                                                                   (byte)zones[i].TimeZoneIndex,
                                                                                                                   zones[i].StartTime,
                                                                                                                   zones[i].EndTime,
-                                                                                                                  (zones[i].SelectedDays & 0x02) == 0x02 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x04) == 0x04 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x08) == 0x08 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x10) == 0x10 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x20) == 0x20 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x40) == 0x40 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x01) == 0x01 ? true : false,
-                                                                                                                  (zones[i].SelectedDays & 0x80) == 0x80 ? true : false,
+                                                                                                                  (zones[i].SelectedDays & 0x02) == 0x02,
+                                                                                                                  (zones[i].SelectedDays & 0x04) == 0x04,
+                                                                                                                  (zones[i].SelectedDays & 0x08) == 0x08,
+                                                                                                                  (zones[i].SelectedDays & 0x10) == 0x10,
+                                                                                                                  (zones[i].SelectedDays & 0x20) == 0x20,
+                                                                                                                  (zones[i].SelectedDays & 0x40) == 0x40,
+                                                                                                                  (zones[i].SelectedDays & 0x01) == 0x01,
+                                                                                                                  (zones[i].SelectedDays & 0x80) == 0x80,
                                                                                                                   (VerificationMode)zones[i].VerificationMode,
                                                                                                                   zones[i].AntiPassBack,
                                                                                                                   zones[i].ValidDate.Date));
@@ -1859,8 +1859,8 @@ namespace AccessControlUI
         /// </summary>
         private void menuCardSync_Click(object sender, RoutedEventArgs e)
         {
-            var AC = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(c => c.ControllerID == (selectedRow.Item as Controller).ControllerID);
-            CardAccessUserControl.Current.SyncCardsToPickedControllers(new List<AccessControlSocket>() { AC }, new List<AccessControlSocket>());
+            var socket = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(c => c.ControllerID == (selectedRow.Item as Controller).ControllerID);
+            CardAccessUserControl.Current.SyncCardsToPickedControllers(new List<AccessControlSocket>() { socket }, new List<AccessControlSocket>());
         }
 
         private void ExpDoors_Collapsed(object sender, RoutedEventArgs e)

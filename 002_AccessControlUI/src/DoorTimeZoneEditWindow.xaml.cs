@@ -76,10 +76,10 @@ namespace AccessControlUI
             // This relies on the description list following the same order as the enum values.
             // Position j in one list must mean position j in the other. If nothing matches, the
             // first mode is selected.
-            var test = Helpers.GetDescriptions(typeof(VerificationMode));
+            var descriptions = Helpers.GetDescriptions(typeof(VerificationMode));
             int j = 0;
             int verificationTypePos = 0;
-            foreach (var item in test)
+            foreach (var item in descriptions)
             {
                 if (verificationModeStruct == verificationModes.ElementAt(j))
                 {

@@ -89,7 +89,7 @@ namespace AccessControlUI
             var verificationModes = Enum.GetValues(typeof(VerificationMode)).Cast<VerificationMode>();
 
 
-            var test2 = Helpers.GetDescriptions(typeof(VerificationMode));
+            var descriptions = Helpers.GetDescriptions(typeof(VerificationMode));
             for (int i = 0; i < zones.Count; i++)
             {
                 int j = 0;
@@ -97,7 +97,7 @@ namespace AccessControlUI
                 var verificationModeStruct = (VerificationMode)zones[i].VerificationMode;
                 // The loop stops at the first enum value equal to the stored mode. If no value
                 // matches, the first description is shown.
-                foreach (var item in test2)
+                foreach (var item in descriptions)
                 {
                     if (verificationModeStruct == verificationModes.ElementAt(j))
                     {
@@ -116,17 +116,17 @@ namespace AccessControlUI
                     Enabled = zones[i].Enabled,
                     StartTime = zones[i].StartTime,
                     EndTime = zones[i].EndTime,
-                    Sunday = (zones[i].SelectedDays & 0x1) == 0x1 ? true : false,
-                    Monday = (zones[i].SelectedDays & 0x2) == 0x2 ? true : false,
-                    Tuesday = (zones[i].SelectedDays & 0x4) == 0x4 ? true : false,
-                    Wednesday = (zones[i].SelectedDays & 0x8) == 0x8 ? true : false,
-                    Thursday = (zones[i].SelectedDays & 0x10) == 0x10 ? true : false,
-                    Friday = (zones[i].SelectedDays & 0x20) == 0x20 ? true : false,
-                    Saturday = (zones[i].SelectedDays & 0x40) == 0x40 ? true : false,
-                    Holiday = (zones[i].SelectedDays & 0x80) == 0x80 ? true : false,
+                    Sunday = (zones[i].SelectedDays & 0x1) == 0x1,
+                    Monday = (zones[i].SelectedDays & 0x2) == 0x2,
+                    Tuesday = (zones[i].SelectedDays & 0x4) == 0x4,
+                    Wednesday = (zones[i].SelectedDays & 0x8) == 0x8,
+                    Thursday = (zones[i].SelectedDays & 0x10) == 0x10,
+                    Friday = (zones[i].SelectedDays & 0x20) == 0x20,
+                    Saturday = (zones[i].SelectedDays & 0x40) == 0x40,
+                    Holiday = (zones[i].SelectedDays & 0x80) == 0x80,
                     Expiry = zones[i].ValidDate.Date,
                     VerificationTypeRaw = zones[i].VerificationMode,
-                    VerificationType = test2.ElementAt(verificationTypePos),
+                    VerificationType = descriptions.ElementAt(verificationTypePos),
                     AntiPassBack = zones[i].AntiPassBack
                 });
             }

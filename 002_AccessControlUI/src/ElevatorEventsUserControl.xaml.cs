@@ -162,7 +162,7 @@ namespace AccessControlUI
                 // controller shows its raw ID, and an unknown event type shows "event N" with four
                 // zero colour bytes.
                 var floor = AccessControlStoredVariables.Floors.Find(x => x.LiftControllerID == ElevatorEvents[i].LiftControllerID && x.FloorNumber == ElevatorEvents[i].FloorID);
-                var lifterController = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == ElevatorEvents[i].LiftControllerID);
+                var liftController = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == ElevatorEvents[i].LiftControllerID);
 
                 // grab the current event stipulated in the event entry
                 EventType evt = AccessControlStoredVariables.EventsLookup.Find(x => x.EventID == ElevatorEvents[i].EventID);
@@ -180,7 +180,7 @@ namespace AccessControlUI
                 // create a new object
                 ElevatorEventsDesc.Add(new ElevatorEventDescription
                 {
-                    Controller = lifterController != null ? lifterController.Description : ElevatorEvents[i].LiftControllerID.ToString(),
+                    Controller = liftController != null ? liftController.Description : ElevatorEvents[i].LiftControllerID.ToString(),
                     Event = evt != null ? evt.Description : string.Format("event {0}", ElevatorEvents[i].EventID),
                     Floor = floor != null ? floor.Description : "",
                     Time = ElevatorEvents[i].Time,

@@ -47,18 +47,18 @@ namespace AccessControlUI
 
 
                     // The door access group is found by the lift group's AccessGroupID and then
-                    // its user category; if either is missing the combos stay blank.
-                    var cat = AccessControlStoredVariables.DoorAccessGroups.FirstOrDefault(x => x.AccessGroupID == group.AccessGroupID);
+                    // its userCategory category; if either is missing the combos stay blank.
+                    var accessGroup = AccessControlStoredVariables.DoorAccessGroups.FirstOrDefault(x => x.AccessGroupID == group.AccessGroupID);
 
-                    if (cat != null)
+                    if (accessGroup != null)
                     {
-                        var user = AccessControlStoredVariables.UserCategories.FirstOrDefault(x => x.UserCategoryID == cat.UserCategoryID);
-                        if (user != null)
+                        var userCategory = AccessControlStoredVariables.UserCategories.FirstOrDefault(x => x.UserCategoryID == accessGroup.UserCategoryID);
+                        if (userCategory != null)
                         {
                             // Setting Text selects the matching item, which raises
                             // SelectionChanged and refills the access list before its Text is set.
-                            cbUserCategory.Text = user.Category;
-                            cbAccessCategory.Text = cat.Group;
+                            cbUserCategory.Text = userCategory.Category;
+                            cbAccessCategory.Text = accessGroup.Group;
                         }
                     }
 

@@ -81,16 +81,16 @@ namespace AccessControlUI
             var verificationType = (VerificationMode)organisedTimeZone.VerificationTypeRaw;
             IEnumerable<VerificationMode> enums = Enum.GetValues(typeof(VerificationMode)).Cast<VerificationMode>();
             IEnumerable<string> descriptions = Helpers.GetDescriptions(typeof(VerificationMode));
-            int j1 = 0;
+            int position = 0;
             int index = 0;
             foreach (var description in descriptions)
             {
-                if (verificationType == enums.ElementAt(j1))
+                if (verificationType == enums.ElementAt(position))
                 {
-                    index = j1;
+                    index = position;
                 }
                 cbVerification.Items.Add(description);
-                j1++;
+                position++;
             }
 
             // Setting SelectedIndex raises SelectionChanged, which keeps the matching enum value
@@ -103,14 +103,14 @@ namespace AccessControlUI
             // Day bitmask: Sunday=1, Monday=2, Tuesday=4, Wednesday=8, Thursday=16, Friday=32,
             // Saturday=64, Holiday=128. Monday to Friday gives 2+4+8+16+32 = 62.
             int selectedDays = 0;
-            selectedDays += cbSunday.IsChecked.Value ? 1 : 0;
-            selectedDays += cbMonday.IsChecked.Value ? 2 : 0;
-            selectedDays += cbTuesday.IsChecked.Value ? 4 : 0;
-            selectedDays += cbWednesday.IsChecked.Value ? 8 : 0;
-            selectedDays += cbThursday.IsChecked.Value ? 16 : 0;
-            selectedDays += cbFriday.IsChecked.Value ? 32 : 0;
-            selectedDays += cbSaturday.IsChecked.Value ? 64 : 0;
-            selectedDays += cbHoliday.IsChecked.Value ? 128 : 0;
+            selectedDays += cbSunday.IsChecked.Value ? TimeZone.SelectedDay.Sunday : 0;
+            selectedDays += cbMonday.IsChecked.Value ? TimeZone.SelectedDay.Monday : 0;
+            selectedDays += cbTuesday.IsChecked.Value ? TimeZone.SelectedDay.Tuesday : 0;
+            selectedDays += cbWednesday.IsChecked.Value ? TimeZone.SelectedDay.Wednesday : 0;
+            selectedDays += cbThursday.IsChecked.Value ? TimeZone.SelectedDay.Thursday : 0;
+            selectedDays += cbFriday.IsChecked.Value ? TimeZone.SelectedDay.Friday : 0;
+            selectedDays += cbSaturday.IsChecked.Value ? TimeZone.SelectedDay.Saturday : 0;
+            selectedDays += cbHoliday.IsChecked.Value ? TimeZone.SelectedDay.Holiday : 0;
 
             timeZone.SelectedDays = selectedDays;
             // The verification mode is the one the selection handler kept.

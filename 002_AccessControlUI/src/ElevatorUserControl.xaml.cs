@@ -192,9 +192,9 @@ namespace AccessControlUI
                     // re-initialise the controller time
                     AccessControlStoredVariables.ElevatorControllers[i].ControllerTime = null;
                     // split ipaddress string into parts
-                    var ipaddresParts = AccessControlStoredVariables.ElevatorControllers[i].IpAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                    var ipAddressParts = AccessControlStoredVariables.ElevatorControllers[i].IpAddress.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                     // parse ip address
-                    var ipe = new IPEndPoint(new IPAddress(new byte[] { Convert.ToByte(ipaddresParts[0]), Convert.ToByte(ipaddresParts[1]), Convert.ToByte(ipaddresParts[2]), Convert.ToByte(ipaddresParts[3]) }), AccessControlStoredVariables.ElevatorControllers[i].Port);
+                    var ipe = new IPEndPoint(new IPAddress(new byte[] { Convert.ToByte(ipAddressParts[0]), Convert.ToByte(ipAddressParts[1]), Convert.ToByte(ipAddressParts[2]), Convert.ToByte(ipAddressParts[3]) }), AccessControlStoredVariables.ElevatorControllers[i].Port);
                     // store controller to access controllers list
                     AccessControlStoredVariables.IElevatorControllers.Add(new IxviLio.AccessControlSocket(ipe.Address.ToString(), ipe.Port, ControllerTypeEnum.Elevator, false, AccessControlStoredVariables.ElevatorControllers[i].LiftControllerID));
                     // The socket was just appended, so Last() is the socket for controller i.
@@ -656,14 +656,14 @@ namespace AccessControlUI
                 {
                     try
                     {
-                        var ilc = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == AccessControlStoredVariables.Floors[i].LiftControllerID);
-                        if (ilc != null)
+                        var socket = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == AccessControlStoredVariables.Floors[i].LiftControllerID);
+                        if (socket != null)
                         {
                             // Enabled controller
-                            var lc = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == ilc.ControllerID);
-                            if (lc != null)
+                            var liftController = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == socket.ControllerID);
+                            if (liftController != null)
                             {
-                                FloorUserControl floorControl = new FloorUserControl(AccessControlStoredVariables.Floors[i], ilc);
+                                FloorUserControl floorControl = new FloorUserControl(AccessControlStoredVariables.Floors[i], socket);
                                 if (AccessControlStoredVariables.Floors[i].Active)
                                 {
                                     listFloors.Add(floorControl);
@@ -673,7 +673,7 @@ namespace AccessControlUI
 
                                     if (floorControl.Floor.Active)
                                     {
-                                        if (lc.Enabled && lc.isConnected == true)
+                                        if (liftController.Enabled && liftController.isConnected == true)
                                         {
                                             floorControl.Opacity = 1.0;
                                         }
@@ -877,11 +877,11 @@ namespace AccessControlUI
         private void TimeZones_Click(object sender, RoutedEventArgs e)
         {
             var lift = selectedRow.Item as LiftController;
-            var lifSocket = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == lift.LiftControllerID);
+            var liftSocket = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == lift.LiftControllerID);
             if (lift != null)
             {
-                ElevatorTimeZoneWindow viewModel = new ElevatorTimeZoneWindow(lifSocket);
-                viewModel.ShowDialog();
+                ElevatorTimeZoneWindow timeZoneWindow = new ElevatorTimeZoneWindow(liftSocket);
+                timeZoneWindow.ShowDialog();
             }
         }
 
@@ -1046,14 +1046,14 @@ namespace AccessControlUI
                     await _elevatorController.SendInstructionWithResponse(ScheduleControl.AddElevatorAccessSchedule((byte)zones[j].TimeZoneIndex,
                                                 zones[j].StartTime, // start time
                                                 zones[j].EndTime, // end time
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Monday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Monday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Tuesday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Tuesday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Wednesday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Wednesday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Thursday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Thursday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Friday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Friday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Saturday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Saturday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Sunday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Sunday) ? true : false,
-                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Holiday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Holiday) ? true : false,
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Monday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Monday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Tuesday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Tuesday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Wednesday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Wednesday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Thursday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Thursday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Friday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Friday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Saturday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Saturday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Sunday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Sunday),
+                                                ((zones[j].SelectedDays & AccessControlLibrary.LiftController.TimeZone.SelectedDay.Holiday) == AccessControlLibrary.LiftController.TimeZone.SelectedDay.Holiday),
                                                 (VerificationMode)zones[j].VerificationMode,
                                                 zones[j].ValidDate.Date,
                                                 (byte)zones[j].Group));

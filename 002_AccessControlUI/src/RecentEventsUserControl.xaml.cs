@@ -39,7 +39,7 @@ namespace AccessControlUI
 
         private List<EventDescription> _visibleEvents = new List<EventDescription>();
 
-        private List<int> EventSurpression = new List<int>();
+        private List<int> EventSuppression = new List<int>();
 
         private DataGridRow selectedRow;
         private int scrollTimeOutCount = 60;
@@ -156,11 +156,11 @@ namespace AccessControlUI
         {
             // The picker sends the full set to hide, so the old set is replaced rather than
             // merged.
-            EventSurpression.Clear();
+            EventSuppression.Clear();
 
             foreach (var ev in e)
             {
-                EventSurpression.Add(ev);
+                EventSuppression.Add(ev);
             }
 
             DisplayEvents();
@@ -746,7 +746,7 @@ namespace AccessControlUI
                 foreach (var _event in RecentEventsDesc)
                 {
                     //Remove Event Based on preferences;
-                    if (!EventSurpression.Contains(_event.EventID))
+                    if (!EventSuppression.Contains(_event.EventID))
                     {
                         _visibleEvents.Add(_event);
                     }

@@ -15,7 +15,7 @@ namespace AccessControlUI.Settings
     /// </summary>
     public static class AppSettings
     {
-        private static string m_sConfigFileName = string.Format("AppSettings.orcsettings");
+        private static string m_sConfigFileName = "AppSettings.orcsettings";
         private static AppConfig m_oConfig = new AppConfig();
         internal static bool IsSaving = false;
 		public static AppConfig Config { get => m_oConfig; set => m_oConfig = value; }
@@ -30,7 +30,7 @@ namespace AccessControlUI.Settings
         public static async Task Save(string fileName = null)
         {
             // Null, empty or whitespace-only names fall back to the default file name.
-            if (string.IsNullOrEmpty(fileName) || string.IsNullOrWhiteSpace(fileName)) fileName = m_sConfigFileName;
+            if (string.IsNullOrWhiteSpace(fileName)) fileName = m_sConfigFileName;
 
             try
             {
