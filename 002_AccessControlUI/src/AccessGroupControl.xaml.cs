@@ -189,7 +189,7 @@ namespace AccessControlUI
                 }
             }
             var parentbtn = ((sender as ToggleButton).Parent as TreeViewItem).Header as Button;
-            object parentcontent = (parentbtn).Content;
+            object parentcontent = parentbtn.Content;
             lblAccessGroupSelection.Content = string.Format("{0} / {1}", (parentcontent as TextBlock).Text, ((sender as ToggleButton).Content as TextBlock).Text);
             (sender as ToggleButton).IsChecked = true;
             // selectedAccessGroup drives both the tree and every save. It changes only on a left

@@ -248,7 +248,7 @@ namespace AccessControlUI
                         };
 
                         var _controller = AccessControlStoredVariables.DoorControllers.FirstOrDefault(c => c.ControllerID == _doorZonelist[doorIndex].Door.ControllerID);
-                        var _dA = DoorAccess.Find(x => x.ControllerID == _doorZonelist[doorIndex].Door.ControllerID && x.AccessGroupID == selectedAccessGroup.AccessGroupID);
+                        var _doorAccess = DoorAccess.Find(x => x.ControllerID == _doorZonelist[doorIndex].Door.ControllerID && x.AccessGroupID == selectedAccessGroup.AccessGroupID);
 
                         bool[] bits = new bool[0];
 
@@ -257,7 +257,7 @@ namespace AccessControlUI
                             // Four-door controllers: the byte at DoorNumber - 1 holds this door's
                             // eight time window bits. With no stored level, the door reads as all
                             // unticked.
-                            var bitArraySource = new BitArray(_dA != null && _dA.AccessLevel != null ? new byte[] { _dA.AccessLevel.ToArray()[((_doorZonelist[doorIndex].Door).DoorNumber - 1)] } : new byte[] { 0 })
+                            var bitArraySource = new BitArray(_doorAccess != null && _doorAccess.AccessLevel != null ? new byte[] { _doorAccess.AccessLevel.ToArray()[((_doorZonelist[doorIndex].Door).DoorNumber - 1)] } : new byte[] { 0 })
                             {
                                 Length = ((8) / (1))
                             };
@@ -269,7 +269,7 @@ namespace AccessControlUI
                             // Other controllers: the two bytes at (DoorNumber - 1) * 2 and the
                             // next one hold this door's 16 bits. For door 2, that is bytes 2 and
                             // 3.
-                            var bitArraySource = new BitArray(_dA != null && _dA.AccessLevel != null ? new byte[] { _dA.AccessLevel.ToArray()[((_doorZonelist[doorIndex].Door).DoorNumber - 1) * 2], _dA.AccessLevel.ToArray()[((_doorZonelist[doorIndex].Door).DoorNumber - 1) * 2 + 1] } : new byte[] { 0, 0 })
+                            var bitArraySource = new BitArray(_doorAccess != null && _doorAccess.AccessLevel != null ? new byte[] { _doorAccess.AccessLevel.ToArray()[((_doorZonelist[doorIndex].Door).DoorNumber - 1) * 2], _doorAccess.AccessLevel.ToArray()[((_doorZonelist[doorIndex].Door).DoorNumber - 1) * 2 + 1] } : new byte[] { 0, 0 })
                             {
                                 Length = ((16) / (1))
                             };
@@ -469,22 +469,22 @@ namespace AccessControlUI
             // The current row is read again from the database before each change, so only this one
             // bit changes and the other doors and zones on the same controller keep their stored
             // values.
-            DoorAccess _dA = AccessControlManager.ListDoorAccessByGroupAndController(selectedAccessGroup.AccessGroupID, _controllerId);
+            DoorAccess doorAccess = AccessControlManager.ListDoorAccessByGroupAndController(selectedAccessGroup.AccessGroupID, _controllerId);
             var _controller = AccessControlStoredVariables.DoorControllers.FirstOrDefault(c => c.ControllerID == _controllerId);
             List<AllDoorsAndTimeZones> _doorZonelist = DoorAndZones.FindAll(x => x.Door.ControllerID == _controllerId);
 
 
             // A new DoorAccess is created for a group that has no row for this controller yet.
             // UpdateDoorAccess receives it by group and controller id.
-            if (_dA == null) // Creates a new door access if none exists
+            if (doorAccess == null) // Creates a new door access if none exists
             {
-                _dA = new DoorAccess() { ControllerID = _controllerId, AccessGroupID = selectedAccessGroup.AccessGroupID };
+                doorAccess = new DoorAccess() { ControllerID = _controllerId, AccessGroupID = selectedAccessGroup.AccessGroupID };
             }
 
             byte[] bytes;
-            if (_dA.AccessLevel != null) // retrieves the current accesslevel
+            if (doorAccess.AccessLevel != null) // retrieves the current accesslevel
             {
-                bytes = _dA.AccessLevel.ToArray();
+                bytes = doorAccess.AccessLevel.ToArray();
             }
             else
             {
@@ -494,7 +494,7 @@ namespace AccessControlUI
             }
 
             int nextDoorSpot = 0;
-            int _tempTZI = ((sender.Tag as TimeZone).TimeZoneIndex - 1);
+            int timezone = (sender.Tag as TimeZone).TimeZoneIndex - 1;
 
             // Controllers that do not have four doors use 16 bits, two bytes, per door. For
             // example, door 2 with time zone index 5 gives bit 4 + 1*16 = 20, which is bit 4 of
@@ -503,9 +503,9 @@ namespace AccessControlUI
             {
                 nextDoorSpot = (_doorZonelist.Find(x => x.Door.DoorID == (sender.Tag as TimeZone).DoorID).Door.DoorNumber - 1);
                 BitArray myBitArray = new BitArray(bytes);
-                myBitArray.Set(_tempTZI + (nextDoorSpot * 16), sender.IsChecked.Value);
+                myBitArray.Set(timezone + (nextDoorSpot * 16), sender.IsChecked.Value);
                 myBitArray.CopyTo(bytes, 0);
-                _dA.AccessLevel = bytes;
+                doorAccess.AccessLevel = bytes;
             }
             else
             {
@@ -513,11 +513,11 @@ namespace AccessControlUI
                 // that LoadAreasAndDoors reads back.
                 nextDoorSpot = (_doorZonelist.Find(x => x.Door.DoorID == (sender.Tag as TimeZone).DoorID).Door.DoorNumber - 1);
                 BitArray myBitArray = new BitArray(bytes);
-                myBitArray.Set(_tempTZI + (nextDoorSpot * 8), sender.IsChecked.Value);
+                myBitArray.Set(timezone + (nextDoorSpot * 8), sender.IsChecked.Value);
                 myBitArray.CopyTo(bytes, 0);
-                _dA.AccessLevel = bytes;
+                doorAccess.AccessLevel = bytes;
             }
-            AccessControlManager.UpdateDoorAccess(_dA.AccessGroupID, _dA.ControllerID, _dA.AccessLevel);
+            AccessControlManager.UpdateDoorAccess(doorAccess.AccessGroupID, doorAccess.ControllerID, doorAccess.AccessLevel);
         }
         /// <summary>
         /// Unticking an area unticks every door under it, which in turn unticks and saves their
@@ -678,10 +678,10 @@ namespace AccessControlUI
         /// </summary>
         private void UserControl_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            var userCDifference = this.ActualHeight - AccessControlStoredVariables.MaxDockSize;
-            if (userCDifference > 0)
+            var maxHeight = this.ActualHeight - AccessControlStoredVariables.MaxDockSize;
+            if (maxHeight > 0)
             {
-                lbAccessGroup.MaxHeight = userCDifference;
+                lbAccessGroup.MaxHeight = maxHeight;
             }
         }
 
