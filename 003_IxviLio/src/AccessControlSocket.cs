@@ -116,7 +116,7 @@ namespace IxviLio
                // A link counts as up only while the socket polls as open and fewer than 8 timer
                // ticks have passed without a verified frame. The counter is capped at 10 and is
                // reset to 0 by any verified frame.
-               return IsSocketConnected(Socket) && _dataReceived < 8;
+               return IsSocketConnected(Socket) && _ticksSinceData < 8;
             }
         }
 
@@ -163,9 +163,9 @@ namespace IxviLio
         /// therefore reads as connected to IsConnected, if the socket is up, until the counter
         /// passes 7.
         /// </summary>
-        int _dataReceived = 5;
+        int _ticksSinceData = 5;
 
-        bool _isWaitingToRecieve = false;
+        bool _isWaitingToReceive = false;
 
         public AccessControlSocket() { }
 
@@ -175,14 +175,14 @@ namespace IxviLio
             this.ControllerID = controllerId;
             this.ControllerAddress = controllerAddress;
 
-            IPAddress Addr;
-            if (System.Net.IPAddress.TryParse(ip, out Addr))
+            IPAddress address;
+            if (System.Net.IPAddress.TryParse(ip, out address))
             {
                 this.DeviceType = type;
 
                 try
                 {
-                    this.EndPoint = new IPEndPoint(Addr, port);
+                    this.EndPoint = new IPEndPoint(address, port);
                 }
                 catch (Exception ex)
                 {
@@ -203,7 +203,7 @@ namespace IxviLio
         {
             // The cleanup steps are wrapped in separate try blocks, so a failure in one does not
             // skip the socket close.
-            _isWaitingToRecieve = false;
+            _isWaitingToReceive = false;
 
             try
             {
@@ -354,7 +354,7 @@ namespace IxviLio
                     {
                         this.ConnectionStatus = ConnectionStateEnum.Disabled;
                         this.OnControllerTimedOut(new TimeOutResponse(this.ControllerID, this.ConnectionStatus));
-                        this._dataReceived = 5;
+                        this._ticksSinceData = 5;
                         return;
                     }
 
@@ -376,9 +376,9 @@ namespace IxviLio
                     {
                         // Bytes are waiting while a receive is still outstanding. A fixed 0x56
                         // frame is sent and the receive is reset, so reading starts again.
-                        if (this.Socket?.Available > 0 && this._isWaitingToRecieve)
+                        if (this.Socket?.Available > 0 && this._isWaitingToReceive)
                         {
-                            this._isWaitingToRecieve = false;
+                            this._isWaitingToReceive = false;
                             try
                             {
                                 var payload = new byte[] { 0x02, 0x00, 0x56, 0x00, 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x03 };
@@ -394,16 +394,16 @@ namespace IxviLio
                     // The controller has been silent for more than 5 ticks while the socket still
                     // looks open, roughly 2 minutes at 20 s each, so the link is forced to
                     // reconnect.
-                    if (this._dataReceived > 5 && this.IsConnected)
+                    if (this._ticksSinceData > 5 && this.IsConnected)
                     {
                         this.Disconnect();
 
                         await Task.Delay(5000);
                         await Connect();
                     }
-                    else if (this._dataReceived < 10)
+                    else if (this._ticksSinceData < 10)
                     {
-                        this._dataReceived++;
+                        this._ticksSinceData++;
                     }
                 }
                 catch (Exception)
@@ -493,7 +493,7 @@ namespace IxviLio
                     {
                         // Complete the connection. 
                         client?.EndConnect(ar);
-                        this._isWaitingToRecieve = false;
+                        this._isWaitingToReceive = false;
 
                         Logging.Log(string.Format("{0} - Connected", client.RemoteEndPoint), Logging.LoggingLevel.Info);
                     }
@@ -543,7 +543,7 @@ namespace IxviLio
                     {
                         if (socket.Connected)
                         {
-                            this._dataReceived = 0;
+                            this._ticksSinceData = 0;
                             this.Socket = socket;
                             this.Receive();
                             return;
@@ -555,7 +555,7 @@ namespace IxviLio
                             // is closed.
                             if (socket?.Available > 0)
                             {
-                                this._dataReceived = 0;
+                                this._ticksSinceData = 0;
                                 this.Socket = socket;
                                 this.Receive();
                             }
@@ -588,7 +588,7 @@ namespace IxviLio
         {
             try
             {
-                this._isWaitingToRecieve = false;
+                this._isWaitingToReceive = false;
                 // The start of a frame cut off on this link is not joined to the next link's data.
                 this.pendingBytes.Clear();
 
@@ -809,16 +809,16 @@ namespace IxviLio
                         // Replies are matched by command byte and, for door controllers, door byte
                         // from the request header. The tracking byte and address are passed in but
                         // not used in the match.
-                        int resFrmInd = await ResponseFrame((TimeSpan)timeout, (Instruction.InstructionLookup)cmd.Request[2], cmd.Request[1], this.ControllerAddress, cmd.Request[4]);
+                        int responseIndex = await ResponseFrame((TimeSpan)timeout, (Instruction.InstructionLookup)cmd.Request[2], cmd.Request[1], this.ControllerAddress, cmd.Request[4]);
 
-                        if (resFrmInd > -1)
+                        if (responseIndex > -1)
                         {
                             // The matched frame is removed from the shared list, so each reply is
                             // handed to only one waiting command.
                             lock (this._ListResponseFrames)
                             {
-                                cmd.Response = _ListResponseFrames[resFrmInd];
-                                _ListResponseFrames.RemoveAt(resFrmInd);
+                                cmd.Response = _ListResponseFrames[responseIndex];
+                                _ListResponseFrames.RemoveAt(responseIndex);
                             }
                         }
                     }
@@ -894,19 +894,19 @@ namespace IxviLio
         {
             try
             {
-                if (!this._isWaitingToRecieve)
+                if (!this._isWaitingToReceive)
                 {
                     StateObject state = new StateObject();
                     state.workSocket = this.Socket;
 
-                    this._isWaitingToRecieve = true;
+                    this._isWaitingToReceive = true;
 
                     this.Socket?.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReceiveCallback), state);
                 }
             }
             catch (Exception ex)
             {
-                this._isWaitingToRecieve = false;
+                this._isWaitingToReceive = false;
                 Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
             }
         }
@@ -925,14 +925,14 @@ namespace IxviLio
 
                 int bytesRead = client.EndReceive(ar);
                 // The callback returns without calling Receive again when the socket has no data
-                // and is not connected. The _isWaitingToRecieve flag then stays true, so Receive
+                // and is not connected. The _isWaitingToReceive flag then stays true, so Receive
                 // will not start a new read until something clears it.
                 if (!((client?.Available > 0) || client?.Connected == true))
                 {
                     return;
                 }
 
-                this._isWaitingToRecieve = false;
+                this._isWaitingToReceive = false;
 
                 if (bytesRead > 0)
                 {
@@ -965,7 +965,7 @@ namespace IxviLio
             }
             catch (Exception ex)
             {
-                this._isWaitingToRecieve = false;
+                this._isWaitingToReceive = false;
                 Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
             }
         }
@@ -981,7 +981,7 @@ namespace IxviLio
 
                 // The command byte echoes the heartbeat frame's own byte 2, with 0x56 used when
                 // RawFrame is missing. The four bytes built from high2 are always 0 here.
-                List<byte> RespBuffer = new List<byte>() {
+                List<byte> responseBuffer = new List<byte>() {
                             0x02,
                             0x00,
                             frame.RawFrame?[2] ?? 0x56,
@@ -1003,16 +1003,16 @@ namespace IxviLio
                 // The length field counts the bytes between the 7-byte header and the 2-byte
                 // trailer. The buffer holds 17 bytes, so 17 - 2 - 7 = 8 goes into byte 5 and 0
                 // into byte 6.
-                RespBuffer[5] = Convert.ToByte((RespBuffer.Count - 2 - 7) & 0xff);
-                RespBuffer[6] = Convert.ToByte((((RespBuffer.Count - 2 - 7) >> 8) & 0xFF));
+                responseBuffer[5] = Convert.ToByte((responseBuffer.Count - 2 - 7) & 0xff);
+                responseBuffer[6] = Convert.ToByte((((responseBuffer.Count - 2 - 7) >> 8) & 0xFF));
 
 
                 // The checksum byte is computed last, after the length bytes are filled in,
                 // because it covers them.
-                RespBuffer[RespBuffer.Count - 2] = CalculateChecksum(RespBuffer.ToArray(), -2);
+                responseBuffer[responseBuffer.Count - 2] = CalculateChecksum(responseBuffer.ToArray(), -2);
                 Logging.Log(string.Format("{0} - Sending Heartbeat Acknowledgement", this.EndPoint), Logging.LoggingLevel.Info);
 
-                this.Send(RespBuffer.ToArray());
+                this.Send(responseBuffer.ToArray());
                 frame.IsAcknowledged = true;
             }
             catch (Exception ex)
@@ -1203,39 +1203,39 @@ namespace IxviLio
                 // again.
                 while (response.Count > 0)
                 {
-                    WorkingFrame FirstWorkingFrame = (response.Take(1).Count() > 0) ? response[0] : null;
+                    WorkingFrame firstWorkingFrame = (response.Take(1).Count() > 0) ? response[0] : null;
                     
 
-                    if (FirstWorkingFrame == null)
+                    if (firstWorkingFrame == null)
                         break;
 
                     // Only unverified frames with no instruction and no raw bytes are discarded,
                     // and only once unlocked. A partial frame still locked stays at the head of
                     // the list.
-                    if (!FirstWorkingFrame.Frame.IsVerified && FirstWorkingFrame.Frame.Instruction == null && FirstWorkingFrame.Frame.RawFrame == null)
+                    if (!firstWorkingFrame.Frame.IsVerified && firstWorkingFrame.Frame.Instruction == null && firstWorkingFrame.Frame.RawFrame == null)
                     {
                         if (response.Count > 0)
                         {
-                            if (!FirstWorkingFrame.Locked)
+                            if (!firstWorkingFrame.Locked)
                             {
-                                response.Remove(FirstWorkingFrame);
+                                response.Remove(firstWorkingFrame);
                                 continue;
                             }
                         }
                     }
 
-                    if (FirstWorkingFrame.Frame.IsVerified && !FirstWorkingFrame.Frame.IsAcknowledged)
+                    if (firstWorkingFrame.Frame.IsVerified && !firstWorkingFrame.Frame.IsAcknowledged)
                     {
                         // Any verified frame counts as proof of life. It resets the idle counter
                         // that the keep-alive timer raises every 20 s, and it marks the link
                         // Connected.
-                        this._dataReceived = 0;
+                        this._ticksSinceData = 0;
 
                         this.ConnectionStatus = ConnectionStateEnum.Connected;
 
-                        response.Remove(FirstWorkingFrame);
+                        response.Remove(firstWorkingFrame);
 
-                        switch (FirstWorkingFrame.Frame.OrganisedData.Command)
+                        switch (firstWorkingFrame.Frame.OrganisedData.Command)
                         {
                             case 0x52: // "R"
                                 {
@@ -1244,8 +1244,8 @@ namespace IxviLio
                                     // still removed, so the controller is left to resend it.
                                     if (!this.IsSyncing)
                                     {
-                                        FirstWorkingFrame.Frame = AckState(FirstWorkingFrame.Frame);
-                                        ParseCardStateRecord(FirstWorkingFrame.Frame);
+                                        firstWorkingFrame.Frame = AckState(firstWorkingFrame.Frame);
+                                        ParseCardStateRecord(firstWorkingFrame.Frame);
                                     }
 
                                     break;
@@ -1255,8 +1255,8 @@ namespace IxviLio
                                 {
                                     if (!this.IsSyncing)
                                     {
-                                        FirstWorkingFrame.Frame = AckSwipe(FirstWorkingFrame.Frame);
-                                        ParseCardSwipeRecord(FirstWorkingFrame.Frame);
+                                        firstWorkingFrame.Frame = AckSwipe(firstWorkingFrame.Frame);
+                                        ParseCardSwipeRecord(firstWorkingFrame.Frame);
                                     }
 
                                     break;
@@ -1266,8 +1266,8 @@ namespace IxviLio
                                 {
                                     if (!this.IsSyncing)
                                     {
-                                        FirstWorkingFrame.Frame = AckAlarm(FirstWorkingFrame.Frame);
-                                        ParseAlarmRecord(FirstWorkingFrame.Frame);
+                                        firstWorkingFrame.Frame = AckAlarm(firstWorkingFrame.Frame);
+                                        ParseAlarmRecord(firstWorkingFrame.Frame);
                                     }
 
                                     break;
@@ -1275,8 +1275,8 @@ namespace IxviLio
 
                             case 0x56: // "V"
                                 {
-                                    FirstWorkingFrame.Frame = AckHeartbeat(FirstWorkingFrame.Frame);
-                                    ParseControllerState(FirstWorkingFrame.Frame);                           
+                                    firstWorkingFrame.Frame = AckHeartbeat(firstWorkingFrame.Frame);
+                                    ParseControllerState(firstWorkingFrame.Frame);                           
                                     break;
                                 }
                             // Any other command is taken as a reply to one of our requests. It is
@@ -1284,30 +1284,30 @@ namespace IxviLio
                             // confirmation, where 0x06 means success and 0x15 means failure.
                             default:
 
-                                FirstWorkingFrame.Frame.TimeStamp = DateTime.Now;
+                                firstWorkingFrame.Frame.TimeStamp = DateTime.Now;
                                 lock (this._ListResponseFrames)
-                                    this._ListResponseFrames.Add(FirstWorkingFrame.Frame);
+                                    this._ListResponseFrames.Add(firstWorkingFrame.Frame);
 
                                 // If this is a confirmation response
-                                if((int)FirstWorkingFrame.Frame.OrganisedData.LengthH == 0x01)
+                                if((int)firstWorkingFrame.Frame.OrganisedData.LengthH == 0x01)
                                 {
                                     // 0x06==SUCCESS
-                                    if (FirstWorkingFrame.Frame.OrganisedData.Data[0] == 0x06)
+                                    if (firstWorkingFrame.Frame.OrganisedData.Data[0] == 0x06)
                                     {
-                                        FirstWorkingFrame.Frame.IsAcknowledged = true;
+                                        firstWorkingFrame.Frame.IsAcknowledged = true;
 
-                                        Logging.Log(string.Format("{0} - {1}: " + "Success", this.EndPoint, FirstWorkingFrame.Frame.Instruction), Logging.LoggingLevel.Info);
+                                        Logging.Log(string.Format("{0} - {1}: " + "Success", this.EndPoint, firstWorkingFrame.Frame.Instruction), Logging.LoggingLevel.Info);
 
-                                        this.OnSuccessfulResponse(FirstWorkingFrame.Frame);
+                                        this.OnSuccessfulResponse(firstWorkingFrame.Frame);
                                     }
                                     // 0x15==FAILURE
-                                    else if (FirstWorkingFrame.Frame.OrganisedData.Data[0] == 0x15)
+                                    else if (firstWorkingFrame.Frame.OrganisedData.Data[0] == 0x15)
                                     {
-                                        FirstWorkingFrame.Frame.IsAcknowledged = true;
+                                        firstWorkingFrame.Frame.IsAcknowledged = true;
 
-                                        Logging.Log(string.Format("{0} - {1}: " + "Failed", this.EndPoint, FirstWorkingFrame.Frame.Instruction), Logging.LoggingLevel.Warn);
+                                        Logging.Log(string.Format("{0} - {1}: " + "Failed", this.EndPoint, firstWorkingFrame.Frame.Instruction), Logging.LoggingLevel.Warn);
                                         
-                                        this.OnUnsuccessfulResponse(FirstWorkingFrame.Frame);
+                                        this.OnUnsuccessfulResponse(firstWorkingFrame.Frame);
                                     }
                                 }
                                 
@@ -1512,12 +1512,12 @@ namespace IxviLio
                                     // most significant bit first after the reverse, at positions 4
                                     // up, which are bits 3 down to 0. The log line uses
                                     // boardSettings bits instead.
-                                    List<bool> hexDC = doorContactArray.Reverse().ToList();
+                                    List<bool> doorContacts = doorContactArray.Reverse().ToList();
 
                                     for (int i = 4; i < doorCount + 4; i++)
                                     {
                                         sb.AppendLine(String.Format("\tDoor Contact {0}: {1}", i - 4 + 1, ((boardSettingsArray[i] == true) ? "Open" : "Closed")));
-                                        functions.DoorContactState.Add((hexDC[i] == true ? DoorContactEnum.Open : DoorContactEnum.Closed));
+                                        functions.DoorContactState.Add((doorContacts[i] == true ? DoorContactEnum.Open : DoorContactEnum.Closed));
                                     }
 
                                     functions.DoorMonitoring = true;
@@ -1672,13 +1672,13 @@ namespace IxviLio
             int cardId = frame.Data[0] + (frame.Data[1] * 256);
             bool state = Convert.ToBoolean(frame.Data[2]);
             byte serial = frame.Data[3];
-            byte eventsToFollowd = frame.Data[4];
+            byte eventsToFollow = frame.Data[4];
 
             sb.AppendLine("Anti-Pass Status");
             sb.AppendLine("\tCard ID: " + cardId.ToString());
             sb.AppendLine("\tCard State: " + state.ToString());
             sb.AppendLine("\tRecord Serial: " + serial.ToString());
-            sb.AppendLine("\tRecords To Follow: " + eventsToFollowd.ToString());
+            sb.AppendLine("\tRecords To Follow: " + eventsToFollow.ToString());
         }
 
         private void ParseCardSwipeRecord(Frame frame)
@@ -1698,14 +1698,14 @@ namespace IxviLio
                         DateTime dt = GetDatetime(frame.Data[4], frame.Data[5], frame.Data[6], frame.Data[7], frame.Data[8], frame.Data[9] + 2000);
                         byte eventId = frame.Data[10];
                         byte door = frame.Data[11];
-                        byte eventsToFollowd = frame.Data[12];
+                        byte eventsToFollow = frame.Data[12];
                         byte serial = frame.Data[13];
 
                         sb.AppendLine("Card Swipe: " + dt.ToString("d/MM/yyyy h:mm:ss"));
                         sb.AppendLine("\tDoor: " + door.ToString());
                         sb.AppendLine("\t Card#: " + cardNumber.ToString() + " ---> " + eventId.ToString());
                         sb.AppendLine("\tRecord Serial: " + serial.ToString());
-                        sb.AppendLine("\tRecords To Follow: " + eventsToFollowd.ToString());
+                        sb.AppendLine("\tRecords To Follow: " + eventsToFollow.ToString());
 
                         OnCardSwipeEvent(new DoorCardSwipeEventResponse()
                         {
@@ -1713,7 +1713,7 @@ namespace IxviLio
                             ControllerID = this.ControllerID,
                             DoorNumber = door,
                             EventID = eventId,
-                            EventsToFollow = eventsToFollowd,
+                            EventsToFollow = eventsToFollow,
                             Time = dt,
                             Serial = serial
                         });
@@ -1730,7 +1730,7 @@ namespace IxviLio
                         byte direction = frame.Data[12];
                         byte reader = frame.Data[13];
                         byte isAlarmRecord = frame.Data[14];
-                        byte eventsToFollowd = frame.Data[15];
+                        byte eventsToFollow = frame.Data[15];
                         byte serial = frame.Data[16];
 
                         sb.AppendLine("\nCard Swipe: " + dt.ToString("d/MM/yyyy h:mm:ss"));
@@ -1740,7 +1740,7 @@ namespace IxviLio
                         sb.AppendLine("\tReader: " + reader.ToString());
                         sb.AppendLine("\tIs Alarm Record: " + isAlarmRecord.ToString());
                         sb.AppendLine("\tRecord Serial: " + serial.ToString());
-                        sb.AppendLine("\tRecords To Follow: " + eventsToFollowd.ToString());
+                        sb.AppendLine("\tRecords To Follow: " + eventsToFollow.ToString());
 
                         OnCardSwipeEvent(new ElevatorCardSwipeEventResponse()
                         {
@@ -1748,7 +1748,7 @@ namespace IxviLio
                             ControllerID = this.ControllerID,
                             FloorNumber = floor,
                             EventID = eventId,
-                            EventsToFollow = eventsToFollowd,
+                            EventsToFollow = eventsToFollow,
                             Time = dt,
                             Serial = serial,
                             Direction = direction,
@@ -1765,23 +1765,23 @@ namespace IxviLio
         {
             StringBuilder sb = new StringBuilder();
             DateTime dt = GetDatetime(frame.Data[0], frame.Data[1], frame.Data[2], frame.Data[3], frame.Data[4], frame.Data[5] + 2000);
-            byte event_id = frame.Data[6];
+            byte eventId = frame.Data[6];
             byte door = frame.Data[7];
-            byte eventsToFollowd = frame.Data[8];
+            byte eventsToFollow = frame.Data[8];
             byte serial = frame.Data[9];
 
             sb.AppendLine("Alarm Status: " + dt.ToString("d/MM/yyyy h:mm:ss"));
             sb.AppendLine("\tDoor: " + door.ToString());
-            sb.AppendLine("\tEvent# " + event_id.ToString());
+            sb.AppendLine("\tEvent# " + eventId.ToString());
             sb.AppendLine("\tRecord Serial: " + serial.ToString());
-            sb.AppendLine("\tRecords To Follow: " + eventsToFollowd.ToString());
+            sb.AppendLine("\tRecords To Follow: " + eventsToFollow.ToString());
 
             OnAlarmEvent(new AlarmEventResponse()
             {
                 ControllerID = this.ControllerID,
                 DoorNumber = door,
-                EventID = event_id,
-                EventsToFollow = eventsToFollowd,
+                EventID = eventId,
+                EventsToFollow = eventsToFollow,
                 Serial = serial,
                 Time = dt
             });
@@ -1813,7 +1813,7 @@ namespace IxviLio
             if (!(this.Tag is ControllerFunctions))
                 return false;
 
-            ControllerFunctions controllerFuctions = this.Tag as ControllerFunctions;
+            ControllerFunctions controllerFunctions = this.Tag as ControllerFunctions;
 
             List<CardDetails> tempCards = new List<CardDetails>();
             tempCards.AddRange(cards);
@@ -1851,14 +1851,14 @@ namespace IxviLio
 
                         int maxUpload = 18;
 
-                        maxUpload = controllerFuctions.MaxBatchCardUpload;
+                        maxUpload = controllerFunctions.MaxBatchCardUpload;
 
                         // Cards are sent in chunks of the controller's MaxBatchCardUpload.
                         // cardPosition moves on by the chunk size, so 45 cards at a size of 20 are
                         // sent at positions 1, 21 and 41.
-                        List<CardDetails> ta = tempCards.Take(maxUpload).ToList();
+                        List<CardDetails> batch = tempCards.Take(maxUpload).ToList();
 
-                        Payload uploadCardsFunction = Card.BatchDoorCards(ta, controllerFuctions, cardPosition, instructionCount);
+                        Payload uploadCardsFunction = Card.BatchDoorCards(batch, controllerFunctions, cardPosition, instructionCount);
 
                         Payload response = await SendInstructionWithResponse(uploadCardsFunction);
                         if (response.Response != null)
@@ -1874,7 +1874,7 @@ namespace IxviLio
 
                                         retries = 0;
 
-                                        cardPosition += ta.Count;
+                                        cardPosition += batch.Count;
                                         instructionCount++;
 
                                         if (tempCards.Count >= maxUpload)
@@ -1987,9 +1987,9 @@ namespace IxviLio
                         // exactly maxUpload cards.
                         isLast = ((tempCards.Count > maxUpload) ? false : true);
 
-                        List<CardDetails> ta = tempCards.Take(maxUpload).ToList();
+                        List<CardDetails> batch = tempCards.Take(maxUpload).ToList();
 
-                        Payload uploadCardsFunction = Card.BatchElevatorCards(ta, isLast, cardPosition, instructionCount);
+                        Payload uploadCardsFunction = Card.BatchElevatorCards(batch, isLast, cardPosition, instructionCount);
 
                         Payload response = await SendInstructionWithResponse(uploadCardsFunction);
                         if (response.Response != null)
@@ -1998,11 +1998,11 @@ namespace IxviLio
                                 if (response.Response.Data.Count() == 3)
                                     if (response.Response.Data[1] == instructionCount)
                                     {
-                                        this.OnBatchCardUploadStatus(new BatchCountEventResponse() { Uploaded = ta.Count, ControllerID = this.ControllerID });
+                                        this.OnBatchCardUploadStatus(new BatchCountEventResponse() { Uploaded = batch.Count, ControllerID = this.ControllerID });
 
                                         retries = 0;
 
-                                        cardPosition += ta.Count;
+                                        cardPosition += batch.Count;
                                         instructionCount++;
 
                                         if (tempCards.Count >= maxUpload)

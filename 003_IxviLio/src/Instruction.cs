@@ -41,7 +41,7 @@ namespace IxviLio
                     }
                     for (counter = 0; counter < length; counter++)
                     {
-                        bytes[counter] = Convert.ToByte(data[counter]);
+                        bytes[counter] = data[counter];
                     }
                 }
                 catch
@@ -269,7 +269,7 @@ namespace IxviLio
             /// <param name="opentime">Door open time in seconds (0 for unlimited).</param>
             /// <param name="outtime">Alarm after open too long time (0 or disable).</param>
             /// <param name="alarmOpenTooLong">Alarm when door has been open too long.</param>
-            /// <param name="_2wayDetection">When 2 way detection, use reader without 2 way indicator.</param>
+            /// <param name="twoWayDetection">When 2 way detection, use reader without 2 way indicator.</param>
             /// <param name="outputDoorAlarm">Output action on door alarm.</param>
             /// <param name="outputDoorOpenTooLong">Output action on door open too long.</param>
             /// <param name="outputInvalidCard">Output actions on invalid card.</param>
@@ -281,7 +281,7 @@ namespace IxviLio
                 short opentime,
                 byte outtime,
                 bool alarmOpenTooLong,
-                bool _2wayDetection,
+                bool twoWayDetection,
                 bool outputDoorAlarm,
                 bool outputDoorOpenTooLong,
                 bool outputInvalidCard,
@@ -293,8 +293,8 @@ namespace IxviLio
                 // opentime is split around other fields: its low byte comes first and its high
                 // byte is fifth. Example: 300 gives 0x2C here and 0x01 four bytes later.
                 bytes.Add(SplitByteLowHigh(opentime)[0]);
-                bytes.Add(Convert.ToByte(outtime));
-                bytes.Add(Convert.ToByte(_2wayDetection));
+                bytes.Add(outtime);
+                bytes.Add(Convert.ToByte(twoWayDetection));
                 bytes.Add(Convert.ToByte(alarmOpenTooLong));
                 bytes.Add(SplitByteLowHigh(opentime)[1]);
                 // Output action flags: door alarm is bit 0, open too long is bit 1, invalid card
@@ -602,20 +602,19 @@ namespace IxviLio
                 bytes.AddRange(new byte[] { (byte)(cardNum), (byte)(cardNum >> 8), (byte)(cardNum >> 16), (byte)(cardNum >> 24) });
 
                 // Convert the PIN Number to a 8 character pin and pass to the bytes array.
-                string P = "";
                 // The PIN is padded with 'F' to eight hex characters and sent as four bytes.
                 // Example: "12" gives "12FFFFFF", which becomes 0x12 0xFF 0xFF 0xFF. Characters
                 // past the eighth are ignored, and a non-hex character makes int.Parse throw.
-                P = pin != null ? pin : "";
-                for (int Amount = 8 - P.Length, i = 0; i < Amount; i++)
+                string paddedPin = pin ?? "";
+                for (int padding = 8 - paddedPin.Length, i = 0; i < padding; i++)
                 {
-                    P += "F";
+                    paddedPin += "F";
                 }
 
-                bytes.Add(Convert.ToByte(int.Parse(P.ToString().Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
-                bytes.Add(Convert.ToByte(int.Parse(P.ToString().Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
-                bytes.Add(Convert.ToByte(int.Parse(P.ToString().Substring(4, 2), System.Globalization.NumberStyles.HexNumber)));
-                bytes.Add(Convert.ToByte(int.Parse(P.ToString().Substring(6, 2), System.Globalization.NumberStyles.HexNumber)));
+                bytes.Add(Convert.ToByte(int.Parse(paddedPin.Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
+                bytes.Add(Convert.ToByte(int.Parse(paddedPin.Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
+                bytes.Add(Convert.ToByte(int.Parse(paddedPin.Substring(4, 2), System.Globalization.NumberStyles.HexNumber)));
+                bytes.Add(Convert.ToByte(int.Parse(paddedPin.Substring(6, 2), System.Globalization.NumberStyles.HexNumber)));
 
                 // Pack the Access Bools into the array.
                 byte[] auth = PackBoolsInByteArray(authority);
@@ -691,17 +690,16 @@ namespace IxviLio
                     cardByteArray.Add(readerFloorNumber[2]);
                     cardByteArray.Add(readerFloorNumber[3]);
 
-                    string Pin = "";
-                    Pin = cards[i].Pin != null ? cards[i].Pin : "";
-                    for (int Amount = 8 - Pin.Length, j = 0; j < Amount; j++)
+                    string paddedPin = cards[i].Pin ?? "";
+                    for (int padding = 8 - paddedPin.Length, j = 0; j < padding; j++)
                     {
-                        Pin += "F";
+                        paddedPin += "F";
                     }
 
-                    cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
-                    cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
-                    cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(4, 2), System.Globalization.NumberStyles.HexNumber)));
-                    cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(6, 2), System.Globalization.NumberStyles.HexNumber)));
+                    cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
+                    cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
+                    cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(4, 2), System.Globalization.NumberStyles.HexNumber)));
+                    cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(6, 2), System.Globalization.NumberStyles.HexNumber)));
 
                     // Zero and fixed filler bytes are sent in each record before the door
                     // authorities.
@@ -787,30 +785,29 @@ namespace IxviLio
                     cardByteArray.Add(readerFloorNumber[2]);
                     cardByteArray.Add(readerFloorNumber[3]);
 
-                    string Pin = "";
-                    Pin = cards[i].Pin != null ? cards[i].Pin : "";
-                    for (int Amount = 8 - Pin.Length, j = 0; j < Amount; j++)
+                    string paddedPin = cards[i].Pin ?? "";
+                    for (int padding = 8 - paddedPin.Length, j = 0; j < padding; j++)
                     {
-                        Pin += "F";
+                        paddedPin += "F";
                     }
 
-                    cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
-                    cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
+                    cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(0, 2), System.Globalization.NumberStyles.HexNumber)));
+                    cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(2, 2), System.Globalization.NumberStyles.HexNumber)));
 
                     // The record layout depends on the controller's features. The PIN takes 2 or 4
                     // bytes, validity adds 5 and the name adds 8, so the record length varies with
                     // functions.
                     if (functions.PinHas4Bytes)
                     {
-                        cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(4, 2), System.Globalization.NumberStyles.HexNumber)));
-                        cardByteArray.Add(Convert.ToByte(int.Parse(Pin.ToString().Substring(6, 2), System.Globalization.NumberStyles.HexNumber)));
+                        cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(4, 2), System.Globalization.NumberStyles.HexNumber)));
+                        cardByteArray.Add(Convert.ToByte(int.Parse(paddedPin.Substring(6, 2), System.Globalization.NumberStyles.HexNumber)));
                     }
 
                     // Add the Access Authorities to the byte array.
-                    cardByteArray.Add(Convert.ToByte(cards[i].AuthDoor[0]));
-                    cardByteArray.Add(Convert.ToByte(cards[i].AuthDoor[1]));
-                    cardByteArray.Add(Convert.ToByte(cards[i].AuthDoor[2]));
-                    cardByteArray.Add(Convert.ToByte(cards[i].AuthDoor[3]));
+                    cardByteArray.Add(cards[i].AuthDoor[0]);
+                    cardByteArray.Add(cards[i].AuthDoor[1]);
+                    cardByteArray.Add(cards[i].AuthDoor[2]);
+                    cardByteArray.Add(cards[i].AuthDoor[3]);
 
                     if (functions.CardValidity)
                     {

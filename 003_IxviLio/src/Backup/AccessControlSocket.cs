@@ -187,7 +187,7 @@ namespace IxviLio.Backup
         /// This flag is true while a BeginReceive is pending. Receive starts a new read only when
         /// it is false, which keeps at most one read outstanding.
         /// </summary>
-        private bool _isWaitingToRecieve = false;
+        private bool _isWaitingToReceive = false;
         private object _tag;
         private bool _enabled;
         private int _controllerId;
@@ -395,9 +395,9 @@ namespace IxviLio.Backup
                         // This handles unread bytes while a read is marked pending. A fixed
                         // acknowledgement is sent, the flag is cleared, and a new read is started
                         // so the data is drained.
-                        if (Socket?.Available is int && Socket?.Available > 0 && _isWaitingToRecieve)
+                        if (Socket?.Available is int && Socket?.Available > 0 && _isWaitingToReceive)
                         {
-                            _isWaitingToRecieve = false;
+                            _isWaitingToReceive = false;
 
                             try
                             {
@@ -587,7 +587,7 @@ namespace IxviLio.Backup
                     if (Socket != null && Socket.Connected)
                     {
                         timeSinceReceived.Restart();
-                        _isWaitingToRecieve = false;
+                        _isWaitingToReceive = false;
                         Receive();                
                     }
                 }
@@ -1031,15 +1031,15 @@ namespace IxviLio.Backup
                 StateObject state = new StateObject();
                 state.workSocket = Socket;
                 
-                if (!_isWaitingToRecieve)
+                if (!_isWaitingToReceive)
                 {
-                    _isWaitingToRecieve = true;
+                    _isWaitingToReceive = true;
                     Socket?.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReceiveCallback), state);
                 }
             }
             catch (Exception ex)
             {
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
                 Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
             }
 
@@ -1071,7 +1071,7 @@ namespace IxviLio.Backup
                 // in that case, and no new read is posted.
                 int bytesRead = client.EndReceive(ar);
 
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
 
                 if (bytesRead > 0)
                 {
@@ -1097,7 +1097,7 @@ namespace IxviLio.Backup
             }
             catch (Exception ex)
             {
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
                 Logging.Log(ex.ToString(), Logging.LoggingLevel.Error);
             }
 

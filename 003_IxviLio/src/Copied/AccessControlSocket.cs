@@ -23,7 +23,7 @@ namespace IxviLio.Copied
         /// Set while a BeginReceive is pending so that Receive never queues a second one. It is
         /// cleared when the receive completes or fails.
         /// </summary>
-        private bool _isWaitingToRecieve;
+        private bool _isWaitingToReceive;
         private object _tag;
         private bool _enabled;
         private byte _controllerAddress;
@@ -630,7 +630,7 @@ namespace IxviLio.Copied
             try
             {
                 // A read pending on this socket ends with it, so the next socket can start its own.
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
                 // The start of a frame cut off on this link is not joined to the next link's data.
                 pendingBytes.Clear();
                 if (Socket != null && Socket.Connected)
@@ -915,15 +915,15 @@ namespace IxviLio.Copied
                 {
                     workSocket = Socket
                 };
-                if(!_isWaitingToRecieve)
+                if(!_isWaitingToReceive)
                 {
-                _isWaitingToRecieve = true;
+                _isWaitingToReceive = true;
                 Socket?.BeginReceive(state.buffer, 0, state.buffer.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
                 }
             }
             catch (Exception e)
             {
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
                 Logging.Log($"{e}", Logging.LoggingLevel.Error);
             }
         }
@@ -944,7 +944,7 @@ namespace IxviLio.Copied
                 int bytesRead = client.EndReceive(ar);
                 // Cleared before parsing so that a Receive started during dispatch, such as the
                 // one in Connect, can proceed.
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
 
                 if (bytesRead > 0)
                 {
@@ -967,7 +967,7 @@ namespace IxviLio.Copied
             }
             catch (Exception e)
             {
-                _isWaitingToRecieve = false;
+                _isWaitingToReceive = false;
                 Logging.Log(e.ToString(), Logging.LoggingLevel.Error);
             }
         }
@@ -1644,7 +1644,7 @@ namespace IxviLio.Copied
             if (DeviceType != ControllerTypeEnum.Door) { return false; }
             if (Tag == null || !(Tag is ControllerFunctions)) { return false; }
 
-            ControllerFunctions controllerFuctions = Tag as ControllerFunctions;
+            ControllerFunctions controllerFunctions = Tag as ControllerFunctions;
             List<CardDetails> tempCards = new List<CardDetails>();
             // Works on a copy, so the caller's list is left unchanged.
             tempCards.AddRange(cards);
@@ -1674,11 +1674,11 @@ namespace IxviLio.Copied
 
                         int maxUpload = 18;
 
-                        maxUpload = controllerFuctions.MaxBatchCardUpload;
+                        maxUpload = controllerFunctions.MaxBatchCardUpload;
 
                         var fifoCards = tempCards.Take(maxUpload).ToList();
 
-                        Payload p = Instruction.Card.BatchDoorCards(fifoCards, controllerFuctions, cardPosition, instructionCount);
+                        Payload p = Instruction.Card.BatchDoorCards(fifoCards, controllerFunctions, cardPosition, instructionCount);
                         Payload response = await SendInstructionWithResponse(p);
                         // A chunk counts as accepted only when the reply has 3 data bytes and byte
                         // 1 echoes this chunk's sequence number, which starts at 1.
