@@ -61,11 +61,11 @@ namespace SlientAppRestart
                     {
                         // Process names have no ".exe" extension, so appName must not have
                         // one either.
-                        int runningApp =
+                        int runningCount =
                             Process.GetProcessesByName(appName)
                                 .Count();
 
-                        if (runningApp == 0)
+                        if (runningCount == 0)
                         {
                             stillOpen = false;
                         }
