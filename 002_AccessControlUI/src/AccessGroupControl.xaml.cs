@@ -335,7 +335,7 @@ namespace AccessControlUI
                         }
                         for (int j = 0; j < _doorZonelist[i].TimeZone.Count; j++)
                         {
-                            CheckBox xx = new CheckBox
+                            CheckBox cbZone = new CheckBox
                             {
                                 Content = new TextBlock
                                 {
@@ -352,11 +352,11 @@ namespace AccessControlUI
                                 IsChecked = boolArray[j]
                             };
 
-                            AllTimeZones.Add(xx);
-                            xx.Checked += Zone_Checked;
-                            xx.Unchecked += Zone_Unchecked;
+                            AllTimeZones.Add(cbZone);
+                            cbZone.Checked += Zone_Checked;
+                            cbZone.Unchecked += Zone_Unchecked;
 
-                            mtr.Items.Add(xx);
+                            mtr.Items.Add(cbZone);
                         }
 
                         // All() is also true for an empty list, so a door with no time zones is

@@ -48,7 +48,7 @@ namespace AccessControlUI
                     cbEnabled.IsChecked = true;
                     cbEnabled.IsEnabled = false;
                     // New cards default to expiring at 23:59 on 1 January 2099.
-                    dateExiry.SelectedDate = new DateTime(2099, 1, 1, 23, 59, 0);
+                    dateExpiry.SelectedDate = new DateTime(2099, 1, 1, 23, 59, 0);
                     break;
                 case WindowTypeEnum.Edit:
                     CardID = card.CardID;
@@ -61,7 +61,7 @@ namespace AccessControlUI
 
                     // Pads to ten digits, e.g. 12345 shows as 0000012345.
                     txtCardNumber.Text = card.CardNumber.ToString("0000000000");
-                    dateExiry.SelectedDate = card.ExpiryDate;
+                    dateExpiry.SelectedDate = card.ExpiryDate;
                     if (groups != null)
                         cbAuthority.SelectedIndex = _groups.FindIndex(a => a.AccessGroupID == card.AccessGroupID);
                     break;
@@ -93,8 +93,8 @@ namespace AccessControlUI
             {
                 Helpers.ValidateText("Card Number",txtCardNumber.Text),
                 Helpers.IsNumber("Card Number",txtCardNumber.Text),
-                Helpers.ValidateText("Card Expiry",dateExiry.Text),
-                dateExiry.SelectedDate.HasValue
+                Helpers.ValidateText("Card Expiry",dateExpiry.Text),
+                dateExpiry.SelectedDate.HasValue
             };
 
             if (spAuthority.Visibility == Visibility.Visible)
@@ -117,7 +117,7 @@ namespace AccessControlUI
             // Numbers above Int32.MaxValue throw here unless IsNumber already rejects them.
             CardNumber = Convert.ToInt32(txtCardNumber.Text);
             CardEnabled = cbEnabled.IsChecked.Value;
-            CardExpiry = dateExiry.SelectedDate.Value;
+            CardExpiry = dateExpiry.SelectedDate.Value;
             if (spAuthority.Visibility == Visibility.Visible)
             {
                 CardAccessGroupID = _groups[cbAuthority.SelectedIndex].AccessGroupID;

@@ -23,7 +23,7 @@ namespace AccessControlUI
 
         #endregion
 
-        #region Construtors
+        #region Constructors
 
         public ControllerParameters(Controller controller, AccessControlSocket network)
         {

@@ -1949,16 +1949,16 @@ namespace AccessControlUI
 
             public int Compare(object x, object y)
             {
-                var xx = string.Empty;
-                var yy = string.Empty;
+                var first = string.Empty;
+                var second = string.Empty;
 
                 if (_sortMember == "IpAddress")
                 {
-                    xx = IpAddressSortHelper.ToLongIpAddressString((x as Controller).IpAddress.ToString());
-                    yy = IpAddressSortHelper.ToLongIpAddressString((y as Controller).IpAddress.ToString());
+                    first = IpAddressSortHelper.ToLongIpAddressString((x as Controller).IpAddress);
+                    second = IpAddressSortHelper.ToLongIpAddressString((y as Controller).IpAddress);
                 }
 
-                return _direction == ListSortDirection.Ascending ? xx.CompareTo(yy) : yy.CompareTo(xx);
+                return _direction == ListSortDirection.Ascending ? first.CompareTo(second) : second.CompareTo(first);
             }
         }
     }

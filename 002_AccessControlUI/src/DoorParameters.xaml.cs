@@ -75,7 +75,7 @@ namespace AccessControlUI
             // returns null and the Description access throws.
             txtController.Text = AccessControlStoredVariables.DoorControllers.Find(c => c.ControllerID == controller.ControllerID).Description;
             txtDoorNumber.Text = door.DoorNumber.ToString();
-            txtDesciption.Text = door.Description.Trim();
+            txtDescription.Text = door.Description.Trim();
             cbOpenTime.Text = door.OpenTime.ToString();
             cbOutTime.Text = door.OutTime.ToString();
             cbAlarmTime.Text = door.AlarmTime.ToString();
@@ -93,7 +93,7 @@ namespace AccessControlUI
             cbEnabledNvrRtsp.IsChecked = door.EnableRtspTrigger == true;
             txtNvrRtsp.Text = door.RtspTrigger;
 
-            cbSupressTimezone.IsChecked = door.SuppressTimezone == true;
+            cbSuppressTimezone.IsChecked = door.SuppressTimezone == true;
             cbDoorMonitored.IsChecked = door.DoorMonitoring == true;
 
             if (door.AreaID != null)
@@ -120,7 +120,7 @@ namespace AccessControlUI
 
             // An inactive door is saved with fixed defaults: description "Inactive", open and out
             // time 5, alarm time 10, no area.
-            txtDesciption.Text = door.Active ? txtDesciption.Text : "Inactive";
+            txtDescription.Text = door.Active ? txtDescription.Text : "Inactive";
             cbOpenTime.Text = door.Active ? cbOpenTime.Text : "5";
             cbOutTime.Text = door.Active ? cbOutTime.Text : "5";
             cbAlarmTime.Text = door.Active ? cbAlarmTime.Text : "10";
@@ -132,11 +132,11 @@ namespace AccessControlUI
             
             // Reactivating a door still named "Inactive" renames it to "Door " plus its number,
             // e.g. "Door 3".
-            txtDesciption.Text = door.Active && txtDesciption.Text == "Inactive" ? "Door " + door.DoorNumber : txtDesciption.Text;
+            txtDescription.Text = door.Active && txtDescription.Text == "Inactive" ? "Door " + door.DoorNumber : txtDescription.Text;
 
             if (new List<bool>
             {
-                Helpers.ValidateText("Door Description", txtDesciption.Text),
+                Helpers.ValidateText("Door Description", txtDescription.Text),
                 Helpers.IsNumber("Door Open Time", cbOpenTime.Text),
                 Helpers.IsNumber("Door Out Time", cbOutTime.Text),
                 Helpers.IsNumber("Alarm Time", cbAlarmTime.Text)
@@ -146,7 +146,7 @@ namespace AccessControlUI
                 return;
             }
 
-            door.Description = txtDesciption.Text.Trim();
+            door.Description = txtDescription.Text.Trim();
             door.OpenTime = Convert.ToInt32(cbOpenTime.Text);
             door.OutTime = Convert.ToInt32(cbOutTime.Text);
             door.AlarmTime = Convert.ToInt32(cbAlarmTime.Text);
@@ -173,7 +173,7 @@ namespace AccessControlUI
             door.EnableRtspTrigger = cbEnabledNvrRtsp.IsChecked;
             door.RtspTrigger = txtNvrRtsp.Text;
 
-            door.SuppressTimezone = cbSupressTimezone.IsChecked;
+            door.SuppressTimezone = cbSuppressTimezone.IsChecked;
             door.DoorMonitoring = cbDoorMonitored.IsChecked;
 
             //messge to reciver to update information

@@ -168,13 +168,13 @@ namespace AccessControlUI
                 EventType evt = AccessControlStoredVariables.EventsLookup.Find(x => x.EventID == ElevatorEvents[i].EventID);
 
                 // grab the user holder name
-                UserAccess uacc = null;
+                UserAccess holder = null;
                 // Names are filled only when the card and then its holder are both found. A card
                 // number of 0 or less shows a blank card column.
                 Card card = AccessControlStoredVariables.Cards.FirstOrDefault(x => x.CardNumber == ElevatorEvents[i].CardNumber);
                 if (card != null)
                 {
-                    uacc = AccessControlStoredVariables.CardHolders.FirstOrDefault(u => u.UserID == card.UserID);
+                    holder = AccessControlStoredVariables.CardHolders.FirstOrDefault(u => u.UserID == card.UserID);
                 }
 
                 // create a new object
@@ -185,8 +185,8 @@ namespace AccessControlUI
                     Floor = floor != null ? floor.Description : "",
                     Time = ElevatorEvents[i].Time,
                     CardNumber = ElevatorEvents[i].CardNumber <= 0 ? "" : ElevatorEvents[i].CardNumber.ToString(),
-                    FirstName = uacc != null ? uacc.Firstname : "",
-                    Surname = uacc != null ? uacc.Surname : "",
+                    FirstName = holder != null ? holder.Firstname : "",
+                    Surname = holder != null ? holder.Surname : "",
                     Color = evt?.Colour != null ? evt.Colour.ToArray() : new byte[4],
                 });
             }

@@ -53,8 +53,8 @@ namespace AccessControlUI
 
                 if (this._sortMember == "IpAddress")
                 {
-                    first = IpAddressSortHelper.ToLongIpAddressString((x as AccessControlLibrary.LiftController.LiftController).IpAddress.ToString());
-                    second = IpAddressSortHelper.ToLongIpAddressString((y as AccessControlLibrary.LiftController.LiftController).IpAddress.ToString());
+                    first = IpAddressSortHelper.ToLongIpAddressString((x as AccessControlLibrary.LiftController.LiftController).IpAddress);
+                    second = IpAddressSortHelper.ToLongIpAddressString((y as AccessControlLibrary.LiftController.LiftController).IpAddress);
                 }
 
                 // Descending order is produced by swapping the operands rather than negating the

@@ -28,7 +28,7 @@ namespace AccessControlUI
             cbActiveDoor.IsChecked = floor.Active;
             gb.IsEnabled = cbActiveDoor.IsChecked.Value;
             txtDoorNumber.Text = floor.FloorNumber.ToString();
-            txtDesciption.Text = floor.Description;
+            txtDescription.Text = floor.Description;
             topBar.AttachWindow(this);
         }
         private async void btnOk_Click(object sender, RoutedEventArgs e)
@@ -38,15 +38,15 @@ namespace AccessControlUI
             btnOk.IsEnabled = btnCancel.IsEnabled = false;
             bool active = cbActiveDoor.IsChecked.Value;
             // An inactive floor always gets the description "Inactive".
-            txtDesciption.Text = active ? txtDesciption.Text : "Inactive";
+            txtDescription.Text = active ? txtDescription.Text : "Inactive";
             // When a floor is reactivated and its text is still "Inactive", it gets the default
             // name instead. For example, floor 3 becomes "Floor 3".
-            txtDesciption.Text = active && txtDesciption.Text == "Inactive" ? "Floor " + floor.FloorNumber.ToString() : txtDesciption.Text;
+            txtDescription.Text = active && txtDescription.Text == "Inactive" ? "Floor " + floor.FloorNumber.ToString() : txtDescription.Text;
 
             // Any false result keeps the window open and skips the database update.
             if (new System.Collections.Generic.List<bool>
             {
-                Helpers.ValidateText("Floor Description", txtDesciption.Text),
+                Helpers.ValidateText("Floor Description", txtDescription.Text),
             }.All(x => x == true) == false)
             {
                 btnOk.IsEnabled = btnCancel.IsEnabled = true;
@@ -54,7 +54,7 @@ namespace AccessControlUI
             }
 
             floor.Active = active;
-            floor.Description = txtDesciption.Text;
+            floor.Description = txtDescription.Text;
 
             // A non-null result counts as a stored update.
             if ((await LiftControlDatabaseManager.UpdateFloor(floor)) != null)

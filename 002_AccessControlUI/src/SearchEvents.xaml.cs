@@ -65,7 +65,7 @@ namespace AccessControlUI
         /// </summary>
         public SearchEvents()
         {
-            InitializeComponent();          // initialise componsnets
+            InitializeComponent();          // initialise components
             this.Loaded += SearchEvents_Loaded;
 
             // AreaList and DoorList start null and are only filled once the Loaded handler and the
@@ -446,7 +446,7 @@ namespace AccessControlUI
             {
                 // An "All" card item has no Tag, so its Card is null and the list gets every card
                 // of the chosen person, or is not used when the name is "All".
-                search.CardSearch = new List<Card>();               // initialise card searfch list
+                search.CardSearch = new List<Card>();               // initialise card search list
                 Card single = cbiCard.Tag as Card;  // get the combo box item
                 if (single != null)                                                     // cast check (guaranteed passed)
                 {
