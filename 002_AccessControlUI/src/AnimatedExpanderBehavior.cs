@@ -6,34 +6,18 @@ using System.Windows.Interactivity;
 
 namespace AccessControlUI
 {
-    /// <summary>
-    /// ID: Not a requirement - Extra feature to improve user experience
-    /// </summary>
     public class AnimatedExpanderBehavior : Behavior<Expander>
     {
-        /// <summary>
-        /// ID: Not a requirement - Extra feature to improve user experience
-        /// </summary>
         public Duration Duration { get; set; }
 
-        /// <summary>
-        /// ID: Not a requirement - Extra feature to improve user experience
-        /// </summary>
         public EasingFunctionBase Ease { get; set; }
 
-        /// <summary>
-        /// ID: Not a requirement - Extra feature to improve user experience
-        /// </summary>
         private UIElement _expandSite;
 
-        /// <summary>
-        /// ID: Not a requirement - Extra feature to improve user experience
-        /// </summary>
         private bool isAnimating = false;
 
         /// <summary>
         /// Override the attached and detach events
-        /// ID: Not a requirement - Extra feature to improve user experience
         /// </summary>
         protected override void OnAttached()
         {
@@ -62,21 +46,20 @@ namespace AccessControlUI
 
         /// <summary>
         /// Handle a collapse event
-        /// ID: Not a requirement - Extra feature to improve user experience
         /// </summary>
         private void AssociatedObject_Collapsed(object sender, RoutedEventArgs e)
         {
             // While an animation runs, a new toggle still changes IsExpanded, but its animation is
             // skipped. Before Loaded there is no expand site to animate yet.
             if (isAnimating || _expandSite == null) { return; }
-            Expander sndr = sender as Expander;
+            Expander expander = sender as Expander;
 
-            if (sndr == null)
+            if (expander == null)
             {
                 return;
             }
 
-            FrameworkElement _content = sndr.Content as FrameworkElement;
+            FrameworkElement _content = expander.Content as FrameworkElement;
             if (_content == null)
             {
                 return;
@@ -96,7 +79,7 @@ namespace AccessControlUI
             {
                 isAnimating = false;
                 // A toggle made during the animation decides what is left shown.
-                _expandSite.Visibility = sndr.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
+                _expandSite.Visibility = expander.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
             // Removing the animation returns Height to its own value, so the content sizes
             // normally next time.
             _content.BeginAnimation(FrameworkElement.HeightProperty, null);
@@ -108,18 +91,17 @@ namespace AccessControlUI
 
         /// <summary>
         /// Handle an expanded event
-        /// ID: Not a requirement - Extra feature to improve user experience
         /// </summary>
         private void AssociatedObject_Expanded(object sender, RoutedEventArgs e)
         {
             if (isAnimating || _expandSite == null) { return; }
-            Expander sndr = sender as Expander;
-            if (sndr == null)
+            Expander expander = sender as Expander;
+            if (expander == null)
             {
                 return;
             }
 
-            FrameworkElement _content = sndr.Content as FrameworkElement;
+            FrameworkElement _content = expander.Content as FrameworkElement;
             if (_content == null)
             {
                 return;
@@ -142,7 +124,7 @@ namespace AccessControlUI
                 _heightAnimation.Completed += (o, args) =>
                 {
                     isAnimating = false;
-                    _expandSite.Visibility = sndr.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
+                    _expandSite.Visibility = expander.IsExpanded ? Visibility.Visible : Visibility.Collapsed;
                 // Removing the animation returns Height to its own value, so it can follow later
                 // content changes.
                 _content.BeginAnimation(FrameworkElement.HeightProperty, null);

@@ -48,7 +48,6 @@ namespace AccessControlUI
 
         /// <summary>
         /// Handle the changed elevator events datacontext
-        /// ID: 360 - A Lift Events user should be able to look up elevator access events
         /// </summary>
         void dgElevatorEvents_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
@@ -67,7 +66,6 @@ namespace AccessControlUI
 
         /// <summary>
         /// Handle the search results found
-        /// ID: 360 - A Lift Events user should be able to look up elevator access events
         /// </summary>
         async void SearchControl_SearchResults(object sender, SoltedexEventArgs<SearchEvents.SearchCriteria> e)
         {
@@ -129,7 +127,6 @@ namespace AccessControlUI
 
         /// <summary>
         /// Work out the event type and text, floor, controller and holder name
-        /// ID: 360 - A Lift Events user should be able to look up elevator access events
         /// </summary>
         private void GrabDescriptions(List<EventRecord> list)
         {
@@ -192,18 +189,12 @@ namespace AccessControlUI
             }
         }
 
-        /// <summary>
-        /// ID: 361 - A Access Control user should be able to search for all access events using various parameters
-        /// </summary>
         private void UserControl_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // set the height of the search area
             searchControl.MaxHeight = ActualHeight - 20;
         }
 
-        /// <summary>
-        /// ID: 362 - A Access Control user should be able to perform CSV export for results found after conducting a search
-        /// </summary>
         private string BuildCsv()
         {
             // grab from the screen what we need for the list

@@ -21,7 +21,6 @@ namespace AccessControlUI
             }
 
             // determine which icon to use
-            // ID: 15 - The Access Control System should be able to display the status of the card
             if (value is bool && (bool)value)
             {
                 // active

@@ -4,10 +4,6 @@ using System.Windows.Data;
 
 namespace AccessControlUI
 {
-    /// <summary>
-    /// ID: 12 - The Access Control System should automatically generate a unique ID number for each access group
-    /// ID: 13 - The Access Control System user should be able to view the details of a particular User Group
-    /// </summary>
     public class UserGroupValueConverter : IValueConverter
     {
         /// <summary>
