@@ -251,10 +251,10 @@ namespace AccessControlUI
 
                     // A stored recent event holds either an alarm or a card swipe. When it holds
                     // an alarm, that takes priority over the swipe.
-                    if (_recentDoorEvents[i]._AlarmEvent != null)
-                        _event = _recentDoorEvents[i]._AlarmEvent;
+                    if (_recentDoorEvents[i].AlarmEvent != null)
+                        _event = _recentDoorEvents[i].AlarmEvent;
                     else
-                        _event = _recentDoorEvents[i]._CardSwipeEvent;
+                        _event = _recentDoorEvents[i].CardSwipeEvent;
                     
                     Area _area = null;
 

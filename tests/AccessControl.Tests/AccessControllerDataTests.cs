@@ -182,7 +182,7 @@ namespace AccessControl.Tests
                 Assert.IsType<CardSwipeEvent>(swipes.Single());
                 Assert.Equal(2, alarms.Count);
                 List<DateTime> times = AccessControlManager.RetrieveRecentEvents(0)
-                    .Select(r => r._AlarmEvent?.Time ?? r._CardSwipeEvent.Time)
+                    .Select(r => r.AlarmEvent?.Time ?? r.CardSwipeEvent.Time)
                     .Where(t => t >= now && t <= now.AddMinutes(3)).ToList();
                 Assert.Equal(new[] { now.AddMinutes(1), now.AddMinutes(2), now.AddMinutes(3) }, times);
                 Assert.Contains(AccessControlManager.ListCardSwipeEventsByDays(0), s => s.CardNumber == 555);

@@ -107,8 +107,8 @@ namespace AccessControlLibrary.AccessController
         /// </summary>
         public class RecentEvents
         {
-            public AlarmEvent _AlarmEvent { get; set; }
-            public CardSwipeEvent _CardSwipeEvent { get; set; }
+            public AlarmEvent AlarmEvent { get; set; }
+            public CardSwipeEvent CardSwipeEvent { get; set; }
         }
 
         public static List<RecentEvents> RetrieveRecentEvents(int days)
@@ -140,12 +140,12 @@ namespace AccessControlLibrary.AccessController
                     {
                         if (alarms[alarmsCount].Time < cards[cardsCount].Time)
                         {
-                            entry._AlarmEvent = alarms[alarmsCount];
+                            entry.AlarmEvent = alarms[alarmsCount];
                             alarmsCount++;
                         }
                         else
                         {
-                            entry._CardSwipeEvent = cards[cardsCount];
+                            entry.CardSwipeEvent = cards[cardsCount];
                             cardsCount++;
                         }
                     }
@@ -153,12 +153,12 @@ namespace AccessControlLibrary.AccessController
                     {
                         if (alarmsCount != alarms.Count)
                         {
-                            entry._AlarmEvent = alarms[alarmsCount];
+                            entry.AlarmEvent = alarms[alarmsCount];
                             alarmsCount++;
                         }
                         else
                         {
-                            entry._CardSwipeEvent = cards[cardsCount];
+                            entry.CardSwipeEvent = cards[cardsCount];
                             cardsCount++;
                         }
                     }
