@@ -606,8 +606,8 @@ namespace AccessControlUI
                                     errorLog.Add(entry.FullName, false);
                                 }
 
-                                var ContainsValidationFile = archive.Entries.FirstOrDefault(x => x.FullName == "database_type.ini");
-                                if (ContainsValidationFile == null)
+                                var validationFile = archive.Entries.FirstOrDefault(x => x.FullName == "database_type.ini");
+                                if (validationFile == null)
                                 {
                                     AccessControlMain.Current.HideLoading();
                                     AccessControlMain.Current.ShowMessageBox("Incorrect File", "The selected file cannot be opened with this application.", MessageBoxButton.OK);
@@ -615,7 +615,7 @@ namespace AccessControlUI
                                 }
                                 else
                                 {
-                                    using (StreamReader reader = new StreamReader(ContainsValidationFile.Open()))
+                                    using (StreamReader reader = new StreamReader(validationFile.Open()))
                                     {
                                         var result = await reader.ReadToEndAsync();
                                         if (result != "ORC-AC-S")
@@ -626,10 +626,10 @@ namespace AccessControlUI
                                         }
                                     }
                                 }
-                                errorLog.Remove(ContainsValidationFile.FullName);
+                                errorLog.Remove(validationFile.FullName);
                                 foreach (ZipArchiveEntry entry in archive.Entries)
                                 {
-                                    if (entry == ContainsValidationFile)
+                                    if (entry == validationFile)
                                     {
                                         continue;
                                     }

@@ -617,7 +617,7 @@ namespace AccessControlUI
         private async Task SyncElevators(int index, List<CardDetails> cards, AccessControlSocket elevatorController)
         {
             int totalLeft = cards.Count;
-            List<string> FailedUploads = new List<string>();
+            List<string> failedUploads = new List<string>();
             // Controllers whose Tag (the batch size of their last heartbeat) is greater than 1 take
             // a batch upload and report back through events. All others, and a controller with no
             // heartbeat yet, are sent one card per instruction in the loop below, with progress
@@ -684,7 +684,7 @@ namespace AccessControlUI
                             totalLeft -= 1;
                         }
                         else
-                            FailedUploads.Add(cards[j].CardNumber.ToString());
+                            failedUploads.Add(cards[j].CardNumber.ToString());
                     }
 
                     if (totalLeft == 0)
@@ -1186,7 +1186,7 @@ namespace AccessControlUI
                         if (elevatorController != null)
                         {
                             List<AccessControlLibrary.LiftController.LiftAccess> elevatorAccess = new List<AccessControlLibrary.LiftController.LiftAccess>();
-                            List<CardDetails> ListElevatorCards = new List<CardDetails>();
+                            List<CardDetails> elevatorCards = new List<CardDetails>();
                             await Task.Run(() =>
                             {
                                 // Elevator cards are read from the database again here instead of
@@ -1225,7 +1225,7 @@ namespace AccessControlUI
                                     data.RemoveAll(r => r.AccessLevel.All(b => b == 0));
 
                                     for (int j = 0; j < data.Count(); j++)
-                                        ListElevatorCards.Add(new CardDetails()
+                                        elevatorCards.Add(new CardDetails()
                                         {
                                             Name = $"{data[j].Firstname} {data[j].Surname}",
                                             AuthDoor = data[j].AccessLevel.ToArray(),
@@ -1235,7 +1235,7 @@ namespace AccessControlUI
                                         });
                                 }
                             });
-                            total = ListElevatorCards.Count;
+                            total = elevatorCards.Count;
                             if (elevatorController.IsConnected)
                             {
                                 if (total > 0)
@@ -1250,7 +1250,7 @@ namespace AccessControlUI
                                     });
                                     canContinueElevatorSuccess = false;
                                     SuccessElevatorUpload.Add(elevatorController.ControllerID, null);
-                                    CardsToUploadElevators.Add(elevatorController.ControllerID, ListElevatorCards);
+                                    CardsToUploadElevators.Add(elevatorController.ControllerID, elevatorCards);
                                     if (!AccessControlMain.Current.cardStatus.Visible)
                                         AccessControlMain.Current.cardStatus.Show(ctsCardSync);
                                 }

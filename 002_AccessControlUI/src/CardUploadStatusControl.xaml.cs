@@ -15,7 +15,7 @@ namespace AccessControlUI
         public bool Visible { get; private set; }
         public bool Maximised { get; private set; }
 
-        List<ElementsUI> TheElements = new List<ElementsUI>();
+        List<ElementsUI> Elements = new List<ElementsUI>();
 
         private CancellationTokenSource cancellationToken = null;
 
@@ -42,7 +42,7 @@ namespace AccessControlUI
             // only changes this after an explicit Hide.
             if (Visibility != Visibility.Visible)
             {
-                if (TheElements.Count > 0)
+                if (Elements.Count > 0)
                     Visibility = Visibility.Visible;
             }
         }
@@ -78,7 +78,7 @@ namespace AccessControlUI
         {
             progressTotal.Visibility = Visibility.Collapsed;
             progressTotal.Value = progressTotal.Maximum = 0;
-            TheElements.Clear();
+            Elements.Clear();
             spList.Children.Clear();
         }
 
@@ -125,11 +125,11 @@ namespace AccessControlUI
                 Foreground = TryFindResource("Soltedex Red") as SolidColorBrush
             };
 
-            TheElements.Add(new ElementsUI
+            Elements.Add(new ElementsUI
             {
                 SyncedCards = 0,
                 TotalCards = controller.CardCount,
-                Position = TheElements.Count,
+                Position = Elements.Count,
                 Title = title,
                 SyncCount = syncCount,
                 StatusIcon = statusIcon,
@@ -168,7 +168,7 @@ namespace AccessControlUI
         /// </summary>
         public void UpdateStatusIcon(int controllerId, IconStatus status, Controller type)
         {
-            ElementsUI item = TheElements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == type);
+            ElementsUI item = Elements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == type);
             if (item != null)
             {
                 item.ObjectDetails.Icon = status;
@@ -178,7 +178,7 @@ namespace AccessControlUI
                     viewer.ScrollToVerticalOffset(item.Position * 50);
             }
 
-            var inProgressItems = TheElements.Where(e => e.ObjectDetails.Icon == IconStatus.InProgress);
+            var inProgressItems = Elements.Where(e => e.ObjectDetails.Icon == IconStatus.InProgress);
 
             // When nothing is in progress, the token is dropped so that cancel only hides the
             // panel. No status text or retry is shown in this control.
@@ -192,7 +192,7 @@ namespace AccessControlUI
         {
             // Counts are always added as deltas here. This enum has no batch type, so every update
             // must be an increment.
-            ElementsUI item = TheElements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == type);
+            ElementsUI item = Elements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == type);
             if (item != null)
             {
                 item.SyncedCards += count;
@@ -202,7 +202,7 @@ namespace AccessControlUI
             }
 
             double total = 0;
-            foreach (var i in TheElements)
+            foreach (var i in Elements)
             {
                 total += i.Progress.Value;
             }

@@ -24,7 +24,7 @@ namespace AccessControlUI
         /// Holds one entry per row, in the same order as the StackPanel children. Position is the
         /// index at insertion, and ClearList resets both collections together.
         /// </summary>
-        List<ElementsUI> TheElements = new List<ElementsUI>();
+        List<ElementsUI> Elements = new List<ElementsUI>();
 
         private CancellationTokenSource cancellationToken = null;
 
@@ -55,7 +55,7 @@ namespace AccessControlUI
 
             if (Visibility != Visibility.Visible)
             {
-                if (TheElements.Count > 0)
+                if (Elements.Count > 0)
                     Visibility = Visibility.Visible;
             }
         }
@@ -91,7 +91,7 @@ namespace AccessControlUI
             // Maximum is zeroed as well because AddList accumulates into it. Without the reset,
             // totals would carry over between runs.
             progressTotal.Value = progressTotal.Maximum = 0;
-            TheElements.Clear();
+            Elements.Clear();
             spList.Children.Clear();
         }
 
@@ -162,7 +162,7 @@ namespace AccessControlUI
             {
                 SyncedCards = 0,
                 TotalCards = controller.CardCount,
-                Position = TheElements.Count,
+                Position = Elements.Count,
                 Title = title,
                 SyncCount = syncCount,
                 StatusIcon = statusIcon,
@@ -170,7 +170,7 @@ namespace AccessControlUI
                 Progress = progress
             };
 
-            TheElements.Add(element);
+            Elements.Add(element);
 
             // Applied after the row is listed so the initial bar colour matches the starting icon
             // state.
@@ -240,7 +240,7 @@ namespace AccessControlUI
         /// </summary>
         public void UpdateStatusIcon(int controllerId, IconStatus status, Controller type)
         {
-            ElementsUI item = TheElements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == type);
+            ElementsUI item = Elements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == type);
             if (item != null)
             {
                 item.ObjectDetails.Icon = status;
@@ -248,7 +248,7 @@ namespace AccessControlUI
                 SetProgressBarColour(item, status);
             }
 
-            var inProgressItems = TheElements.Where(e => e.ObjectDetails.Icon == IconStatus.InProgress);
+            var inProgressItems = Elements.Where(e => e.ObjectDetails.Icon == IconStatus.InProgress);
 
             // Once nothing is in progress, the run is treated as finished. Clearing the token
             // turns the cancel icon into a plain close.
@@ -256,7 +256,7 @@ namespace AccessControlUI
             {
                 cancellationToken = null;
 
-                inProgressItems = TheElements.Where(e => e.ObjectDetails.Icon == IconStatus.Error);
+                inProgressItems = Elements.Where(e => e.ObjectDetails.Icon == IconStatus.Error);
 
                 if (inProgressItems.Count() > 0)
                 {
@@ -291,7 +291,7 @@ namespace AccessControlUI
             // ElevatorBatch updates go to the Elevator row. Batch counts are cumulative totals, so
             // they overwrite SyncedCards, while other types send deltas that are added. For
             // example, batches 10, 25 and 30 show 30, but door deltas 10, 25 and 30 show 65.
-            ElementsUI item = TheElements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == (type == Controller.ElevatorBatch ? Controller.Elevator : type));
+            ElementsUI item = Elements.Find(x => x.ObjectDetails.ControllerID == controllerId && x.ObjectDetails.Type == (type == Controller.ElevatorBatch ? Controller.Elevator : type));
             if (item != null)
             {
                 if (type == Controller.ElevatorBatch)
@@ -309,7 +309,7 @@ namespace AccessControlUI
             // The total is the sum of the clamped row values, not of SyncedCards, so it cannot
             // exceed progressTotal.Maximum.
             double total = 0;
-            foreach (var i in TheElements)
+            foreach (var i in Elements)
             {
                 total += i.Progress.Value;
             }

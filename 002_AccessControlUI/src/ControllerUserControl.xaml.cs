@@ -283,7 +283,7 @@ namespace AccessControlUI
             List<DoorUserControl> items = new List<DoorUserControl>();
             try
             {
-                List<DoorUserControl> DoorUserControls = AccessControlStoredVariables.DoorsControl;
+                List<DoorUserControl> doorUserControls = AccessControlStoredVariables.DoorsControl;
 
                 // The null-conditional makes the loop bound false when the list is null, so
                 // nothing is built.
@@ -295,13 +295,13 @@ namespace AccessControlUI
                     {
                         DoorUserControl duc = new DoorUserControl(doors[ii], AccessControlStoredVariables.IDoorControllers[i]);
                         duc.OnDoorParametersUpdated += ControllerUserControl_OnUpdatedDoor;
-                        if (DoorUserControls != null)
+                        if (doorUserControls != null)
                         {
-                            DoorUserControl GetPreviousDoor = DoorUserControls.Find(d => d.Door.DoorID == doors[ii].DoorID);
-                            if (GetPreviousDoor != null)
+                            DoorUserControl previousDoor = doorUserControls.Find(d => d.Door.DoorID == doors[ii].DoorID);
+                            if (previousDoor != null)
                             {
-                                duc.SetDoorAlarm(GetPreviousDoor.Alarm);
-                                duc.SetDoorStatus(GetPreviousDoor.State);
+                                duc.SetDoorAlarm(previousDoor.Alarm);
+                                duc.SetDoorStatus(previousDoor.State);
                             }
                         }
 
@@ -1791,9 +1791,9 @@ namespace AccessControlUI
                 {
                     foreach (UserControl item in wpDeviceItems.Children)
                     {
-                        DoorUserControl CurrentItemControl = item as DoorUserControl;
+                        DoorUserControl currentItemControl = item as DoorUserControl;
 
-                        if (searchArr.FirstOrDefault(s => CurrentItemControl.Door.Description.Trim().ToLower().Contains(s.ToLower())) != null)
+                        if (searchArr.FirstOrDefault(s => currentItemControl.Door.Description.Trim().ToLower().Contains(s.ToLower())) != null)
                             item.Visibility = Visibility.Visible;
                         else
                             item.Visibility = Visibility.Collapsed;
@@ -1803,9 +1803,9 @@ namespace AccessControlUI
                 {
                     foreach (UserControl item in wpDeviceItems.Children)
                     {
-                        DoorUserControl CurrentItemControl = item as DoorUserControl;
+                        DoorUserControl currentItemControl = item as DoorUserControl;
 
-                        if (CurrentItemControl.Door.Description.Trim().ToLower().Contains(searchStr))
+                        if (currentItemControl.Door.Description.Trim().ToLower().Contains(searchStr))
                             item.Visibility = Visibility.Visible;
                         else
                             item.Visibility = Visibility.Collapsed;

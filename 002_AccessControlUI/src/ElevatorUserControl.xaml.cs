@@ -454,7 +454,7 @@ namespace AccessControlUI
                     {
                         try
                         {
-                            EventRecord CTRLR = new EventRecord()
+                            EventRecord eventRecord = new EventRecord()
                             {
                                 LiftControllerID = response.ControllerID,
                                 FloorID = response.FloorNumber,
@@ -462,15 +462,15 @@ namespace AccessControlUI
                                 EventID = (int)response.EventID,
                                 Time = response.Time
                             };
-                            List<EventRecord> recordCTRLR = new List<EventRecord>();
-                            recordCTRLR.Add(CTRLR);
+                            List<EventRecord> eventRecords = new List<EventRecord>();
+                            eventRecords.Add(eventRecord);
                             if (tempElevatorEvents.ContainsKey(e.ControllerID))
                             {
-                                tempElevatorEvents[e.ControllerID].Add(CTRLR);
+                                tempElevatorEvents[e.ControllerID].Add(eventRecord);
                             }
                             else
                             {
-                                tempElevatorEvents?.Add(CTRLR.LiftControllerID,recordCTRLR);
+                                tempElevatorEvents?.Add(eventRecord.LiftControllerID,eventRecords);
                             }                            
                         }
                         catch (Exception ex)
@@ -501,7 +501,7 @@ namespace AccessControlUI
                     {
                         try
                         {
-                            EventRecord CTRLR = new EventRecord()
+                            EventRecord eventRecord = new EventRecord()
                             {
                                 LiftControllerID = response.ControllerID,
                                 FloorID = response.FloorNumber,
@@ -509,15 +509,15 @@ namespace AccessControlUI
                                 EventID = (int)response.EventID,
                                 Time = response.Time
                             };
-                            List<EventRecord> recordCTRLR = new List<EventRecord>();
-                            recordCTRLR.Add(CTRLR);
+                            List<EventRecord> eventRecords = new List<EventRecord>();
+                            eventRecords.Add(eventRecord);
                             if (tempElevatorEvents.ContainsKey(e.ControllerID))
                             {
-                                tempElevatorEvents[e.ControllerID].Add(CTRLR);
+                                tempElevatorEvents[e.ControllerID].Add(eventRecord);
                             }
                             else
                             {
-                                tempElevatorEvents?.Add(CTRLR.LiftControllerID, recordCTRLR);
+                                tempElevatorEvents?.Add(eventRecord.LiftControllerID, eventRecords);
                             }
                         }
                         catch (Exception ex)

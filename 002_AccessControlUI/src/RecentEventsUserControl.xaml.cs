@@ -207,14 +207,14 @@ namespace AccessControlUI
 
         private async void RecentEventsUserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            List<AccessControlManager.RecentEvents> RecentDoorEvents = null;
-            List<EventRecord> RecentElevatorEvents = null;
+            List<AccessControlManager.RecentEvents> recentDoorEvents = null;
+            List<EventRecord> recentElevatorEvents = null;
 
             try
             {
                 // Both loads may fail independently. A null list is skipped in
                 // OrganiseStoredEvents, so the screen still shows whatever source did load.
-                RecentElevatorEvents = await LiftControlDatabaseManager.GetRecordEventsByDays(-1);
+                recentElevatorEvents = await LiftControlDatabaseManager.GetRecordEventsByDays(-1);
             }
             catch (Exception ex)
             {
@@ -222,7 +222,7 @@ namespace AccessControlUI
             }
             try
             {
-                RecentDoorEvents = AccessControlManager.RetrieveRecentEvents(-1);
+                recentDoorEvents = AccessControlManager.RetrieveRecentEvents(-1);
             }
             catch { }
 
@@ -233,7 +233,7 @@ namespace AccessControlUI
 
             // Loaded runs on every visit: the stored events, live ones included, replace the list.
             RecentEventsDesc.Clear();
-            OrganiseStoredEvents(RecentDoorEvents, RecentElevatorEvents);
+            OrganiseStoredEvents(recentDoorEvents, recentElevatorEvents);
             DisplayEvents();
 
             HideColumns();
