@@ -560,16 +560,16 @@ namespace AccessControlUI
                 ShowLoading($"Resetting Fire Alarms");
 
                 // Door Control
-                if(AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+                if(AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
                 {
-                    for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                     {
-                        if (AccessControlStoredVariables.IDoorControllers[i].IsConnected)
+                        if (AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
                         {
-                            var result = await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(Instruction.AlarmControl.SetFireAlarm(false));
+                            var result = await AccessControlStoredVariables.DoorControllerSockets[i].SendInstructionWithResponse(Instruction.AlarmControl.SetFireAlarm(false));
                             if (result.Response != null && result.Response.Data[0] == 0x06)
                             {
-                                foreach (var door in AccessControlStoredVariables.DoorsControl.FindAll(x => x.Controller.ControllerID == AccessControlStoredVariables.IDoorControllers[i].ControllerID))
+                                foreach (var door in AccessControlStoredVariables.DoorsControl.FindAll(x => x.Controller.ControllerID == AccessControlStoredVariables.DoorControllerSockets[i].ControllerID))
                                 {
                                     door.SetDoorAlarm(DoorUserControl.DoorAlarm.None);
                                 }
@@ -579,13 +579,13 @@ namespace AccessControlUI
                 }
 
                 // Elevator Controllers
-                if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0)
+                if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0)
                 {
-                    for (int i = 0; i < AccessControlStoredVariables.IElevatorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.ElevatorControllerSockets.Count; i++)
                     {
-                        if (AccessControlStoredVariables.IElevatorControllers[i].IsConnected)
+                        if (AccessControlStoredVariables.ElevatorControllerSockets[i].IsConnected)
                         {
-                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Instruction.AlarmControl.SetFireAlarm(false));
+                            await AccessControlStoredVariables.ElevatorControllerSockets[i].SendInstructionWithResponse(Instruction.AlarmControl.SetFireAlarm(false));
                         }
                     }
                 }

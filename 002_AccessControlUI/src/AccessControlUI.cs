@@ -53,16 +53,16 @@ namespace AccessControlUI
             set
             {
                 s_isSyncing = value;
-                if (IElevatorControllers != null)
+                if (ElevatorControllerSockets != null)
                 {
-                    foreach (IxviLio.AccessControlSocket elevator in IElevatorControllers)
+                    foreach (IxviLio.AccessControlSocket elevator in ElevatorControllerSockets)
                     {
                         elevator.IsSyncing = value;
                     }
                 }
-                if (IDoorControllers != null)
+                if (DoorControllerSockets != null)
                 {
-                    foreach (IxviLio.AccessControlSocket door in IDoorControllers)
+                    foreach (IxviLio.AccessControlSocket door in DoorControllerSockets)
                     {
                         door.IsSyncing = value;
                     }
@@ -100,10 +100,10 @@ namespace AccessControlUI
         /// </summary>
         public static List<Floor> Floors { get; set; } = new List<Floor>();
 
-        public static List<AccessControlSocket> IElevatorControllers { get; set; } = new List<AccessControlSocket>();
+        public static List<AccessControlSocket> ElevatorControllerSockets { get; set; } = new List<AccessControlSocket>();
         public static List<LiftController> ElevatorControllers { get; set; } = new List<LiftController>();
 
-        public static List<AccessControlSocket> IDoorControllers { get; set; } = new List<AccessControlSocket>();
+        public static List<AccessControlSocket> DoorControllerSockets { get; set; } = new List<AccessControlSocket>();
         public static List<Controller> DoorControllers { get; set; } = new List<Controller>();
 
         public static List<DoorUserControl> DoorsControl { get; set; } = new List<DoorUserControl>();

@@ -479,7 +479,7 @@ namespace AccessControlUI
             {
                 if (await AccessControlMain.Current.ShowDialogMessageBox("Sync Cards To Controllers", "Changes have been made to user details and access permissions but have not yet been synced to the system.\rWould you like to update these details now?", MessageBoxButton.YesNo))
                 {
-                    SyncCardsToPickedControllers(AccessControlStoredVariables.IDoorControllers, AccessControlStoredVariables.IElevatorControllers);
+                    SyncCardsToPickedControllers(AccessControlStoredVariables.DoorControllerSockets, AccessControlStoredVariables.ElevatorControllerSockets);
                 }
             }
         }
@@ -498,7 +498,7 @@ namespace AccessControlUI
         /// <param name="e"></param>
         private void menuUploadAllCardDetails_Click(object sender, RoutedEventArgs e)
         {
-            SyncCardsToPickedControllers(AccessControlStoredVariables.IDoorControllers, AccessControlStoredVariables.IElevatorControllers);               
+            SyncCardsToPickedControllers(AccessControlStoredVariables.DoorControllerSockets, AccessControlStoredVariables.ElevatorControllerSockets);               
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace AccessControlUI
                 {
                     if (AccessControlStoredVariables.DoorControllers.FindIndex(x => x.ControllerID == upload.Key) > -1)
                     {
-                        AccessControlSocket controller = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(x => x.ControllerID == upload.Key);
+                        AccessControlSocket controller = AccessControlStoredVariables.DoorControllerSockets.FirstOrDefault(x => x.ControllerID == upload.Key);
                         if (CardsToUploadDoors.ContainsKey(upload.Key))
                         {
                             //Success with register, lets make sure the data pass is also successful
@@ -569,7 +569,7 @@ namespace AccessControlUI
                 catch (Exception)
                 {
                     // A failed send ends this controller's upload as failed, so the sync can finish.
-                    Door_BatchCardUploadComplete(AccessControlStoredVariables.IDoorControllers.FirstOrDefault(x => x.ControllerID == upload.Key), false);
+                    Door_BatchCardUploadComplete(AccessControlStoredVariables.DoorControllerSockets.FirstOrDefault(x => x.ControllerID == upload.Key), false);
                 }
             }
         }
@@ -588,7 +588,7 @@ namespace AccessControlUI
                     int index = AccessControlStoredVariables.ElevatorControllers.FindIndex(x => x.LiftControllerID == upload.Key);
                     if (index > -1)
                     {
-                        AccessControlSocket elevatorController = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == upload.Key);
+                        AccessControlSocket elevatorController = AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(x => x.ControllerID == upload.Key);
                         if (CardsToUploadElevators.ContainsKey(upload.Key))
                         {
                             List<CardDetails> _listcards = CardsToUploadElevators[upload.Key];  
@@ -609,7 +609,7 @@ namespace AccessControlUI
                 }
                 catch (Exception)
                 {
-                    Elevator_BatchCardUploadComplete(AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == upload.Key), false);
+                    Elevator_BatchCardUploadComplete(AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(x => x.ControllerID == upload.Key), false);
                 }
             }
         }
@@ -640,9 +640,9 @@ namespace AccessControlUI
                         {
                             Dispatcher.Invoke(() =>
                             {
-                                AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.IElevatorControllers[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Error, CardUploadStatusControlGlobal.Controller.Elevator);
+                                AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Error, CardUploadStatusControlGlobal.Controller.Elevator);
                             });
-                            SuccessElevatorUpload[AccessControlStoredVariables.IElevatorControllers[index].ControllerID] = false;
+                            SuccessElevatorUpload[AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID] = false;
                             return;
                         }
 
@@ -669,7 +669,7 @@ namespace AccessControlUI
                         }
                         catch { }
                         
-                        Payload cardResponse = await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(
+                        Payload cardResponse = await AccessControlStoredVariables.ElevatorControllerSockets[index].SendInstructionWithResponse(
                             Instruction.Card.AddElevatorCard(j + 1, cards[j].CardNumber, AuthDoors, cards[j].Pin)
                             );
 
@@ -679,7 +679,7 @@ namespace AccessControlUI
                         {
                             this.Dispatcher.Invoke(() =>
                             {
-                                AccessControlMain.Current.cardStatus.UpdateCardSyncCount(AccessControlStoredVariables.IElevatorControllers[index].ControllerID, 1, CardUploadStatusControlGlobal.Controller.Elevator);
+                                AccessControlMain.Current.cardStatus.UpdateCardSyncCount(AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID, 1, CardUploadStatusControlGlobal.Controller.Elevator);
                             });
                             totalLeft -= 1;
                         }
@@ -691,26 +691,26 @@ namespace AccessControlUI
                     {
                         this.Dispatcher.Invoke(() =>
                         {
-                            AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.IElevatorControllers[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Completed, CardUploadStatusControlGlobal.Controller.Elevator);
+                            AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Completed, CardUploadStatusControlGlobal.Controller.Elevator);
                         });
-                        SuccessElevatorUpload[AccessControlStoredVariables.IElevatorControllers[index].ControllerID] = true;
+                        SuccessElevatorUpload[AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID] = true;
                     }
                     else
                     {
                         this.Dispatcher.Invoke(() =>
                         {
-                            AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.IElevatorControllers[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Error, CardUploadStatusControlGlobal.Controller.Elevator);
+                            AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Error, CardUploadStatusControlGlobal.Controller.Elevator);
                         });
-                        SuccessElevatorUpload[AccessControlStoredVariables.IElevatorControllers[index].ControllerID] = false;
+                        SuccessElevatorUpload[AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID] = false;
                     }
                 }
                 catch
                 {
                     this.Dispatcher.Invoke(() =>
                     {
-                        AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.IElevatorControllers[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Error, CardUploadStatusControlGlobal.Controller.Elevator);
+                        AccessControlMain.Current.cardStatus.UpdateStatusIcon(AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID, CardUploadStatusControlGlobal.IconStatus.Error, CardUploadStatusControlGlobal.Controller.Elevator);
                     });
-                    SuccessElevatorUpload[AccessControlStoredVariables.IElevatorControllers[index].ControllerID] = false;
+                    SuccessElevatorUpload[AccessControlStoredVariables.ElevatorControllerSockets[index].ControllerID] = false;
                 }
             }
         }
@@ -741,11 +741,11 @@ namespace AccessControlUI
                 // This handler can fire from a socket thread, so the dictionary and status control
                 // are touched only through the dispatcher. The handlers are removed here so that a
                 // later sync does not add a second subscription to the same controller.
-                int index = AccessControlStoredVariables.IDoorControllers.ToList().IndexOf(sender as AccessControlSocket);
+                int index = AccessControlStoredVariables.DoorControllerSockets.ToList().IndexOf(sender as AccessControlSocket);
                 if (index > -1)
                 {
-                    AccessControlStoredVariables.IDoorControllers[index].BatchCardUploadComplete -= Door_BatchCardUploadComplete;
-                    AccessControlStoredVariables.IDoorControllers[index].BatchCardUploadStatus -= Door_BatchCardUploadStatus;
+                    AccessControlStoredVariables.DoorControllerSockets[index].BatchCardUploadComplete -= Door_BatchCardUploadComplete;
+                    AccessControlStoredVariables.DoorControllerSockets[index].BatchCardUploadStatus -= Door_BatchCardUploadStatus;
                     if (SuccessAccessUpload.ContainsKey((sender as AccessControlSocket).ControllerID))
                     {
                         Console.WriteLine($"Controller ID {(sender as AccessControlSocket).ControllerID} successful batch upload? = {e}");
@@ -772,11 +772,11 @@ namespace AccessControlUI
         {
             Dispatcher.Invoke(() =>
             {
-                int index = AccessControlStoredVariables.IElevatorControllers.ToList().IndexOf(sender as AccessControlSocket);
+                int index = AccessControlStoredVariables.ElevatorControllerSockets.ToList().IndexOf(sender as AccessControlSocket);
                 if (index > -1)
                 {
-                    AccessControlStoredVariables.IElevatorControllers[index].BatchCardUploadComplete -= Elevator_BatchCardUploadComplete;
-                    AccessControlStoredVariables.IElevatorControllers[index].BatchCardUploadStatus -= Elevator_BatchCardUploadStatus;
+                    AccessControlStoredVariables.ElevatorControllerSockets[index].BatchCardUploadComplete -= Elevator_BatchCardUploadComplete;
+                    AccessControlStoredVariables.ElevatorControllerSockets[index].BatchCardUploadStatus -= Elevator_BatchCardUploadStatus;
                     if (SuccessElevatorUpload.ContainsKey((sender as AccessControlSocket).ControllerID))
                     {
                         Console.WriteLine($"Controller ID {(sender as AccessControlSocket).ControllerID} successful batch upload? = {e}");
@@ -993,7 +993,7 @@ namespace AccessControlUI
 
             AccessControlMain.Current.ShowLoading("Confirming Controllers are Online...");
             //Reconnect any enabled door controllers that are offline
-            foreach (AccessControlSocket dController in AccessControlStoredVariables.IDoorControllers)
+            foreach (AccessControlSocket dController in AccessControlStoredVariables.DoorControllerSockets)
             {
                 // Enabled controllers that are offline are disconnected and then reconnected one
                 // at a time before the sync continues.
@@ -1004,7 +1004,7 @@ namespace AccessControlUI
                 }
             }
             //Reconnect any enabled elevator controllers that are offline
-            foreach (AccessControlSocket eController in AccessControlStoredVariables.IElevatorControllers)
+            foreach (AccessControlSocket eController in AccessControlStoredVariables.ElevatorControllerSockets)
             {
                 if (eController.Enabled && !eController.IsConnected)
                 {
@@ -1376,11 +1376,11 @@ namespace AccessControlUI
 
             //Tell the dictionary to start upload again
             foreach (var failedDoor in SuccessAccessUpload.Where(b => b.Value == false || b.Value == null))
-                _doors.Add(AccessControlStoredVariables.IDoorControllers.FirstOrDefault(x => x.ControllerID == failedDoor.Key));
+                _doors.Add(AccessControlStoredVariables.DoorControllerSockets.FirstOrDefault(x => x.ControllerID == failedDoor.Key));
 
 
             foreach (var failedElevator in SuccessElevatorUpload.Where(b => b.Value == false || b.Value == null))
-                _elevators.Add(AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == failedElevator.Key));
+                _elevators.Add(AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(x => x.ControllerID == failedElevator.Key));
 
             // Starts a new sync limited to the failed controllers. By the time this runs,
             // IsSyncing has already been cleared, and the new sync sets it again at its start.

@@ -167,7 +167,7 @@ namespace AccessControlUI
 
         /// <summary>
         /// Tears down every existing socket and builds a new one per stored controller, in the same
-        /// order. Later code pairs IDoorControllers[i] with DoorControllers[i] by index, so the two
+        /// order. Later code pairs DoorControllerSockets[i] with DoorControllers[i] by index, so the two
         /// lists must stay aligned.
         /// </summary>
         public async Task InitialiseControllers()
@@ -177,31 +177,31 @@ namespace AccessControlUI
                 // Runs off the UI thread, so UI changes inside it must go through the Dispatcher.
                 await Task.Run(() =>
                 {
-                    if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+                    if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
                     {
                         Dispatcher.Invoke(() =>
                         {
                             txtDoorInit.Visibility = Visibility.Visible;
                         });
 
-                        for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                        for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                         {
-                            if (AccessControlStoredVariables.IDoorControllers[i] != null)
+                            if (AccessControlStoredVariables.DoorControllerSockets[i] != null)
                             {
                                 // Handlers are removed before Dispose so an old socket cannot
                                 // raise events into this control after it is replaced.
-                                AccessControlStoredVariables.IDoorControllers[i].Heartbeat -= OnHeartbeat;
-                                AccessControlStoredVariables.IDoorControllers[i].CardSwipeEvent -= OnCardSwipeEvent;
-                                AccessControlStoredVariables.IDoorControllers[i].AlarmEvent -= OnAlarmEvent;
-                                AccessControlStoredVariables.IDoorControllers[i].ControllerTimedOut -= OnControllerTimedOut;
-                                AccessControlStoredVariables.IDoorControllers[i].ConnectionStatusChanged -= OnConnectionStatusChanged;
+                                AccessControlStoredVariables.DoorControllerSockets[i].Heartbeat -= OnHeartbeat;
+                                AccessControlStoredVariables.DoorControllerSockets[i].CardSwipeEvent -= OnCardSwipeEvent;
+                                AccessControlStoredVariables.DoorControllerSockets[i].AlarmEvent -= OnAlarmEvent;
+                                AccessControlStoredVariables.DoorControllerSockets[i].ControllerTimedOut -= OnControllerTimedOut;
+                                AccessControlStoredVariables.DoorControllerSockets[i].ConnectionStatusChanged -= OnConnectionStatusChanged;
 
-                                AccessControlStoredVariables.IDoorControllers[i].Dispose();
+                                AccessControlStoredVariables.DoorControllerSockets[i].Dispose();
                             }
                         }
                     }
 
-                    AccessControlStoredVariables.IDoorControllers.Clear();
+                    AccessControlStoredVariables.DoorControllerSockets.Clear();
 
                     for (int i = 0; i < AccessControlStoredVariables.DoorControllers.Count; i++)
                     {
@@ -210,17 +210,17 @@ namespace AccessControlUI
                         var x = AccessControlStoredVariables.DoorControllers[i].IpAddress.Split(new char[] { '.' }, System.StringSplitOptions.RemoveEmptyEntries);
                         IPEndPoint ep = new IPEndPoint(new IPAddress(new byte[4] { Convert.ToByte(x[0]), Convert.ToByte(x[1]), Convert.ToByte(x[2]), Convert.ToByte(x[3]) }), AccessControlStoredVariables.DoorControllers[i].Port);
 
-                        AccessControlStoredVariables.IDoorControllers.Add(new AccessControlSocket(ep.Address.ToString(), ep.Port, ControllerTypeEnum.Door, enabled: false, AccessControlStoredVariables.DoorControllers[i].ControllerID, 0));
-                        AccessControlStoredVariables.IDoorControllers.Last().Heartbeat += OnHeartbeat;
-                        AccessControlStoredVariables.IDoorControllers.Last().CardSwipeEvent += OnCardSwipeEvent;
-                        AccessControlStoredVariables.IDoorControllers.Last().AlarmEvent += OnAlarmEvent;
-                        AccessControlStoredVariables.IDoorControllers.Last().ControllerTimedOut += OnControllerTimedOut;
-                        AccessControlStoredVariables.IDoorControllers.Last().ConnectionStatusChanged += OnConnectionStatusChanged;
+                        AccessControlStoredVariables.DoorControllerSockets.Add(new AccessControlSocket(ep.Address.ToString(), ep.Port, ControllerTypeEnum.Door, enabled: false, AccessControlStoredVariables.DoorControllers[i].ControllerID, 0));
+                        AccessControlStoredVariables.DoorControllerSockets.Last().Heartbeat += OnHeartbeat;
+                        AccessControlStoredVariables.DoorControllerSockets.Last().CardSwipeEvent += OnCardSwipeEvent;
+                        AccessControlStoredVariables.DoorControllerSockets.Last().AlarmEvent += OnAlarmEvent;
+                        AccessControlStoredVariables.DoorControllerSockets.Last().ControllerTimedOut += OnControllerTimedOut;
+                        AccessControlStoredVariables.DoorControllerSockets.Last().ConnectionStatusChanged += OnConnectionStatusChanged;
 
                         // A socket is only enabled for controllers enabled in storage, and never
                         // at design time.
                         if (AccessControlStoredVariables.DoorControllers[i].Enabled && !AccessControlStoredVariables.DesignTime)
-                            AccessControlStoredVariables.IDoorControllers.Last().Enabled = true;
+                            AccessControlStoredVariables.DoorControllerSockets.Last().Enabled = true;
                     }
 
                     // The door list is reloaded so event handlers can map a controller ID and door
@@ -240,9 +240,9 @@ namespace AccessControlUI
         {
             try
             {
-                if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0 &&
+                if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0 &&
                     AccessControlStoredVariables.DoorControllers != null && AccessControlStoredVariables.DoorControllers.Count > 0 &&
-                    AccessControlStoredVariables.IDoorControllers.Count == AccessControlStoredVariables.DoorControllers.Count)
+                    AccessControlStoredVariables.DoorControllerSockets.Count == AccessControlStoredVariables.DoorControllers.Count)
                 {
                     // Only roles below User see the loading overlay.
                     if (AccessControlStoredVariables.UserLogin < AuthUser.User)
@@ -257,9 +257,9 @@ namespace AccessControlUI
                             // Null marks "connecting / unknown" until a status or heartbeat event
                             // sets true or false.
                             AccessControlStoredVariables.DoorControllers[i].isConnected = null;
-                            await AccessControlStoredVariables.IDoorControllers[i].Connect();
+                            await AccessControlStoredVariables.DoorControllerSockets[i].Connect();
 
-                            if (AccessControlStoredVariables.IDoorControllers[i].IsConnected)
+                            if (AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
                                 await Task.Delay(250);
                         }
                     }
@@ -287,13 +287,13 @@ namespace AccessControlUI
 
                 // The null-conditional makes the loop bound false when the list is null, so
                 // nothing is built.
-                for (int i = 0; i < AccessControlStoredVariables.IDoorControllers?.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets?.Count; i++)
                 {
-                    var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.IDoorControllers[i].ControllerID);
+                    var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.DoorControllerSockets[i].ControllerID);
 
                     for (int ii = 0; ii < doors.Count; ii++)
                     {
-                        DoorUserControl duc = new DoorUserControl(doors[ii], AccessControlStoredVariables.IDoorControllers[i]);
+                        DoorUserControl duc = new DoorUserControl(doors[ii], AccessControlStoredVariables.DoorControllerSockets[i]);
                         duc.OnDoorParametersUpdated += ControllerUserControl_OnUpdatedDoor;
                         if (doorUserControls != null)
                         {
@@ -308,7 +308,7 @@ namespace AccessControlUI
                         if (doors[ii].Active)
                         {
                             // Indexed by i, so this relies on DoorControllers being in the same
-                            // order as IDoorControllers.
+                            // order as DoorControllerSockets.
                             var con = AccessControlStoredVariables.DoorControllers[i];
                             if (con.Enabled && con.isConnected == true)
                             {
@@ -393,7 +393,7 @@ namespace AccessControlUI
                     this.Dispatcher.Invoke(() =>
                     {
                         Controller controller = AccessControlStoredVariables.DoorControllers.Find(x => x.ControllerID == heartbeat.ControllerID);
-                        AccessControlSocket socket = AccessControlStoredVariables.IDoorControllers.Find(x => x.ControllerID == heartbeat.ControllerID);
+                        AccessControlSocket socket = AccessControlStoredVariables.DoorControllerSockets.Find(x => x.ControllerID == heartbeat.ControllerID);
 
                         if (controller == null || socket == null)
                             return;
@@ -1023,7 +1023,7 @@ namespace AccessControlUI
             selectedRow = sender as DataGridRow;
             menuDelete.IsEnabled = menuEdit.IsEnabled = true;
 
-            if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0 &&
+            if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0 &&
                 AccessControlStoredVariables.DoorControllers != null && AccessControlStoredVariables.DoorControllers.Count > 0)
             {
                 menuCardSync.IsEnabled = menuBrowseTo.IsEnabled = menuSyncTimeDate.IsEnabled = menuRefresh.IsEnabled =
@@ -1044,7 +1044,7 @@ namespace AccessControlUI
         {
             menuDelete.IsEnabled = menuEdit.IsEnabled = menuUploadParametersSingle.IsEnabled = menuCardSync.IsEnabled = false;
 
-            if (AccessControlStoredVariables.IDoorControllers == null || AccessControlStoredVariables.IDoorControllers.Count == 0 ||
+            if (AccessControlStoredVariables.DoorControllerSockets == null || AccessControlStoredVariables.DoorControllerSockets.Count == 0 ||
                 AccessControlStoredVariables.DoorControllers == null || AccessControlStoredVariables.DoorControllers.Count == 0)
             {
                 menuRefresh.IsEnabled = menuBrowseTo.IsEnabled = menuSyncTimeDate.IsEnabled = menuUploadParametersAll.IsEnabled = false;
@@ -1060,7 +1060,7 @@ namespace AccessControlUI
         {
             try
             {
-                var socket = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
+                var socket = AccessControlStoredVariables.DoorControllerSockets.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
                 var controller = AccessControlStoredVariables.DoorControllers.FirstOrDefault(c => c.ControllerID == (row.Item as Controller).ControllerID);
 
                 if (new ControllerWindow(WindowTypeEnum.Edit, socket, controller).ShowDialog() == true)
@@ -1363,30 +1363,30 @@ namespace AccessControlUI
         /// </summary>
         private async void menuFireAlarmOn_Click(object sender, RoutedEventArgs e)
         {
-            if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+            if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
             {
-                for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                 {
-                    if (AccessControlStoredVariables.IDoorControllers[i].IsConnected)
-                        await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(true));
+                    if (AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
+                        await AccessControlStoredVariables.DoorControllerSockets[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(true));
                 }
             }
         }
 
         private async void menuFireAlarmOff_Click(object sender, RoutedEventArgs e)
         {
-            if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+            if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
             {
-                for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                 {
-                    if (AccessControlStoredVariables.IDoorControllers[i].IsConnected)
+                    if (AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
                     {
-                        var response = await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(false));
+                        var response = await AccessControlStoredVariables.DoorControllerSockets[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(false));
                         // Tile alarms are cleared only for controllers whose reply's first data
                         // byte is 0x06. Others keep their Fire alarm shown.
                         if (response.Response != null && response.Response.Data[0] == 0x06)
                         {
-                            List<DoorUserControl> sortedDoors = AccessControlStoredVariables.DoorsControl.FindAll(x => x.Controller.ControllerID == AccessControlStoredVariables.IDoorControllers[i].ControllerID);
+                            List<DoorUserControl> sortedDoors = AccessControlStoredVariables.DoorsControl.FindAll(x => x.Controller.ControllerID == AccessControlStoredVariables.DoorControllerSockets[i].ControllerID);
 
                             foreach (DoorUserControl item in sortedDoors)
                             {
@@ -1400,24 +1400,24 @@ namespace AccessControlUI
 
         private async void menuAlarmOn_Click(object sender, RoutedEventArgs e)
         {
-            if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+            if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
             {
-                for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                 {
-                    if (AccessControlStoredVariables.IDoorControllers[i].IsConnected)
-                        await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(AlarmControl.SetAlarm(true));
+                    if (AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
+                        await AccessControlStoredVariables.DoorControllerSockets[i].SendInstructionWithResponse(AlarmControl.SetAlarm(true));
                 }
             }
         }
 
         private async void menuAlarmOff_Click(object sender, RoutedEventArgs e)
         {
-            if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+            if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
             {
-                for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                 {
-                    if (AccessControlStoredVariables.IDoorControllers[i].IsConnected)
-                        await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(AlarmControl.SetAlarm(false));
+                    if (AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
+                        await AccessControlStoredVariables.DoorControllerSockets[i].SendInstructionWithResponse(AlarmControl.SetAlarm(false));
                 }
             }
         }
@@ -1440,22 +1440,22 @@ namespace AccessControlUI
 
             try
             {
-                if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0 &&
+                if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0 &&
                     AccessControlStoredVariables.DoorControllers != null && AccessControlStoredVariables.DoorControllers.Count > 0 &&
-                    AccessControlStoredVariables.IDoorControllers.Count == AccessControlStoredVariables.DoorControllers.Count)
+                    AccessControlStoredVariables.DoorControllerSockets.Count == AccessControlStoredVariables.DoorControllers.Count)
                 {
-                    for (int c = 0; c < AccessControlStoredVariables.IDoorControllers.Count; c++)
+                    for (int c = 0; c < AccessControlStoredVariables.DoorControllerSockets.Count; c++)
                     {
                         try
                         {
                         if (AccessControlStoredVariables.DoorControllers[c].isConnected == true && AccessControlStoredVariables.DoorControllers[c].Enabled)
                         {
-                            var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.IDoorControllers[c].ControllerID);
+                            var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.DoorControllerSockets[c].ControllerID);
 
                             AccessControlMain.Current.ShowLoading("Uploading parameters to controller, writing parameters");
                             // The .Value reads need these nullable settings filled in; a null
                             // throws, and that controller is skipped and named at the end.
-                            await AccessControlStoredVariables.IDoorControllers[c].SendInstructionWithResponse
+                            await AccessControlStoredVariables.DoorControllerSockets[c].SendInstructionWithResponse
                             (Instruction.Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[c].FireTime.Value,
                                                              (short)AccessControlStoredVariables.DoorControllers[c].AlarmTime.Value,
                                                              (byte)AccessControlStoredVariables.DoorControllers[c].InterlockingDoors.Value,
@@ -1470,7 +1470,7 @@ namespace AccessControlUI
                                 // doors throws on the index.
                                 if (doors[d].DoorNumber == d + 1)
                                 {
-                                    await AccessControlStoredVariables.IDoorControllers[c].SendInstructionWithResponse
+                                    await AccessControlStoredVariables.DoorControllerSockets[c].SendInstructionWithResponse
                                     (Instruction.Settings.SetDoorParameter((byte)doors[d].DoorNumber,
                                                            (short)doors[d].OpenTime.Value,
                                                            (byte)doors[d].OutTime.Value,
@@ -1482,7 +1482,7 @@ namespace AccessControlUI
                                                            doors[d].AlarmOutputInvalidTime.Value,
                                                            (short)doors[d].AlarmTime.Value));
 
-                                    await UploadTimeZoneParameters(AccessControlStoredVariables.IDoorControllers[c], doors[d]);
+                                    await UploadTimeZoneParameters(AccessControlStoredVariables.DoorControllerSockets[c], doors[d]);
                                 }
                             }
 
@@ -1520,15 +1520,15 @@ namespace AccessControlUI
 
             try
             {
-                if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0 &&
+                if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0 &&
                     AccessControlStoredVariables.DoorControllers != null && AccessControlStoredVariables.DoorControllers.Count > 0 &&
-                    AccessControlStoredVariables.IDoorControllers.Count == AccessControlStoredVariables.DoorControllers.Count)
+                    AccessControlStoredVariables.DoorControllerSockets.Count == AccessControlStoredVariables.DoorControllers.Count)
                 {
-                    for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                     {
                         if (AccessControlStoredVariables.DoorControllers[i].isConnected == true && AccessControlStoredVariables.DoorControllers[i].Enabled)
                         {
-                            await AccessControlStoredVariables.IDoorControllers[i].SendInstructionWithResponse(Instruction.Settings.SyncTime());
+                            await AccessControlStoredVariables.DoorControllerSockets[i].SendInstructionWithResponse(Instruction.Settings.SyncTime());
                         }
                     }
                 }
@@ -1545,7 +1545,7 @@ namespace AccessControlUI
         }
         /// <summary>
         /// Single-controller form of UploadAllParameters for the remembered row. The stored index
-        /// is reused on IDoorControllers, relying on the two lists being aligned.
+        /// is reused on DoorControllerSockets, relying on the two lists being aligned.
         /// </summary>
         private async void UploadParameters()
         {
@@ -1560,10 +1560,10 @@ namespace AccessControlUI
 
                 if (AccessControlStoredVariables.DoorControllers[sortControllerIndex].isConnected == true && AccessControlStoredVariables.DoorControllers[sortControllerIndex].Enabled)
                 {
-                    var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.IDoorControllers[sortControllerIndex].ControllerID);
+                    var doors = AccessControlManager.ListDoorsByController(AccessControlStoredVariables.DoorControllerSockets[sortControllerIndex].ControllerID);
 
                     AccessControlMain.Current.ShowLoading("Uploading parameters to controller, writing parameters");
-                    await AccessControlStoredVariables.IDoorControllers[sortControllerIndex].SendInstructionWithResponse
+                    await AccessControlStoredVariables.DoorControllerSockets[sortControllerIndex].SendInstructionWithResponse
                     (Instruction.Settings.SetDoorControllerParameter((short)AccessControlStoredVariables.DoorControllers[sortControllerIndex].FireTime.Value,
                                                      (short)AccessControlStoredVariables.DoorControllers[sortControllerIndex].AlarmTime.Value,
                                                      (byte)AccessControlStoredVariables.DoorControllers[sortControllerIndex].InterlockingDoors.Value,
@@ -1574,7 +1574,7 @@ namespace AccessControlUI
                         AccessControlMain.Current.ShowLoading("Uploading parameters to controller, writing door parameters");
                         if (doors[i].DoorNumber == i + 1)
                         {
-                            await AccessControlStoredVariables.IDoorControllers[sortControllerIndex].SendInstructionWithResponse
+                            await AccessControlStoredVariables.DoorControllerSockets[sortControllerIndex].SendInstructionWithResponse
                             (Instruction.Settings.SetDoorParameter((byte)doors[i].DoorNumber,
                                                    (short)doors[i].OpenTime.Value,
                                                    (byte)doors[i].OutTime.Value,
@@ -1586,7 +1586,7 @@ namespace AccessControlUI
                                                    doors[i].AlarmOutputInvalidTime.Value,
                                                    (short)doors[i].AlarmTime.Value));
 
-                            await UploadTimeZoneParameters(AccessControlStoredVariables.IDoorControllers[sortControllerIndex], doors[i]);
+                            await UploadTimeZoneParameters(AccessControlStoredVariables.DoorControllerSockets[sortControllerIndex], doors[i]);
                         }
                     }
                 }
@@ -1650,16 +1650,16 @@ namespace AccessControlUI
         {
             try
             {
-                if (AccessControlStoredVariables.IDoorControllers != null && AccessControlStoredVariables.IDoorControllers.Count > 0)
+                if (AccessControlStoredVariables.DoorControllerSockets != null && AccessControlStoredVariables.DoorControllerSockets.Count > 0)
                 {
-                    for (int i = 0; i < AccessControlStoredVariables.IDoorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.DoorControllerSockets.Count; i++)
                     {
-                        if (AccessControlStoredVariables.IDoorControllers[i] != null && AccessControlStoredVariables.IDoorControllers[i].IsConnected)
+                        if (AccessControlStoredVariables.DoorControllerSockets[i] != null && AccessControlStoredVariables.DoorControllerSockets[i].IsConnected)
                         {
                             await Task.Run(() =>
                             {
                                 AccessControlStoredVariables.DoorControllers[i].ControllerTime = null;
-                                AccessControlStoredVariables.IDoorControllers[i].Disconnect();
+                                AccessControlStoredVariables.DoorControllerSockets[i].Disconnect();
                             });
                         }
                     }
@@ -1730,7 +1730,7 @@ namespace AccessControlUI
                 int sortControllerIndex = AccessControlStoredVariables.DoorControllers.FindIndex(x => x.ControllerID == (selectedRow.Item as Controller).ControllerID);
 
                 if (AccessControlStoredVariables.DoorControllers[sortControllerIndex].isConnected == true)
-                    await AccessControlStoredVariables.IDoorControllers[sortControllerIndex].SendInstructionWithResponse(Maintenance.Reset());
+                    await AccessControlStoredVariables.DoorControllerSockets[sortControllerIndex].SendInstructionWithResponse(Maintenance.Reset());
             }
         }
 
@@ -1743,7 +1743,7 @@ namespace AccessControlUI
                 int sortControllerIndex = AccessControlStoredVariables.DoorControllers.FindIndex(x => x.ControllerID == (selectedRow.Item as Controller).ControllerID);
 
                 if (AccessControlStoredVariables.DoorControllers[sortControllerIndex].isConnected == true)
-                    await AccessControlStoredVariables.IDoorControllers[sortControllerIndex].SendInstructionWithResponse(Maintenance.Restart());
+                    await AccessControlStoredVariables.DoorControllerSockets[sortControllerIndex].SendInstructionWithResponse(Maintenance.Restart());
             }
         }
 
@@ -1859,7 +1859,7 @@ namespace AccessControlUI
         /// </summary>
         private void menuCardSync_Click(object sender, RoutedEventArgs e)
         {
-            var socket = AccessControlStoredVariables.IDoorControllers.FirstOrDefault(c => c.ControllerID == (selectedRow.Item as Controller).ControllerID);
+            var socket = AccessControlStoredVariables.DoorControllerSockets.FirstOrDefault(c => c.ControllerID == (selectedRow.Item as Controller).ControllerID);
             CardAccessUserControl.Current.SyncCardsToPickedControllers(new List<AccessControlSocket>() { socket }, new List<AccessControlSocket>());
         }
 

@@ -161,11 +161,11 @@ namespace AccessControlUI
             await Task.Run(async () =>
             {
                 // initialise elevator controllers from database
-                if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0)
+                if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0)
                 {
-                    for(int i = 0;i < AccessControlStoredVariables.IElevatorControllers.Count;i++)
+                    for(int i = 0;i < AccessControlStoredVariables.ElevatorControllerSockets.Count;i++)
                     {
-                        if (AccessControlStoredVariables.IElevatorControllers[i] != null)
+                        if (AccessControlStoredVariables.ElevatorControllerSockets[i] != null)
                         {
                             try
                             {
@@ -173,11 +173,11 @@ namespace AccessControlUI
                                 // no longer raise heartbeat, swipe or status events into this
                                 // control. A failure on one socket is swallowed so the rest are
                                 // still torn down.
-                                AccessControlStoredVariables.IElevatorControllers[i].Heartbeat -= OnHeartbeat;
-                                AccessControlStoredVariables.IElevatorControllers[i].CardSwipeEvent -= OnRecordEvent;
-                                AccessControlStoredVariables.IElevatorControllers[i].ControllerTimedOut -= OnControllerTimedOut;
-                                AccessControlStoredVariables.IElevatorControllers[i].ConnectionStatusChanged -= OnConnectionStatusChanged;
-                                AccessControlStoredVariables.IElevatorControllers[i].Dispose();
+                                AccessControlStoredVariables.ElevatorControllerSockets[i].Heartbeat -= OnHeartbeat;
+                                AccessControlStoredVariables.ElevatorControllerSockets[i].CardSwipeEvent -= OnRecordEvent;
+                                AccessControlStoredVariables.ElevatorControllerSockets[i].ControllerTimedOut -= OnControllerTimedOut;
+                                AccessControlStoredVariables.ElevatorControllerSockets[i].ConnectionStatusChanged -= OnConnectionStatusChanged;
+                                AccessControlStoredVariables.ElevatorControllerSockets[i].Dispose();
                             }
                             catch { }
                         }
@@ -185,7 +185,7 @@ namespace AccessControlUI
                 }
 
                 // if there already is controllers setup
-                AccessControlStoredVariables.IElevatorControllers.Clear();
+                AccessControlStoredVariables.ElevatorControllerSockets.Clear();
                 // generate new controller set
                 for (int i = 0; i < AccessControlStoredVariables.ElevatorControllers.Count; i++)
                 {
@@ -196,12 +196,12 @@ namespace AccessControlUI
                     // parse ip address
                     var ipe = new IPEndPoint(new IPAddress(new byte[] { Convert.ToByte(ipAddressParts[0]), Convert.ToByte(ipAddressParts[1]), Convert.ToByte(ipAddressParts[2]), Convert.ToByte(ipAddressParts[3]) }), AccessControlStoredVariables.ElevatorControllers[i].Port);
                     // store controller to access controllers list
-                    AccessControlStoredVariables.IElevatorControllers.Add(new IxviLio.AccessControlSocket(ipe.Address.ToString(), ipe.Port, ControllerTypeEnum.Elevator, false, AccessControlStoredVariables.ElevatorControllers[i].LiftControllerID));
+                    AccessControlStoredVariables.ElevatorControllerSockets.Add(new IxviLio.AccessControlSocket(ipe.Address.ToString(), ipe.Port, ControllerTypeEnum.Elevator, false, AccessControlStoredVariables.ElevatorControllers[i].LiftControllerID));
                     // The socket was just appended, so Last() is the socket for controller i.
-                    AccessControlStoredVariables.IElevatorControllers.Last().Heartbeat += OnHeartbeat;
-                    AccessControlStoredVariables.IElevatorControllers.Last().CardSwipeEvent += OnRecordEvent;
-                    AccessControlStoredVariables.IElevatorControllers.Last().ControllerTimedOut += OnControllerTimedOut;
-                    AccessControlStoredVariables.IElevatorControllers.Last().ConnectionStatusChanged += OnConnectionStatusChanged;
+                    AccessControlStoredVariables.ElevatorControllerSockets.Last().Heartbeat += OnHeartbeat;
+                    AccessControlStoredVariables.ElevatorControllerSockets.Last().CardSwipeEvent += OnRecordEvent;
+                    AccessControlStoredVariables.ElevatorControllerSockets.Last().ControllerTimedOut += OnControllerTimedOut;
+                    AccessControlStoredVariables.ElevatorControllerSockets.Last().ConnectionStatusChanged += OnConnectionStatusChanged;
 
                     // enable the controller connection
                     if (AccessControlStoredVariables.ElevatorControllers[i].Enabled && !AccessControlStoredVariables.DesignTime)
@@ -210,7 +210,7 @@ namespace AccessControlUI
                         // controllers at design time, get a socket that is never enabled, which
                         // keeps the index pairing intact.
                         AccessControlStoredVariables.ElevatorControllers[i].isConnected = false;
-                        AccessControlStoredVariables.IElevatorControllers.Last().Enabled = true;
+                        AccessControlStoredVariables.ElevatorControllerSockets.Last().Enabled = true;
                     }
 
                 }
@@ -237,9 +237,9 @@ namespace AccessControlUI
         {
             try
             {
-                if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0
+                if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0
             && AccessControlStoredVariables.ElevatorControllers != null && AccessControlStoredVariables.ElevatorControllers.Count > 0
-            && AccessControlStoredVariables.IElevatorControllers.Count == AccessControlStoredVariables.ElevatorControllers.Count)
+            && AccessControlStoredVariables.ElevatorControllerSockets.Count == AccessControlStoredVariables.ElevatorControllers.Count)
                 {
                     // The loading overlay is shown only to roles below Installer.
                     if (AccessControlStoredVariables.UserLogin < AuthUser.Installer)
@@ -251,9 +251,9 @@ namespace AccessControlUI
                         if (AccessControlStoredVariables.ElevatorControllers[i].Enabled && !AccessControlStoredVariables.DesignTime)
                         {
                             AccessControlStoredVariables.ElevatorControllers[i].isConnected = null;
-                            await AccessControlStoredVariables.IElevatorControllers[i].Connect();
+                            await AccessControlStoredVariables.ElevatorControllerSockets[i].Connect();
 
-                            if (AccessControlStoredVariables.IElevatorControllers[i].IsConnected)
+                            if (AccessControlStoredVariables.ElevatorControllerSockets[i].IsConnected)
                             {
                                 // A short pause after each successful connect spaces out
                                 // connection attempts to the next controller.
@@ -311,7 +311,7 @@ namespace AccessControlUI
                         {
                             // get controller by event id
                             LiftController controller = AccessControlStoredVariables.ElevatorControllers.Find(x => x.LiftControllerID == heartbeat.ControllerID);
-                            AccessControlSocket socket = AccessControlStoredVariables.IElevatorControllers.Find(x => x.ControllerID == heartbeat.ControllerID);
+                            AccessControlSocket socket = AccessControlStoredVariables.ElevatorControllerSockets.Find(x => x.ControllerID == heartbeat.ControllerID);
 
                             // if controller and socket is not null
                             if (controller != null && socket != null)
@@ -597,7 +597,7 @@ namespace AccessControlUI
                     {
                         for (int i = 0; i < floors.Count; i++)
                         {
-                            FloorUserControl floorControl = new FloorUserControl(floors[i], AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(il => il.ControllerID == selectedController.LiftControllerID));
+                            FloorUserControl floorControl = new FloorUserControl(floors[i], AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(il => il.ControllerID == selectedController.LiftControllerID));
 
                             if (floorControl.Floor.Active)
                             {
@@ -656,7 +656,7 @@ namespace AccessControlUI
                 {
                     try
                     {
-                        var socket = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == AccessControlStoredVariables.Floors[i].LiftControllerID);
+                        var socket = AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(x => x.ControllerID == AccessControlStoredVariables.Floors[i].LiftControllerID);
                         if (socket != null)
                         {
                             // Enabled controller
@@ -744,7 +744,7 @@ namespace AccessControlUI
         {
             this.selectedRow = sender as DataGridRow;
             menuDelete.IsEnabled = menuEdit.IsEnabled = true;
-            if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0
+            if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0
                 && AccessControlStoredVariables.ElevatorControllers != null && AccessControlStoredVariables.ElevatorControllers.Count > 0)
             {
                 menuUploadParametersSingle.IsEnabled = menuUploadParametersAll.IsEnabled = menuCardSync.IsEnabled = menuRefresh.IsEnabled = menuBrowseTo.IsEnabled = menuSyncTimeDate.IsEnabled = menuTimezones.IsEnabled = true;
@@ -760,7 +760,7 @@ namespace AccessControlUI
             // Row-specific actions are disabled again on close, so opening the menu on empty grid
             // space leaves them unavailable.
             menuUploadParametersSingle.IsEnabled = menuCardSync.IsEnabled = menuDelete.IsEnabled = menuEdit.IsEnabled = menuTimezones.IsEnabled = false;
-            if (AccessControlStoredVariables.IElevatorControllers == null || AccessControlStoredVariables.IElevatorControllers.Count == 0
+            if (AccessControlStoredVariables.ElevatorControllerSockets == null || AccessControlStoredVariables.ElevatorControllerSockets.Count == 0
                 || AccessControlStoredVariables.ElevatorControllers == null || AccessControlStoredVariables.ElevatorControllers.Count == 0)
             {
                 menuUploadParametersAll.IsEnabled = menuRefresh.IsEnabled = menuBrowseTo.IsEnabled = menuSyncTimeDate.IsEnabled = false;
@@ -777,7 +777,7 @@ namespace AccessControlUI
         private void menuCardSync_Click(object sender, RoutedEventArgs e)
         {
             // parse access control socket object based on controller id from the select row object
-            AccessControlSocket ac = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(c => c.ControllerID == (selectedRow.Item as AccessControlLibrary.LiftController.LiftController).LiftControllerID);
+            AccessControlSocket ac = AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(c => c.ControllerID == (selectedRow.Item as AccessControlLibrary.LiftController.LiftController).LiftControllerID);
 
             // sync all access cards listed in the current view in the application to the device
             CardAccessUserControl.Current.SyncCardsToPickedControllers(new List<AccessControlSocket>(), new List<AccessControlSocket>() { ac });
@@ -790,7 +790,7 @@ namespace AccessControlUI
                 LiftController controller = row.Item as LiftController;
 
                 // find the device with the controller object id
-                var instance = AccessControlStoredVariables.IElevatorControllers.Find(c => c.ControllerID == controller.LiftControllerID);
+                var instance = AccessControlStoredVariables.ElevatorControllerSockets.Find(c => c.ControllerID == controller.LiftControllerID);
                 if (instance == null)
                     return;
 
@@ -877,7 +877,7 @@ namespace AccessControlUI
         private void TimeZones_Click(object sender, RoutedEventArgs e)
         {
             var lift = selectedRow.Item as LiftController;
-            var liftSocket = AccessControlStoredVariables.IElevatorControllers.FirstOrDefault(x => x.ControllerID == lift.LiftControllerID);
+            var liftSocket = AccessControlStoredVariables.ElevatorControllerSockets.FirstOrDefault(x => x.ControllerID == lift.LiftControllerID);
             if (lift != null)
             {
                 ElevatorTimeZoneWindow timeZoneWindow = new ElevatorTimeZoneWindow(liftSocket);
@@ -887,13 +887,13 @@ namespace AccessControlUI
 
         private async void menuFireAlarmOn_Click(object sender, RoutedEventArgs e)
         {
-            if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0)
+            if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0)
             {
-                for (int i = 0; i < AccessControlStoredVariables.IElevatorControllers.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.ElevatorControllerSockets.Count; i++)
                 {
-                    if (AccessControlStoredVariables.IElevatorControllers[i].IsConnected)
+                    if (AccessControlStoredVariables.ElevatorControllerSockets[i].IsConnected)
                     {
-                        await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(true));
+                        await AccessControlStoredVariables.ElevatorControllerSockets[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(true));
                     }
                 }
             }
@@ -901,13 +901,13 @@ namespace AccessControlUI
 
         private async void menuFireAlarmOff_Click(object sender, RoutedEventArgs e)
         {
-            if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0)
+            if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0)
             {
-                for (int i = 0; i < AccessControlStoredVariables.IElevatorControllers.Count; i++)
+                for (int i = 0; i < AccessControlStoredVariables.ElevatorControllerSockets.Count; i++)
                 {
-                    if (AccessControlStoredVariables.IElevatorControllers[i].IsConnected)
+                    if (AccessControlStoredVariables.ElevatorControllerSockets[i].IsConnected)
                     {
-                        await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(false));
+                        await AccessControlStoredVariables.ElevatorControllerSockets[i].SendInstructionWithResponse(AlarmControl.SetFireAlarm(false));
                     }
                 }
             }
@@ -934,11 +934,11 @@ namespace AccessControlUI
             AccessControlMain.Current.IsEnabled = false;
             try
             {
-                if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0
+                if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0
             && AccessControlStoredVariables.ElevatorControllers != null && AccessControlStoredVariables.ElevatorControllers.Count > 0
-            && AccessControlStoredVariables.IElevatorControllers.Count == AccessControlStoredVariables.ElevatorControllers.Count)
+            && AccessControlStoredVariables.ElevatorControllerSockets.Count == AccessControlStoredVariables.ElevatorControllers.Count)
                 {
-                    for (int i = 0; i < AccessControlStoredVariables.IElevatorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.ElevatorControllerSockets.Count; i++)
                     {
                         if (AccessControlStoredVariables.ElevatorControllers[i].isConnected == true)
                         {
@@ -958,7 +958,7 @@ namespace AccessControlUI
                             }
 
                             // parameters
-                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[i].AlarmOut_InvalidCard,
+                            await AccessControlStoredVariables.ElevatorControllerSockets[i].SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[i].AlarmOut_InvalidCard,
                                 AccessControlStoredVariables.ElevatorControllers[i].AlarmOut_InvalidTime,
                                 (short)((byte)AccessControlStoredVariables.ElevatorControllers[i].FirstFloorDelay),
                                 (short)((byte)AccessControlStoredVariables.ElevatorControllers[i].OpenTime),
@@ -968,7 +968,7 @@ namespace AccessControlUI
                                 boolElements.ToArray()));
 
                             // upload timezones
-                            await UploadTimeZoneParameters(AccessControlStoredVariables.IElevatorControllers[i]);
+                            await UploadTimeZoneParameters(AccessControlStoredVariables.ElevatorControllerSockets[i]);
                         }
                     }
                 }
@@ -1008,7 +1008,7 @@ namespace AccessControlUI
                         boolElements.AddRange(boolArray);
                     }
                     // send parameters; add all parameter into the method call with respect for all declared parameters
-                    await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[index].AlarmOut_InvalidCard,
+                    await AccessControlStoredVariables.ElevatorControllerSockets[index].SendInstructionWithResponse(Instruction.Settings.SetElevatorControllerParameter(AccessControlStoredVariables.ElevatorControllers[index].AlarmOut_InvalidCard,
                         AccessControlStoredVariables.ElevatorControllers[index].AlarmOut_InvalidTime,
                         (short)((byte)AccessControlStoredVariables.ElevatorControllers[index].FirstFloorDelay),
                         (short)((byte)AccessControlStoredVariables.ElevatorControllers[index].OpenTime),
@@ -1018,7 +1018,7 @@ namespace AccessControlUI
                         boolElements.ToArray()));
 
                     // upload timezones
-                    await UploadTimeZoneParameters(AccessControlStoredVariables.IElevatorControllers[index]);
+                    await UploadTimeZoneParameters(AccessControlStoredVariables.ElevatorControllerSockets[index]);
                 }
             }
             catch (Exception)
@@ -1071,15 +1071,15 @@ namespace AccessControlUI
         {
             try
             {
-                if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0)
+                if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0)
                 {
-                    for (int i = 0; i < AccessControlStoredVariables.IElevatorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.ElevatorControllerSockets.Count; i++)
                     {
                         await Task.Run(() =>
                         {
-                            if (AccessControlStoredVariables.IElevatorControllers[i] != null && AccessControlStoredVariables.IElevatorControllers[i].IsConnected)
+                            if (AccessControlStoredVariables.ElevatorControllerSockets[i] != null && AccessControlStoredVariables.ElevatorControllerSockets[i].IsConnected)
                             {
-                                AccessControlStoredVariables.IElevatorControllers[i].Disconnect();
+                                AccessControlStoredVariables.ElevatorControllerSockets[i].Disconnect();
                             }
                         });
                     }
@@ -1138,15 +1138,15 @@ namespace AccessControlUI
             try
             {
                 // force syncronisation of the time and date with the devices;
-                if (AccessControlStoredVariables.IElevatorControllers != null && AccessControlStoredVariables.IElevatorControllers.Count > 0 && AccessControlStoredVariables.ElevatorControllers != null && AccessControlStoredVariables.ElevatorControllers.Count > 0
-                   && AccessControlStoredVariables.IElevatorControllers.Count == AccessControlStoredVariables.ElevatorControllers.Count)
+                if (AccessControlStoredVariables.ElevatorControllerSockets != null && AccessControlStoredVariables.ElevatorControllerSockets.Count > 0 && AccessControlStoredVariables.ElevatorControllers != null && AccessControlStoredVariables.ElevatorControllers.Count > 0
+                   && AccessControlStoredVariables.ElevatorControllerSockets.Count == AccessControlStoredVariables.ElevatorControllers.Count)
                 {
                     // sync date and time to all relay controllers
-                    for (int i = 0; i < AccessControlStoredVariables.IElevatorControllers.Count; i++)
+                    for (int i = 0; i < AccessControlStoredVariables.ElevatorControllerSockets.Count; i++)
                     {
                         if (AccessControlStoredVariables.ElevatorControllers[i].isConnected == true && AccessControlStoredVariables.ElevatorControllers[i].Enabled)
                         {
-                            await AccessControlStoredVariables.IElevatorControllers[i].SendInstructionWithResponse(Instruction.Settings.SyncTime());
+                            await AccessControlStoredVariables.ElevatorControllerSockets[i].SendInstructionWithResponse(Instruction.Settings.SyncTime());
                         }
                     }
                 }
@@ -1173,7 +1173,7 @@ namespace AccessControlUI
                 if (AccessControlStoredVariables.ElevatorControllers[index].isConnected == true)
                 {
                     // send reset command
-                    await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(Maintenance.Reset());
+                    await AccessControlStoredVariables.ElevatorControllerSockets[index].SendInstructionWithResponse(Maintenance.Reset());
                 }
             }
         }
@@ -1188,7 +1188,7 @@ namespace AccessControlUI
                 if (AccessControlStoredVariables.ElevatorControllers[index].isConnected == true)
                 {
                     // send restart command
-                    await AccessControlStoredVariables.IElevatorControllers[index].SendInstructionWithResponse(Maintenance.Restart());
+                    await AccessControlStoredVariables.ElevatorControllerSockets[index].SendInstructionWithResponse(Maintenance.Restart());
                 }
             }
         }
